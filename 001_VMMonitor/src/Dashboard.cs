@@ -1,0 +1,226 @@
+/*
+ * Builds the history tab of the dashboard window and the processor temperature diagnostics.
+ * DrawHistory filters the shared history rows and builds a layout key from the hardware data, the
+ * chosen group and the current selections. It rebuilds the chart cards only when that key changes;
+ * otherwise it only feeds the visible rows to the plots already on screen. Each group's builder
+ * calls AddChart, which registers its plot in metricPlots and opens a maximized copy, tracked in
+ * expandedPlot, on double-click. The sensor section reports the reader state to the local agent
+ * through a chain of ordered requests and builds a diagnostic dialog.
+ */
+using System; using System.Collections.Generic; using System.Diagnostics; using System.IO; using System.IO.Pipes; using System.Linq; using System.Net.Http; using System.Runtime.InteropServices;
+using System.Text; using System.Threading; using System.Threading.Tasks; using System.Windows; using System.Windows.Controls; using System.Windows.Controls.Primitives;
+using System.Windows.Input; using System.Windows.Media; using Controls = System.Windows.Controls; using MessageBox = System.Windows.MessageBox; using Orientation = System.Windows.Controls.Orientation;
+using Panel = System.Windows.Controls.Panel; using Timer = System.Windows.Threading.DispatcherTimer; using UserControl = System.Windows.Controls.UserControl; using Window = System.Windows.Window;
+using Clipboard = System.Windows.Clipboard;
+namespace VMMonitor {
+internal sealed partial class Dashboard:Window {
+/// <summary>
+/// Maps device id to a display label. The category "gpus" reads the graphics list; any other
+/// category reads the disk io map. Graphics labels are numbered in order of insertion, so the first
+/// id becomes "GPU 1 · name", and empty ids are skipped.
+/// </summary>
+Dictionary<string,string> Equipment(string category){
+    Dictionary<string,string> result=new();
+    if(category=="gpus") foreach(Dictionary<string,object> gpu in Data.Rows(Map(hardware,"gpu"),"gpus")){string id=Data.L(gpu,"id","");if(id.Length>0)result[id]="GPU "+(result.Count+1)+" · "+Data.L(gpu,"name",id);}
+    else foreach(KeyValuePair<string,object> item in Map(Map(hardware,"disks"),"io")??new Dictionary<string,object>())if(item.Value is Dictionary<string,object> io)result[item.Key]=Data.L(io,"model",item.Key);
+    // Ids seen only in the history details are added with the id as their label, so those devices
+    // can still be chosen. Ids already known keep their hardware label.
+    foreach(Dictionary<string,object> row in history)foreach(string key in Map(Map(row,"details"),category)?.Keys??Enumerable.Empty<string>())if(!result.ContainsKey(key))result[key]=key;
+    return result;
+}
+/// <summary>
+/// Runs only on tab 0 and only after chartCards exists.
+/// </summary>
+void DrawHistory(){
+    if(tab!=0||chartCards==null)return;
+    // With SkipEmptyGraphs on, a row is kept only when ram_percent and count are above zero. A
+    // missing count defaults to 1 and is kept; a missing ram_percent is NaN, fails the comparison
+    // and is dropped.
+    List<Dictionary<string,object>> visible=Data.SkipEmptyGraphs?history.Where(r=>Data.N(r,"ram_percent",double.NaN)>0&&Data.N(r,"count",1)>0).ToList():history;
+    // The period runs from the first to the last visible row. It is blank when no rows are visible
+    // and on the characteristics group (5).
+    graphPeriod.Text=visible.Count==0||group==5?"":Data.LocalTime(Data.N(visible[0],"ts")).ToString("dd.MM HH:mm")+" — "+Data.LocalTime(Data.N(visible[visible.Count-1],"ts")).ToString("dd.MM HH:mm");
+    expandedPlot?.Set(visible);
+    var cpu=Map(hardware,"cpu");string cpuModel=Data.L(cpu,"model","Процессор");
+    // The core count is the larger of the reported logical count and the longest per-row cpu
+    // details array. corePage is clamped to 0..(cores-1)/8, so 20 cores allow pages 0 to 2, and 0
+    // cores give page 0 through integer division.
+    int cores=Math.Max((int)Data.N(cpu,"cores_logical"),visible.Select(r=>ArrayOf(Map(r,"details"),"cpu")?.Count??0).DefaultIfEmpty(0).Max());corePage=Math.Max(0,Math.Min(corePage,(cores-1)/8));
+    var devices=group==2?Equipment("gpus"):group==3?Equipment("disks"):new Dictionary<string,string>();
+    // Archive mode is on when some row has an aggregate gpu_percent but no per-device gpus
+    // details.
+    bool archive=group==2&&history.Any(r=>!double.IsNaN(Data.N(r,"gpu_percent",double.NaN))&&(Map(Map(r,"details"),"gpus")?.Count??0)==0);
+    // The paging source comes from the hardware data, else from the last visible row that names
+    // one. It can be null when no row names a source.
+    var memory=Map(hardware,"ram");string networkKey=NetworkTitle();string pagingSource=Data.L(Map(hardware,"paging"),"source","");if(pagingSource.Length==0)pagingSource=visible.Select(r=>Data.L(Map(Map(r,"details"),"paging"),"source","")).LastOrDefault(s=>s.Length>0);
+    string limitKey=group==2?string.Join("|",devices.Keys.Select(id=>TemperatureLimit("gpu",id))):group==0?TemperatureLimit("cpu"):"";
+    // The key holds everything that changes which cards exist. A redraw with an unchanged key only
+    // pushes data, so live updates don't rebuild the controls.
+    string layout=Data.Serialize(new{group,model=cpuModel,limits=limitKey,cores=CpuSpecs(cpu),ram=Data.N(memory,"total"),memoryModel=MemoryModel(memory),network=networkKey,pagingSource,coreCount=cores,showCores,corePage,devices,selectedGpu,selectedDisk,archiveGpu=archive});
+    // Group 5 always rebuilds. Clearing metricPlots together with the children keeps only the
+    // current plots receiving data.
+    if(group==5||layout!=chartLayout){chartLayout=layout;metricPlots.Clear();chartCards.Children.Clear();switch(group){case 0:CpuCharts(cpu,cpuModel,cores);break;
+    case 1:AddChart(chartCards,MemoryModel(memory),Capacity(Data.N(memory,"total",double.NaN))+" · занятая память","%",Flat("ram_percent","Используется","#ABCEEB"));
+    // A paging chart appears only for the two sources it has labels for.
+    if(pagingSource=="windows_pages"||pagingSource=="linux_swap")PagingChart(pagingSource);
+    break;case 2:GpuCharts(devices,archive);break;case 3:DiskCharts(devices);break;case 4:AddChart(chartCards,networkKey,"Скорость входящего трафика","МиБ/с",Flat("net_down_bps","Приём","#FDEE00",MiB));AddChart(chartCards,networkKey,"Скорость исходящего трафика","МиБ/с",Flat("net_up_bps","Отправка","#ABCEEB",MiB));break;case 5:Characteristics();break;}}
+    UpdateCpuChartSensorHint();
+    // Runs whether or not a rebuild happened, so new history rows reach every registered plot.
+    foreach(Plot plot in metricPlots)plot.Set(visible);PaintLiveCpu();
+}
+/// <summary>
+/// Plots pages moved in and out per second, with wording chosen for the Linux or Windows source.
+/// </summary>
+void PagingChart(string source) {bool linux=source=="linux_swap";AddChart(chartCards,MemoryModel(Map(hardware,"ram")),linux?"Linux · обмен страницами со swap":"Windows · обмен страницами с диском, включая отображённые файлы","стр./с",
+    Series("in_pages_s",linux?"Из swap в ОЗУ":"С диска в ОЗУ","#FDEE00"),Series("out_pages_s",linux?"Из ОЗУ в swap":"Из ОЗУ на диск","#ABCEEB"));}
+/// <summary>
+/// Returns the bottom source row so callers can put their own controls in it, as CpuCharts does.
+/// The plot's callback rewrites the reading text, the caption with the unit now shown, and the
+/// large value.
+/// </summary>
+DockPanel AddChart(Panel parent,string model,string metric,string unit,params Series[] series){var card=Column();var head=new DockPanel();
+    var value=Look.Label("—",30,"#F2F1E9",true);value.FontFamily=Aureolin.Mono;value.Margin=new Thickness(12,0,0,0);DockPanel.SetDock(value,Controls.Dock.Right);head.Children.Add(value);
+    var names=Column();names.Children.Add(Look.Label(metric,18,"#F2F1E9",true));var caption=Look.Label(model,13,"#A4A69C",false);caption.Margin=new Thickness(0,4,0,0);names.Children.Add(caption);
+    head.Children.Add(names);card.Children.Add(head);var reading=Look.Label("",12,"#A4A69C",false);reading.FontFamily=Aureolin.Mono;reading.VerticalAlignment=VerticalAlignment.Center;
+    var plot=new Plot(model+" · "+metric,unit,series,(text,shownUnit,primary)=>{reading.Text=text;caption.Text=model+"  ·  "+shownUnit;value.Text=primary;});
+    // A legend is added only when more than one series shares the chart.
+    if(series.Length>1){var legend=Row();foreach(var line in series){var label=Look.Label("━  "+line.Name,12,line.Color,false);label.Margin=new Thickness(0,0,18,0);legend.Children.Add(label);}card.Children.Add(legend);}
+    // Only one full-screen view can be open at a time; a second double-click while expandedPlot is
+    // set does nothing.
+    plot.PreviewMouseLeftButtonDown+=(s,e)=>{if(e.ClickCount!=2||expandedPlot!=null)return;e.Handled=true;var screen=new Window{Owner=this,Title=metric,WindowStyle=WindowStyle.None,WindowState=WindowState.Maximized,Background=Look.Brush("#101110"),ShowInTaskbar=false};
+        var panel=new DockPanel{Margin=new Thickness(24)};var close=Look.Filter("Свернуть",()=>screen.Close());DockPanel.SetDock(close,Controls.Dock.Top);panel.Children.Add(close);
+        var fullScreenTitle=Look.Label(metric,20,"#F2F1E9",true);DockPanel.SetDock(fullScreenTitle,Controls.Dock.Top);panel.Children.Add(fullScreenTitle);
+        // The expanded plot repeats DrawHistory's row filter so it opens with the same data. The
+        // process list follows the first series' ProcessKind and is left out when HistoryProcesses
+        // returns null.
+        var expanded=new Plot(model,unit,series,(text,shown,primary)=>fullScreenTitle.Text=metric+"  ·  "+text){Height=double.NaN};expandedPlot=expanded;var expandedProcesses=HistoryProcesses(expanded,series[0].ProcessKind);if(expandedProcesses!=null){var expandedProcessScroll=new ScrollViewer{Content=expandedProcesses,MaxHeight=220,VerticalScrollBarVisibility=ScrollBarVisibility.Auto};DockPanel.SetDock(expandedProcessScroll,Controls.Dock.Bottom);panel.Children.Add(expandedProcessScroll);}expanded.Set(Data.SkipEmptyGraphs?history.Where(r=>Data.N(r,"ram_percent",double.NaN)>0&&Data.N(r,"count",1)>0).ToList():history);PaintLiveCpu();panel.Children.Add(expanded);
+        // Clearing expandedPlot on close lets another chart expand and stops DrawHistory from
+        // feeding the closed plot.
+        screen.Content=panel;screen.PreviewKeyDown+=(_,k)=>{if(k.Key==Key.Escape)screen.Close();};screen.Closed+=(_,__)=>expandedPlot=null;screen.Show();};
+    plot.Margin=new Thickness(0,8,0,6);card.Children.Add(plot);var components=HistoryProcesses(plot,series[0].ProcessKind);if(components!=null)card.Children.Add(components);
+    var sourceRow=new DockPanel();sourceRow.Children.Add(reading);card.Children.Add(new Border{Child=sourceRow,BorderThickness=new Thickness(0,1,0,0),BorderBrush=Look.Brush("#333430"),Padding=new Thickness(0,9,0,0)});parent.Children.Add(Look.Box(card,18));
+    // Registration is what makes DrawHistory push rows into this plot.
+    metricPlots.Add(plot);return sourceRow;
+}
+/// <summary>
+/// The toggle and the paging buttons change fields that are part of the layout key, so calling
+/// DrawHistory rebuilds the CPU cards.
+/// </summary>
+void CpuCharts(Dictionary<string,object> cpu,string model,int cores){var toolbar=Row();var cores_button=Look.Filter(showCores?"Скрыть логические процессоры":"Логические процессоры",()=>{showCores=!showCores;DrawHistory();},showCores);
+    // Paging appears only when there are more than 8 logical processors, shown 8 per page.
+    cores_button.IsEnabled=cores>0;if(showCores&&cores>8){var previous=Look.Button("←",()=>{corePage--;DrawHistory();});previous.IsEnabled=corePage>0;previous.ToolTip="Предыдущие процессоры";
+        var next=Look.Button("→",()=>{corePage++;DrawHistory();});next.IsEnabled=(corePage+1)*8<cores;next.ToolTip="Следующие процессоры";toolbar.Children.Add(previous);
+        // For corePage 2 with 20 cores the range reads "17–20 из 20".
+        var range=Look.Label((corePage*8+1)+"–"+Math.Min((corePage+1)*8,cores)+" из "+cores,13,"#F2F1E9",false);range.VerticalAlignment=VerticalAlignment.Center;range.Margin=new Thickness(0,0,8,6);toolbar.Children.Add(range);toolbar.Children.Add(next);}
+    string modelTitle=model+"  ·  "+CpuSpecs(cpu);var title=AddChart(chartCards,modelTitle,"Загрузка процессора","%",Flat("cpu_percent","Все потоки","#FDEE00"));
+    // The toggle is inserted first and docked right in the load chart's source row. The toolbar is
+    // added only when it holds paging controls.
+    cores_button.Margin=new Thickness(10,0,0,0);DockPanel.SetDock(cores_button,Controls.Dock.Right);title.Children.Insert(0,cores_button);if(toolbar.Children.Count>0){toolbar.Margin=new Thickness(0,0,0,6);chartCards.Children.Add(toolbar);}
+    // captured gives each series lambda its own core index. Without it, every lambda would read
+    // the loop variable's final value.
+    if(showCores){var grid=new UniformGrid{Columns=2};for(int core=corePage*8;core<Math.Min(cores,(corePage+1)*8);core++){int captured=core;AddChart(grid,model,"Логический процессор "+(captured+1),"%",new Series("Загрузка","#FDEE00",r=>CoreValue(r,captured),true));}chartCards.Children.Add(grid);}
+    AddChart(chartCards,modelTitle+" · "+TemperatureLimit("cpu"),"Температура процессора","°C",Flat("cpu_temp_c","Процессор","#FFC38D"));
+    AddCpuChartSensorHint();
+}
+/// <summary>
+/// No picker is shown for fewer than two devices. A click stores the id through choose and then
+/// redraws.
+/// </summary>
+void ChooseDevices(Dictionary<string,string> devices,string selected,Action<string> choose){if(devices.Count<2)return;var row=Row();foreach(var item in devices){string id=item.Key;row.Children.Add(Look.Button(item.Value,()=>{choose(id);DrawHistory();},id==selected));}chartCards.Children.Add(row);}
+/// <summary>
+/// Archive mode adds a pseudo-device with an empty id to the passed dictionary for rows that have
+/// only aggregate values.
+/// </summary>
+void GpuCharts(Dictionary<string,string> gpus,bool archive){if(archive)gpus[""]="Основная видеокарта · архив";
+    if(gpus.Count==0){chartCards.Children.Add(Look.Box(Look.Label("Данные видеокарт пока недоступны.",14,"#A4A69C",false),20));return;}
+    // Falls back to the first device when the stored selection is no longer present.
+    string id=selectedGpu!=null&&gpus.ContainsKey(selectedGpu)?selectedGpu:gpus.Keys.First();ChooseDevices(gpus,id,key=>selectedGpu=key);string name=gpus[id];
+    // The empty id draws the flat aggregate series, and its temperature limit is reported as
+    // unknown.
+    if(id==""){AddChart(chartCards,name,"Загрузка","%",Flat("gpu_percent","GPU","#FDEE00"));AddChart(chartCards,name+" · Температурный предел неизвестен","Температура","°C",Flat("gpu_temp_c","GPU","#FFC38D"));return;}
+    // The video memory size is added to the title only when mem_total is above zero.
+    var gpu=Data.Rows(Map(hardware,"gpu"),"gpus").FirstOrDefault(g=>Data.L(g,"id","")==id);string memory=Data.N(gpu,"mem_total",double.NaN)>0?" · "+Capacity(Data.N(gpu,"mem_total",double.NaN)):"";
+    AddChart(chartCards,name,"Загрузка GPU и видеопамяти"+memory,"%",Device("gpus",id,"util_gpu","GPU","#FDEE00"),Device("gpus",id,"mem_percent","Видеопамять","#ABCEEB"));
+    AddChart(chartCards,name+" · "+TemperatureLimit("gpu",id),"Температура GPU","°C",Device("gpus",id,"temp_c","GPU","#FFC38D"));}
+/// <summary>
+/// A label joins model and id unless the model is just the id. The empty id stands for all disks,
+/// and with no disks it is the only key, so the aggregate view is shown.
+/// </summary>
+void DiskCharts(Dictionary<string,string> disks){var labels=disks.ToDictionary(k=>k.Key,k=>k.Value==k.Key?k.Key:k.Value+" · "+k.Key);labels[""]="Все диски";
+    string id=selectedDisk!=null&&labels.ContainsKey(selectedDisk)?selectedDisk:labels.Keys.First();ChooseDevices(labels,id,key=>selectedDisk=key);string name=labels[id];
+    // The all-disks view uses the summed flat series plus overall storage use. Only single disks
+    // get activity, temperature and latency charts.
+    if(id==""){AddChart(chartCards,name,"Скорость","МиБ/с",Flat("disk_read_bps","Чтение","#FDEE00",MiB),Flat("disk_write_bps","Запись","#ABCEEB",MiB));AddChart(chartCards,name,"Операции в секунду","IOPS",Flat("disk_read_iops","Чтение","#FDEE00"),Flat("disk_write_iops","Запись","#ABCEEB"));AddChart(chartCards,name,"Занятое пространство","%",Flat("storage_percent","Занято","#FFC38D"));return;}
+    AddChart(chartCards,name,"Активное время","%",Device("disks",id,"busy_percent","Активность","#FDEE00"));AddChart(chartCards,name,"Скорость","МиБ/с",Device("disks",id,"read_bps","Чтение","#FDEE00",MiB),Device("disks",id,"write_bps","Запись","#ABCEEB",MiB));
+    AddChart(chartCards,name,"Операции в секунду","IOPS",Device("disks",id,"read_iops","Чтение","#FDEE00"),Device("disks",id,"write_iops","Запись","#ABCEEB"));AddChart(chartCards,name,"Температура диска","°C",Device("disks",id,"temp_c","Датчик","#FFC38D"));
+    AddChart(chartCards,name,"Средняя задержка завершённых операций","мс",Device("disks",id,"read_latency_ms","Чтение","#FDEE00"),Device("disks",id,"write_latency_ms","Запись","#ABCEEB"));
+}
+/// <summary>
+/// Lists one heading per component: processor, memory and its modules, graphics cards, disks,
+/// partitions and network. A module's speed is shown only when speed_mhz is above zero.
+/// </summary>
+void Characteristics(){var card=Column();var cpu=Map(hardware,"cpu");Heading(card,Data.L(cpu,"model","Процессор"),CpuSpecs(cpu));var ram=Map(hardware,"ram");Heading(card,"Оперативная память",Capacity(Data.N(ram,"total",double.NaN)));foreach(Dictionary<string,object> module in Data.Rows(ram,"modules"))Heading(card,Data.L(module,"model","Модуль памяти"),Capacity(Data.N(module,"capacity",double.NaN))+(Data.N(module,"speed_mhz",double.NaN)>0?" · "+Data.L(module,"speed_mhz","")+" МГц":""));
+    foreach(Dictionary<string,object> gpu in Data.Rows(Map(hardware,"gpu"),"gpus"))Heading(card,Data.L(gpu,"name","Видеокарта"),"Видеопамять  "+Capacity(Data.N(gpu,"mem_total",double.NaN)));
+    foreach(KeyValuePair<string,object> i in Map(Map(hardware,"disks"),"io")??new Dictionary<string,object>())if(i.Value is Dictionary<string,object> io)Heading(card,Data.L(io,"model",i.Key),i.Key);
+    foreach(Dictionary<string,object> partition in Data.Rows(Map(hardware,"disks"),"partitions"))Heading(card,Data.L(partition,"mountpoint","Раздел")+"   "+Data.L(partition,"fstype",""),"Свободно "+Capacity(Data.N(partition,"free",double.NaN))+" из "+Capacity(Data.N(partition,"total",double.NaN)));
+    Heading(card,"Сетевые интерфейсы",NetworkTitle());
+    chartCards.Children.Add(Look.Box(card,20));
+}
+void AddCpuSensorSettings(){var card=Column();
+    Heading(card,"Температура процессора",null);
+    cpuSensorLabel=Look.Label(cpuSensorStatus,13,"#A4A69C",false);cpuSensorLabel.TextWrapping=TextWrapping.Wrap;card.Children.Add(cpuSensorLabel);
+    // The button stays disabled while the sensors are starting, so a second start can't be
+    // requested.
+    cpuSensorButton=AsyncButton(CpuSensorButtonText(),ToggleCpuSensors,false);cpuSensorButton.IsEnabled=!cpuSensorStarting;cpuSensorButton.HorizontalAlignment=HorizontalAlignment.Left;card.Children.Add(cpuSensorButton);
+    card.Children.Add(AsyncButton("Почему нет показаний?",ExplainCpuTemperature,false));
+    page.Children.Add(Look.Box(card,20));
+}
+/// <summary>
+/// Text priority: starting, then a connected reader pipe, then a need for elevation, else the plain
+/// enable prompt.
+/// </summary>
+string CpuSensorButtonText(){return cpuSensorStarting?"Проверяем датчики…":cpuSensorPipe?.IsConnected==true?"Остановить считывание":cpuSensorNeedsElevation?"Разрешить чтение от имени администратора…":"Включить датчики температуры";}
+/// <summary>
+/// Skips reporting when not running, after finishing, or in the fixture edition. The key joins
+/// state, driver and error code, and a repeat of the last reported key is not sent.
+/// </summary>
+void ReportCpuState(string state,int? errorCode=null,bool? driverInstalled=null){
+    if(!running||finished||Edition.IsFixture)return;
+    string driver=(driverInstalled??PawnDriverInstalled())?"installed":"missing";string key=state+"/"+driver+"/"+errorCode;if(cpuReportedState==key)return;cpuReportedState=key;
+    // The library version is read once from the bundled sensor library and cut at '+'. It falls
+    // back to empty on I/O or access errors, and the empty value is cached too.
+    if(cpuLibraryVersion==null){string file=Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"cpu-sensors","LibreHardwareMonitorLib.dll");try{cpuLibraryVersion=FileVersionInfo.GetVersionInfo(file).ProductVersion?.Split('+')[0]??"";}catch(Exception error)when(error is IOException or UnauthorizedAccessException){cpuLibraryVersion="";}}
+    // Each delivery waits for the one before it, so reports reach the agent in call order.
+    cpuStateDelivery=DeliverCpuState(cpuStateDelivery,key,new{status=state,driver_status=driver,error_code=errorCode,provider_version=cpuLibraryVersion});
+}
+/// <summary>
+/// Sends only if this key is still the latest report, so superseded states are dropped. On failure
+/// the stored key is cleared, so the next report of the same state is sent again.
+/// </summary>
+async Task DeliverCpuState(Task previous,string key,object packet)
+{try{await previous;if(!finished&&cpuReportedState==key)await agent.Request("cpu-reader-status",packet,false,stop.Token);}catch(Exception){if(cpuReportedState==key)cpuReportedState=null;}}
+/// <summary>
+/// Asks the agent for a live frame only while running. The message falls back to the current sensor
+/// status or to an agent error, and nothing is shown if the window finished during the wait.
+/// </summary>
+async Task ExplainCpuTemperature(){Dictionary<string,object> frame=null;string runtimeError="Агент мониторинга сейчас недоступен.";if(running){try{frame=await agent.Request("cpu-live",null,false,stop.Token);runtimeError=cpuSensorStatus;}catch(Exception error)when(error is HttpRequestException or IOException or OperationCanceledException or InvalidOperationException){runtimeError="Локальный агент не ответил на запрос о температуре.";}}if(finished)return;
+    Dictionary<string,object> diagnostics=Map(frame,"cpu_temperature_diagnostics");
+    string processor=Data.L(diagnostics,"model",Data.L(Map(hardware,"cpu"),"model","неизвестна"));
+    string driver=PawnDriverInstalled()?"зарегистрирован":"не зарегистрирован";
+    var report=new List<string>{Data.L(diagnostics,"message",runtimeError),"Процессор: "+processor,"Драйвер PawnIO: "+driver};
+    // Optional diagnostic fields appear only when they are non-empty.
+    foreach(var field in new[]{("source","Источник"),("sensor","Датчик"),("provider_version","Версия библиотеки"),("error_code","Код ошибки")})if(Data.L(diagnostics,field.Item1,"").Length>0)report.Add(field.Item2+": "+Data.L(diagnostics,field.Item1,""));
+    // A missing age is NaN and fails the test, so it is omitted. An age of 2500 ms reads as 2 s.
+    double lastReading=Data.N(diagnostics,"age_ms",double.NaN);if(lastReading>=0)report.Add("Последний замер: "+Math.Floor(lastReading/1000).ToString("0")+" с назад");
+    // When the status is not "ok", the current sensor status is appended unless the report already
+    // has it.
+    if(Data.L(diagnostics,"status","")!="ok"&&!report.Contains(cpuSensorStatus))report.Add(cpuSensorStatus);
+    string summary=string.Join(Environment.NewLine,report);
+    var content=Column();content.Margin=new Thickness(20);var description=Look.Label(summary,14,"#F2F1E9",false);description.TextWrapping=TextWrapping.Wrap;content.Children.Add(description);
+    var dialog=new Window{Owner=this,Title="Почему нет показаний?",Width=465,SizeToContent=SizeToContent.Height,WindowStartupLocation=WindowStartupLocation.CenterOwner,ResizeMode=ResizeMode.NoResize,Background=Look.Brush("#101110"),Content=content};
+    // If the clipboard is busy, the failure is shown inside the dialog instead of being thrown.
+    // The dialog is modal.
+    var buttons=Row();var copy=Look.Button("Скопировать диагностику",()=>{try{Clipboard.SetText(summary);}catch(ExternalException){description.Text=summary+"\nБуфер обмена занят. Повторите копирование.";}});buttons.Children.Add(copy);buttons.Children.Add(Look.Button("Закрыть",()=>dialog.Close()));content.Children.Add(buttons);dialog.ShowDialog();
+}
+}
+}
