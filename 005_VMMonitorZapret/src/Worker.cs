@@ -27,21 +27,13 @@ namespace VMMonitor.Zapret
 {
     internal sealed class Worker
     {
-        [DllImport("ntdll.dll")]
-        private static extern int NtQuerySystemInformation(int informationClass, byte[] buffer, int length, out int used);
-
         /// <summary>
-        /// Returns an identifier that differs between boots. It first asks NtQuerySystemInformation
-        /// and, when the call returns status 0 and fills at least 16 bytes, formats those bytes as
-        /// a GUID. Otherwise it reads a registry value and prefixes it with "boot-", or uses
-        /// today's UTC date, which then stays the same for the whole day.
+        /// Returns an identifier that differs between boots: the boot counter that Windows keeps
+        /// in the registry, prefixed with "boot-", or, without it, today's UTC date, which then
+        /// stays the same for the whole day.
         /// </summary>
         private static string BootId()
         {
-            var value = new byte[64];
-            int used;
-            if (NtQuerySystemInformation(90, value, value.Length, out used) == 0 && used >= 16)
-                return new Guid(value.Take(16).ToArray()).ToString();
             using (var control = Registry.LocalMachine.OpenSubKey(
                 @"SYSTEM\CurrentControlSet\Control\Session Manager\Memory Management\PrefetchParameters"))
             {
