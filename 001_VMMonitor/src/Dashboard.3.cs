@@ -36,6 +36,56 @@ namespace VMMonitor
 {
     sealed partial class Dashboard : Window
     {
+        // ── Files ─────────────────────────────────────────────
+        /// <summary>
+        /// Sequence number of the newest files read; only that read may draw, report an error or
+        /// clear readingFiles.
+        /// </summary>
+        int fileRequest;
+        bool readingFiles, sendingFiles;
+        /// <summary>
+        /// Id of the single paired device that picked files go to, or null when there is none.
+        /// </summary>
+        string fileDeviceId;
+        /// <summary>
+        /// Inbox folder from the last files reply; OpenInbox opens it only when it is rooted.
+        /// </summary>
+        string inboxPath;
+        TextBlock noRecipient, recipientName, fileError, noTransfers;
+        Button sendFiles, linkRecipient, enableTransfers, openInbox;
+        StackPanel transferRows;
+
+        // ── Folder protection ────────────────────────────────
+        /// <summary>
+        /// The audit helper's session: the pipe this dashboard serves and the line reader and
+        /// writer on it; all null while no helper is connected.
+        /// </summary>
+        NamedPipeServerStream folderPipe;
+        StreamWriter folderWriter;
+        StreamReader folderReader;
+        /// <summary>
+        /// Bumped by FolderPage and by each change, so folder replies requested earlier are ignored.
+        /// </summary>
+        int folderVersion;
+        StackPanel folderList;
+        Button folderAdd;
+        TextBlock folderNotice, folderAudit;
+        /// <summary>
+        /// The folders reply last drawn into folderList; null forces the next reply to be drawn.
+        /// </summary>
+        Dictionary<string, object> folderState;
+        /// <summary>
+        /// auditDeclined keeps polls from starting the helper until EnableFolderAudit;
+        /// pollingFolders, folderReading and folderWriting each keep one run of their kind at a time.
+        /// </summary>
+        bool auditDeclined, pollingFolders, folderReading, folderWriting;
+        DateTime nextFolderPoll, nextFolderRead;
+        /// <summary>
+        /// The latest write attempt, shown on the overlay until folderAuditNoticeUntil (UTC).
+        /// </summary>
+        string folderAuditNotice;
+        DateTime folderAuditNoticeUntil;
+
         /// <summary>
         /// Asks the agent to cancel timer id. Unless the dashboard finished meanwhile, it then
         /// bumps statusRequest so a status reply already in flight no longer counts as current. It

@@ -26,6 +26,136 @@ namespace VMMonitor {
     /// The desktop dashboard kept alive in tray mode.
     /// </summary>
     internal sealed partial class Dashboard : Window {
+        // ── Overlay activity ──────────────────────────────────
+        /// <summary>
+        /// The last accepted frames: activity, the game_heat frame and the disk scan; null when
+        /// the agent sent none. observedAt is the frame's UTC time that every window counts from.
+        /// </summary>
+        Dictionary<string, object> activity, gameHeatActivity, diskScan;
+        bool gameMode;
+        DateTime observedAt = DateTime.UtcNow;
+        /// <summary>
+        /// The thermal episode id from the agent; null when the frame had no heat_episode_key.
+        /// </summary>
+        string heatEpisode;
+        /// <summary>
+        /// The critical-temperature preview row and the UTC moment the preview ends.
+        /// </summary>
+        Dictionary<string, object> thermalTestRow;
+        DateTime thermalTestUntil;
+        /// <summary>
+        /// UTC ends of the saved zapret result and of the managed notice in the overlay.
+        /// </summary>
+        DateTime zapretVisibleUntil, noticeUntil;
+        /// <summary>
+        /// The shutdown timer from the last status (id, deadline, started_at), or null.
+        /// </summary>
+        Dictionary<string, object> activeTimer;
+
+        // ── Overlay window ────────────────────────────────────
+        /// <summary>
+        /// The one live window sits in powerOverlay while a timer shows and in sample otherwise;
+        /// retiring is a hidden window still playing its dismissal.
+        /// </summary>
+        PowerTimerOverlay powerOverlay, sample, retiring;
+        bool placingOverlay, smoothPosition, renderQueued;
+        /// <summary>
+        /// showSample shows the sample card, holdSample ends it after sampleHold; the preview
+        /// shows previewMetrics until previewFoldAt, then previewHeat.
+        /// </summary>
+        bool showSample, holdSample;
+        DateTime previewFoldAt;
+        static readonly Dictionary<string, object> previewMetrics = new Dictionary<string, object> {
+            {"expanded",true}, {"rows", new[]{ DemoRow("cpu",100,87), DemoRow("ram",64,null), DemoRow("disk",38,null), DemoRow("gpu",92,71) }} };
+        static readonly Dictionary<string, object> previewHeat = new Dictionary<string, object> {
+            {"expanded",false}, {"rows", new[]{ DemoRow("cpu",100,87), DemoRow("gpu",92,71) }} };
+
+        // ── Overlay settings sync ─────────────────────────────
+        /// <summary>
+        /// currentGesture is the open drag gesture; pending is its queued edit not yet sent.
+        /// lastGestureMs keeps gesture ids rising.
+        /// </summary>
+        LocalEdit currentGesture, pending;
+        long lastGestureMs;
+        bool sendingOverlay, watchingOverlay;
+        /// <summary>
+        /// The newest settings event seen; SendOverlay applies it once the local edit ends.
+        /// </summary>
+        Dictionary<string, object> latestOverlayEvent;
+        OverlayPositionPicker overlayPicker;
+        /// <summary>
+        /// The dashboard's own disk-scan line on the overlay page; null until that page is built.
+        /// </summary>
+        TextBlock scanText;
+        ProgressBar scanProgress;
+
+        // ── Tray ──────────────────────────────────────────────
+        bool trayControlEnabled, trayPairPending;
+
+        /// <summary>
+        /// Reads key as Unix milliseconds and returns that UTC moment, or fallback when the value
+        /// is missing, not a number or out of DateTime's range.
+        /// </summary>
+        private static DateTime FrameTimeUtc(Dictionary<string, object> message, string key, DateTime fallback) {
+            double milliseconds = Data.N(message, key, double.NaN);
+            if (double.IsNaN(milliseconds) || milliseconds < -62135596800000 || milliseconds > 253402300799999) return fallback;
+            return DateTimeOffset.FromUnixTimeMilliseconds((long)milliseconds).UtcDateTime;
+        }
+
+        /// <summary>
+        /// Formats a speed-test result as download, upload (Мбит/с) and ping (мс); parts the
+        /// result lacks are left out.
+        /// </summary>
+        private static string InternetRates(Dictionary<string, object> result) {
+            var parts = new List<string>();
+            double down = Data.N(result, "down", double.NaN), up = Data.N(result, "up", double.NaN), ping = Data.N(result, "ping", double.NaN);
+            if (!double.IsNaN(down)) parts.Add("↓ " + down.ToString("0.#", CultureInfo.InvariantCulture) + " Мбит/с");
+            if (!double.IsNaN(up)) parts.Add("↑ " + up.ToString("0.#", CultureInfo.InvariantCulture) + " Мбит/с");
+            if (!double.IsNaN(ping)) parts.Add(ping.ToString("0", CultureInfo.InvariantCulture) + " мс");
+            return string.Join(" · ", parts);
+        }
+
+        /// <summary>
+        /// Caption for a disk_scan map: the scanned path and the percent done when known. Example:
+        /// {path "C:\", percent 42.4} gives "Сканирование диска C:\ · 42 %".
+        /// </summary>
+        internal static string ScanCaption(Dictionary<string, object> scan) {
+            string path = Data.L(scan, "path", "");
+            double percent = Data.N(scan, "percent", double.NaN);
+            return "Сканирование диска" + (path.Length > 0 ? " " + path : "")
+                + (double.IsNaN(percent) ? "" : " · " + Math.Round(Math.Max(0, Math.Min(100, percent))).ToString(CultureInfo.InvariantCulture) + " %");
+        }
+
+        /// <summary>
+        /// A thin 0–100 bar in the overlay's disk colour.
+        /// </summary>
+        internal static ProgressBar ScanBar() {
+            return new ProgressBar { Minimum = 0, Maximum = 100, Height = 4, Width = 306,
+                HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 4, 0, 4),
+                Foreground = Look.Brush("#70E3BB"), Background = Look.Brush("#33FFFFFF"), BorderThickness = new Thickness(0) };
+        }
+
+        /// <summary>
+        /// Shows the scan's percent, or an indeterminate bar while the percent is unknown.
+        /// </summary>
+        internal static void UpdateScanBar(ProgressBar bar, Dictionary<string, object> scan) {
+            double percent = Data.N(scan, "percent", double.NaN);
+            bar.IsIndeterminate = double.IsNaN(percent);
+            if (!bar.IsIndeterminate) bar.Value = Math.Max(0, Math.Min(100, percent));
+        }
+
+        /// <summary>
+        /// Mirrors diskScan on the overlay page: the line shows only while a scan runs.
+        /// </summary>
+        private void UpdateScanPanel() {
+            if (scanText == null) return;
+            bool scanning = Data.L(diskScan, "state", "") == "scanning";
+            scanText.Visibility = scanProgress.Visibility = scanning ? Visibility.Visible : Visibility.Collapsed;
+            if (!scanning) return;
+            scanText.Text = ScanCaption(diskScan);
+            UpdateScanBar(scanProgress, diskScan);
+        }
+
         /// <summary>
         /// Returns false when the message carries no overlay_activity key or when its frame number
         /// is not newer than the last accepted one. A frame number that does not parse is accepted
@@ -203,7 +333,7 @@ namespace VMMonitor {
             // user is warned instead.
             if (overlaySettings.Enabled) {
                 DateTime ignored;
-                if (Array.Exists(Data.Rows(VisibleActivity(now, out ignored), "rows"),
+                if (Data.Rows(VisibleActivity(now, out ignored), "rows").Exists(
                     row => ThermalAlarm.Severity(row) == 2)) {
                     Warn("Сейчас оверлей показывает критическую температуру по данным датчика. "
                         + "Тест будет доступен после охлаждения.");
@@ -242,10 +372,10 @@ namespace VMMonitor {
             Dictionary<string, object> visibleActivity = VisibleActivity(timeNow, out visibleNext);
             // thermalLevel counts only rows actually visible. gameHeatLevel is taken from the raw
             // cached frame, so the alarm can still sound when those rows are hidden.
-            int thermalLevel = Array.ConvertAll(Data.Rows(visibleActivity, "rows"), ThermalAlarm.Severity)
+            int thermalLevel = Data.Rows(visibleActivity, "rows").ConvertAll(ThermalAlarm.Severity)
                 .DefaultIfEmpty(0).Max();
-            int gameHeatLevel = Array.ConvertAll(Data.Rows(gameMode
-                ? gameHeatActivity : activity, "rows"), ThermalAlarm.Severity)
+            int gameHeatLevel = Data.Rows(gameMode
+                ? gameHeatActivity : activity, "rows").ConvertAll(ThermalAlarm.Severity)
                 .DefaultIfEmpty(0).Max();
             // With the overlay disabled the graph/disk/remaining modules are never
             // shown, even while collapsed activity detail remains cached.

@@ -24,6 +24,28 @@ namespace VMMonitor;
 
 internal sealed partial class Dashboard : Window
 {
+    // ── Support and settings ──────────────────────────────
+    Process helpdeskWindow;
+    StackPanel messages;
+    bool loadingMessages;
+    Button startToggle;
+    TextBlock archivePath, updateLabel;
+
+    // ── Resource limits ───────────────────────────────────
+    /// <summary>
+    /// Sequence number of the newest resources request; loadingLimits is set while it runs, and
+    /// nextLimits is the UTC time the next background load is due.
+    /// </summary>
+    int resourceRequest;
+    bool loadingLimits;
+    DateTime nextLimits;
+    /// <summary>
+    /// CPU and memory caps plus GPUs awaiting restoration, as counted by FetchLimits.
+    /// </summary>
+    int activeLimitCount;
+    TextBlock resourcesStamp;
+    StackPanel workloadRows, gpuRows;
+
     /// <summary>
     /// Loads the resource snapshot and refreshes the limit indicator, the tray and, on tab 5, the
     /// resources page. Background polls (userInitiated false) are skipped while a load is running,
@@ -441,6 +463,12 @@ internal sealed partial class Dashboard : Window
         overlayPicker = new OverlayPositionPicker(EditOverlay);
         overlayPicker.Sync(overlaySettings, overlayMonitors);
         card.Children.Add(overlayPicker);
+        scanText = Look.Label("", 13, "#F2F1E9", false);
+        scanText.TextWrapping = TextWrapping.Wrap;
+        scanProgress = ScanBar();
+        card.Children.Add(scanText);
+        card.Children.Add(scanProgress);
+        UpdateScanPanel();
         var gameHeat = new CheckBox
         {
             Content = "Предупреждать о нагреве CPU и GPU в полноэкранном режиме",
@@ -612,5 +640,35 @@ internal sealed partial class Dashboard : Window
         string caption = Data.AutoStart ? "Выключить автозапуск" : "Включить автозапуск";
         startToggle.Content = caption;
         System.Windows.Automation.AutomationProperties.SetName(startToggle, caption);
+    }
+
+    /// <summary>
+    /// Checks for an update: through the update helper when it is installed, otherwise by
+    /// fetching the signed manifest, downloading the installer and starting it. Outside normal
+    /// runs (a loopback relay or a fixture folder) updates stay off. The text is kept in
+    /// updateStatus so a rebuilt settings page shows it again.
+    /// </summary>
+    async Task CheckUpdate()
+    {
+        if (!LauncherClient.Enabled) { ShowUpdate("Обновления отключены в этом режиме запуска."); return; }
+        ShowUpdate("Проверяем обновления…");
+        if (File.Exists(LauncherClient.PathToLauncher))
+        {
+            string result = await LauncherClient.UpdateWhileRunning(false, stop.Token), message = LauncherClient.LastCheckMessage();
+            ShowUpdate(result == "deferred" ? "Помощник обновлений уже работает." : message != "" ? message : "Последняя проверка или установка не удалась.");
+            return;
+        }
+        var package = await UpdatePackage.Check(stop.Token);
+        if (package == null) { ShowUpdate("Установлена последняя версия · " + DateTime.Now.ToString("g")); return; }
+        string file = await package.DownloadVerified(new Progress<UpdateTransfer>(p =>
+            ShowUpdate((p.Verifying ? "Проверяем версию " : "Загружаем версию ") + package.Version + " · " + p.Bytes * 100 / Math.Max(1, package.Size) + " %")), stop.Token);
+        UpdatePackage.StartInstaller(file);
+        ShowUpdate("Устанавливается версия " + package.Version + ".");
+    }
+
+    void ShowUpdate(string text)
+    {
+        updateStatus = text;
+        if (updateLabel != null) updateLabel.Text = text;
     }
 }

@@ -28,6 +28,48 @@ namespace VMMonitor
 {
 sealed partial class Dashboard : Window
 {
+    // ── Software page ─────────────────────────────────────
+    /// <summary>
+    /// Russian captions of the agent's job states; a state missing here is shown as sent.
+    /// </summary>
+    static readonly Dictionary<string, string> softwareStages = new Dictionary<string, string>
+    {
+        { "queued", "В очереди" }, { "downloading", "Загрузка" }, { "installing", "Установка" },
+        { "done", "Готово" }, { "handoff", "Передано установщику" }, { "error", "Ошибка" }, { "canceled", "Отменено" }
+    };
+    /// <summary>
+    /// Sequence number of the newest software read or submission; older replies are dropped.
+    /// </summary>
+    int softwareRequest;
+    bool softwareReading, softwareBusy;
+    /// <summary>
+    /// Serialized catalog, queue and history last drawn; null forces a redraw.
+    /// </summary>
+    string softwareCatalogKey, softwareQueueKey, softwareHistoryKey;
+    /// <summary>
+    /// "jobId/state" of the job shown in the current block; the progress bar animates only within one phase.
+    /// </summary>
+    string lastSoftwarePhase;
+    DateTime nextSoftwareRead;
+    StackPanel softwareCurrent, softwareQueue, softwarePrevious, softwareItems;
+    TextBlock softwareActiveName, softwareStep, softwareDetail, softwareNext, softwareCount, softwareStatus;
+    ProgressBar softwareProgress;
+    Expander softwareHistory;
+    ComboBox softwareCategory;
+    Button installSelected, reinstallSelected;
+
+    // ── Telegram proxy ────────────────────────────────────
+    /// <summary>
+    /// Latest proxy view from the agent ({enabled, link, message, update}); null until one arrives.
+    /// </summary>
+    Dictionary<string, object> telegramView;
+    TextBlock telegramStatus;
+    Button telegramOpen, telegramCopy, telegramToggle;
+    /// <summary>
+    /// openingTelegram is set while a link is being opened; offeredTelegram once the one-time offer is spent.
+    /// </summary>
+    bool openingTelegram, offeredTelegram;
+
     /// <summary>
     /// Jobs in these four states count as history; every other state is either queued or active.
     /// </summary>
@@ -345,7 +387,7 @@ sealed partial class Dashboard : Window
         // processes whose module can't be read are skipped.
         int session; using (var current = Process.GetCurrentProcess()) session = current.SessionId;
         foreach (var p in Process.GetProcessesByName("Telegram")) using (p)
-            try { if (p.SessionId == session && string.Equals(p.MainModule.FileName, exe, StringComparison.OrdinalIgnoreCase)) return true; }
+            try { if (p.SessionId == session && string.Equals(p.MainModule.FileName, Path.GetFullPath(exe), StringComparison.OrdinalIgnoreCase)) return true; }
             catch (System.ComponentModel.Win32Exception) { } catch (InvalidOperationException) { }
         return false;
     }
@@ -408,7 +450,7 @@ sealed partial class Dashboard : Window
             if (finished || CheckedTelegramLink(telegramView) != link) return false;
             // Reserving the stamp stops a later automatic offer; a failed write is ignored, and
             // offeredTelegram still blocks it for this run.
-            try { ReserveTelegramOffer(TelegramStamp); offeredTelegram = true; } catch (IOException) { } catch (UnauthorizedAccessException) { }
+            try { offeredTelegram = true; ReserveTelegramOffer(TelegramStamp); } catch (IOException) { } catch (UnauthorizedAccessException) { }
             var offer = new ProcessStartInfo(link) { UseShellExecute = true };
             Process.Start(offer)?.Dispose(); return true;
         } catch (System.ComponentModel.Win32Exception) { return false; } catch (InvalidOperationException) { return false;

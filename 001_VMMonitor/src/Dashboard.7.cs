@@ -48,6 +48,52 @@ using Drawing = System.Drawing;
 
 namespace VMMonitor {
  internal sealed partial class Dashboard : Window {
+  // ── Zapret helper ─────────────────────────────────────
+  /// <summary>
+  /// zapretStarted makes StartZapret run once; zapretEnabled is false while the zapret.disabled marker exists.
+  /// </summary>
+  bool zapretStarted, zapretEnabled;
+  /// <summary>
+  /// Pipe server the worker connects to; null while no helper is attached.
+  /// </summary>
+  NamedPipeServerStream zapretPipe;
+  /// <summary>
+  /// connecting is set while ConnectZapret runs; the pending flags wait to go out as 'u' and 't'.
+  /// </summary>
+  bool connecting, pendingUpdate, pendingTest;
+  TextBlock zapretLabel;
+  Button zapretToggle, zapretTests;
+  /// <summary>
+  /// Results rows of the last overlay frame (strategy name to text); null hides them.
+  /// </summary>
+  Dictionary<string, object> zapretResults;
+  string zapretNotice = "";
+  /// <summary>
+  /// Last mode byte sent ('a', 'p', 'd' or '?' for a network-check pause); '\0' since the last connect.
+  /// </summary>
+  char sentMode;
+  /// <summary>
+  /// confirmingPause waits for the worker to report the VPN pause; networkSettled is true after a final working frame.
+  /// </summary>
+  bool confirmingPause, networkSettled;
+  /// <summary>
+  /// Why zapret is being started again, merged into the notice of the first outcome; null when none is pending.
+  /// </summary>
+  string startReason;
+  /// <summary>
+  /// Id of the agent's suggestion already written to the pipe as an 'm' frame.
+  /// </summary>
+  string dispatched;
+  /// <summary>
+  /// Discord clients running when a skippable sweep began; restarted with a clean cache once a configuration applies.
+  /// </summary>
+  string[] scanDiscord;
+
+  /// <summary>
+  /// Body of the telegram/enable and telegram/disable posts: an empty JSON object.
+  /// </summary>
+  sealed class Operation { }
+
   /// <summary>
   /// Buttons read telegramView when clicked, so they act on the latest view; UpdateTelegram runs
   /// last to fill the status and captions from the current view.
@@ -143,6 +189,9 @@ namespace VMMonitor {
    zapretLabel = Look.Label("", 13, "#FDEE00", false);
    zapretLabel.TextWrapping = TextWrapping.Wrap;
    panel.Children.Add(zapretLabel);
+   internetDetails = Look.Label("", 13, "#A4A69C", false);
+   internetDetails.TextWrapping = TextWrapping.Wrap;
+   panel.Children.Add(internetDetails);
    WrapPanel actions = Row();
    // The new state is persisted through the marker file before the flag flips, and disabling also
    // drops a queued diagnostic. Reconnecting while a pipe is live only sends state, so the helper
@@ -164,7 +213,7 @@ namespace VMMonitor {
    actions.Children.Add(zapretTests);
    panel.Children.Add(actions);
    page.Children.Add(Look.Box(panel, 20));
-   Captions();
+   Captions(); UpdateInternetDetails();
   }
 
   void Captions() {

@@ -23,7 +23,21 @@ using QRCoder;
 
 namespace VMMonitor {
 	internal sealed partial class Dashboard : Window {
-		async Task Exchange() {
+		// ── Agent exchange ────────────────────────────────────
+		/// <summary>
+		/// Set while an exchange is in flight, so the 2 s timer never overlaps two of them.
+		/// </summary>
+		bool exchanging;
+		/// <summary>
+		/// The agent's internet view ({running, phase, result, traffic}); null when the reply has none.
+		/// </summary>
+		Dictionary<string, object> internetView;
+		/// <summary>
+		/// Line under the zapret settings that shows internetView; null until Settings builds it.
+		/// </summary>
+		TextBlock internetDetails;
+
+		async Task ExchangeZapret() {
 			// The exchanging flag drops calls that arrive while one is in flight, and once
 			// finished is set no further exchange runs.
 			if (exchanging || finished) return;
@@ -66,6 +80,20 @@ namespace VMMonitor {
 					}
 				}
 			} catch (Exception) {} finally { exchanging = false; }
+		}
+
+		/// <summary>
+		/// A running measurement shows its phase, otherwise the last result with its time, server
+		/// and rates; with neither the line is hidden.
+		/// </summary>
+		void UpdateInternetDetails() {
+			if (internetDetails == null) return;
+			Dictionary<string, object> result = Map(internetView, "result");
+			internetDetails.Text = Data.B(internetView, "running")
+				? "Измеряем скорость интернета · " + Data.L(internetView, "phase", "")
+				: result == null ? "" : "Последнее измерение · " + Data.LocalTime(Data.N(result, "at", 0)).ToString("dd.MM HH:mm")
+					+ " · " + Data.L(result, "server", "") + " · " + InternetRates(result);
+			internetDetails.Visibility = internetDetails.Text.Length == 0 ? Visibility.Collapsed : Visibility.Visible;
 		}
 	}
 }

@@ -5,15 +5,55 @@
  * otherwise it only feeds the visible rows to the plots already on screen. Each group's builder
  * calls AddChart, which registers its plot in metricPlots and opens a maximized copy, tracked in
  * expandedPlot, on double-click. The sensor section reports the reader state to the local agent
- * through a chain of ordered requests and builds a diagnostic dialog.
+ * through a chain of ordered requests and builds a diagnostic dialog. It also runs the elevated CPU
+ * temperature helper over a named pipe and hands its live reading to the temperature chart.
  */
 using System; using System.Collections.Generic; using System.Diagnostics; using System.IO; using System.IO.Pipes; using System.Linq; using System.Net.Http; using System.Runtime.InteropServices;
 using System.Text; using System.Threading; using System.Threading.Tasks; using System.Windows; using System.Windows.Controls; using System.Windows.Controls.Primitives;
 using System.Windows.Input; using System.Windows.Media; using Controls = System.Windows.Controls; using MessageBox = System.Windows.MessageBox; using Orientation = System.Windows.Controls.Orientation;
 using Panel = System.Windows.Controls.Panel; using Timer = System.Windows.Threading.DispatcherTimer; using UserControl = System.Windows.Controls.UserControl; using Window = System.Windows.Window;
 using Clipboard = System.Windows.Clipboard;
+using System.Net.NetworkInformation; using System.Security.Principal; using Win32Exception = System.ComponentModel.Win32Exception;
 namespace VMMonitor {
 internal sealed partial class Dashboard:Window {
+// ── History charts ────────────────────────────────────
+/// <summary>
+/// nextHistory is the UTC time the next history refresh is due, and historyBusy keeps one refresh
+/// running at a time.
+/// </summary>
+DateTime nextHistory; bool historyBusy;
+TextBlock graphPeriod; StackPanel chartCards;
+/// <summary>
+/// group is the chart group 0–5 (processor, memory, graphics, disks, network, characteristics),
+/// corePage the page of eight logical processors, and chartLayout the key of the cards on screen;
+/// null makes DrawHistory rebuild them.
+/// </summary>
+int group, corePage; bool showCores; string selectedGpu, selectedDisk, chartLayout; Plot expandedPlot;
+readonly string[] groupNames={"Процессор","Память","Видеокарты","Диски","Сеть","Характеристики"};
+/// <summary>
+/// Turns bytes per second into the charts' МиБ/с.
+/// </summary>
+const double MiB=1.0/1048576;
+/// <summary>
+/// The history keys whose charts list the processes of the selected point, by process kind.
+/// </summary>
+static readonly Dictionary<string,string> processKinds=new Dictionary<string,string>{{"cpu_percent","cpu"},{"ram_percent","ram"},{"gpu_percent","gpu"},{"util_gpu","gpu"},{"busy_percent","disk"}};
+// ── CPU temperature reader ────────────────────────────
+/// <summary>
+/// The pipe to cpu-sensors\VMMonitorCpuThermal.exe; replies are matched to "sample" lines by
+/// order, so cpuSampling keeps one request in flight.
+/// </summary>
+NamedPipeServerStream cpuSensorPipe; StreamReader cpuSensorReader; StreamWriter cpuSensorWriter; bool cpuSensorStarting, cpuSensorNeedsElevation, cpuSampling;
+TextBlock cpuSensorLabel, cpuChartHint; Button cpuSensorButton, cpuChartButton;
+/// <summary>
+/// cpuReportedState is the last state/driver/code key sent to the agent; cpuLibraryVersion stays
+/// null until the sensor library's version has been read.
+/// </summary>
+string cpuReportedState, cpuLibraryVersion;
+/// <summary>
+/// The latest reader values by LiveCpuKey, and the UTC moment they were sampled.
+/// </summary>
+Dictionary<string,object> cpuLive; DateTime cpuLiveAt;
 /// <summary>
 /// Maps device id to a display label. The category "gpus" reads the graphics list; any other
 /// category reads the disk io map. Graphics labels are numbered in order of insertion, so the first
@@ -88,7 +128,7 @@ DockPanel AddChart(Panel parent,string model,string metric,string unit,params Se
     // Only one full-screen view can be open at a time; a second double-click while expandedPlot is
     // set does nothing.
     plot.PreviewMouseLeftButtonDown+=(s,e)=>{if(e.ClickCount!=2||expandedPlot!=null)return;e.Handled=true;var screen=new Window{Owner=this,Title=metric,WindowStyle=WindowStyle.None,WindowState=WindowState.Maximized,Background=Look.Brush("#101110"),ShowInTaskbar=false};
-        var panel=new DockPanel{Margin=new Thickness(24)};var close=Look.Filter("Свернуть",()=>screen.Close());DockPanel.SetDock(close,Controls.Dock.Top);panel.Children.Add(close);
+        var panel=new DockPanel{Margin=new Thickness(24)};var close=Look.Filter("Свернуть",()=>screen.Close(),false);DockPanel.SetDock(close,Controls.Dock.Top);panel.Children.Add(close);
         var fullScreenTitle=Look.Label(metric,20,"#F2F1E9",true);DockPanel.SetDock(fullScreenTitle,Controls.Dock.Top);panel.Children.Add(fullScreenTitle);
         // The expanded plot repeats DrawHistory's row filter so it opens with the same data. The
         // process list follows the first series' ProcessKind and is left out when HistoryProcesses
@@ -222,5 +262,151 @@ async Task ExplainCpuTemperature(){Dictionary<string,object> frame=null;string r
     // The dialog is modal.
     var buttons=Row();var copy=Look.Button("Скопировать диагностику",()=>{try{Clipboard.SetText(summary);}catch(ExternalException){description.Text=summary+"\nБуфер обмена занят. Повторите копирование.";}});buttons.Children.Add(copy);buttons.Children.Add(Look.Button("Закрыть",()=>dialog.Close()));content.Children.Add(buttons);dialog.ShowDialog();
 }
+/// <summary>
+/// Builds the overview: period chips from ranges, group chips 0–5, the period caption and an empty
+/// chartCards. A new period empties the history and makes it due at once; chartLayout is reset so
+/// DrawHistory fills the new cards.
+/// </summary>
+void Overview(){var chips=Column();page.Children.Add(chips);var caption=Row();Action draw=null;
+    draw=()=>{chips.Children.Clear();var periods=Row();foreach(var item in ranges){string key=item.Key;periods.Children.Add(Look.Filter(item.Value,()=>{if(range==key)return;range=key;history.Clear();nextHistory=DateTime.MinValue;draw();DrawHistory();},range==key));}chips.Children.Add(periods);
+        var groups=Row();for(int i=0;i<groupNames.Length;i++){int id=i;groups.Children.Add(Look.Filter(groupNames[i],()=>{group=id;draw();DrawHistory();},group==id));}chips.Children.Add(groups);};draw();
+    graphPeriod=Look.Label("",12,"#A4A69C",false);graphPeriod.FontFamily=Aureolin.Mono;caption.Children.Add(graphPeriod);caption.Margin=new Thickness(0,4,0,10);page.Children.Add(caption);chartCards=Column();chartLayout=null;page.Children.Add(chartCards);DrawHistory();}
+/// <summary>
+/// A top-level history value such as cpu_percent, times scale; missing values read as NaN.
+/// </summary>
+Series Flat(string key,string name,string color,double scale=1){return new Series(name,color,r=>VMMonitor.Series.Value(r,scale,key),false){ProcessKind=processKinds.TryGetValue(key,out string kind)?kind:null,LiveCpuKey=key=="cpu_temp_c"?key:null};}
+/// <summary>
+/// A per-device value from details[category][id][key], times scale.
+/// </summary>
+Series Device(string category,string id,string key,string name,string color,double scale=1){return new Series(name,color,r=>VMMonitor.Series.Value(r,scale,"details",category,id,key),true){ProcessKind=processKinds.TryGetValue(key,out string kind)?kind:null};}
+/// <summary>
+/// A paging rate from details.paging, the object that also names the paging source.
+/// </summary>
+Series Series(string key,string name,string color){return new Series(name,color,r=>VMMonitor.Series.Value(r,1,"details","paging",key),true);}
+/// <summary>
+/// The load of one logical processor from details.cpu, NaN when the row has no value for it.
+/// </summary>
+static double CoreValue(Dictionary<string,object> row,int core){return VMMonitor.Series.Item(ArrayOf(Map(row,"details"),"cpu"),core);}
+/// <summary>
+/// Binary units as in the rest of the app: 17179869184 gives "16 ГиБ"; a missing size gives "—".
+/// </summary>
+static string Capacity(double bytes){if(!(bytes>=0)||double.IsInfinity(bytes))return "—";string[] units={"Б","КиБ","МиБ","ГиБ","ТиБ"};int unit=0;while(bytes>=1024&&unit<units.Length-1){bytes/=1024;unit++;}return bytes.ToString(unit==0?"0":"0.#")+" "+units[unit];}
+static string CpuSpecs(Dictionary<string,object> cpu){double threads=Data.N(cpu,"cores_logical");return threads>0?"логических процессоров: "+threads.ToString("0"):"число процессоров неизвестно";}
+/// <summary>
+/// Module models with their count and the highest module speed, e.g. "KF3200C16 ×2 · 3200 МГц".
+/// </summary>
+static string MemoryModel(Dictionary<string,object> ram){var modules=Data.Rows(ram,"modules");string models=string.Join(", ",modules.GroupBy(m=>Data.L(m,"model","Модуль памяти")).Select(g=>g.Count()>1?g.Key+" ×"+g.Count():g.Key));double speed=modules.Select(m=>Data.N(m,"speed_mhz",0)).DefaultIfEmpty(0).Max();
+    return models.Length==0?"Оперативная память":models+(speed>0?" · "+speed.ToString("0")+" МГц":"");}
+/// <summary>
+/// The names of the network interfaces that are up, loopback and tunnels left out.
+/// </summary>
+static string NetworkTitle(){try{string names=string.Join(", ",NetworkInterface.GetAllNetworkInterfaces().Where(n=>n.OperationalStatus==OperationalStatus.Up&&n.NetworkInterfaceType!=NetworkInterfaceType.Loopback&&n.NetworkInterfaceType!=NetworkInterfaceType.Tunnel).Select(n=>n.Name));return names.Length>0?names:"Нет активных сетевых интерфейсов";}catch(NetworkInformationException){return "Сетевые интерфейсы недоступны";}}
+/// <summary>
+/// The lowest critical_c above 1 °C among hardware.thermal.sensors of the component, as the overlay's
+/// test preview picks it: for the processor its package, core and die sensors, for a graphics card
+/// the sensors of that id.
+/// </summary>
+string TemperatureLimit(string component,string id=null){double limit=Data.Rows(Map(hardware,"thermal"),"sensors").Where(r=>Data.L(r,"component","")==component&&(id!=null?Data.L(r,"id","")==id:component!="cpu"||new[]{"package","core","die"}.Contains(Data.L(r,"sensor","")))).Select(r=>Data.N(r,"critical_c",double.NaN)).Where(v=>v>1&&!double.IsInfinity(v)).DefaultIfEmpty(double.NaN).Min();
+    return double.IsNaN(limit)?"Температурный предел неизвестен":"Температурный предел "+limit.ToString("0.#")+" °C";}
+/// <summary>
+/// Adds under the temperature chart the reader state and, outside the fixture edition, the button
+/// that starts or stops the reader.
+/// </summary>
+void AddCpuChartSensorHint(){var row=Row();cpuChartHint=Look.Label("",13,"#A4A69C",false);cpuChartHint.TextWrapping=TextWrapping.Wrap;cpuChartHint.VerticalAlignment=VerticalAlignment.Center;cpuChartHint.Margin=new Thickness(0,0,12,6);row.Children.Add(cpuChartHint);
+    cpuChartButton=Edition.IsFixture?null:AsyncButton(CpuSensorButtonText(),ToggleCpuSensors,false);if(cpuChartButton!=null)row.Children.Add(cpuChartButton);chartCards.Children.Add(row);UpdateCpuChartSensorHint();}
+/// <summary>
+/// The hint shows only while no history row holds a CPU temperature, so the local reader is the
+/// only source; it repeats the sensor status and the button caption.
+/// </summary>
+void UpdateCpuChartSensorHint(){if(cpuChartHint==null)return;((FrameworkElement)cpuChartHint.Parent).Visibility=history.Any(r=>!double.IsNaN(Data.N(r,"cpu_temp_c",double.NaN)))?Visibility.Collapsed:Visibility.Visible;cpuChartHint.Text=cpuSensorStatus;
+    if(cpuChartButton!=null){cpuChartButton.Content=CpuSensorButtonText();cpuChartButton.IsEnabled=!cpuSensorStarting;}}
+/// <summary>
+/// Shows cpuSensorStatus and the button caption in Settings and under the temperature chart.
+/// </summary>
+void ShowCpuSensorState(){if(cpuSensorLabel!=null)cpuSensorLabel.Text=cpuSensorStatus;if(cpuSensorButton!=null){cpuSensorButton.Content=CpuSensorButtonText();cpuSensorButton.IsEnabled=!cpuSensorStarting;}UpdateCpuChartSensorHint();}
+/// <summary>
+/// The PawnIO driver counts as installed when its service is registered.
+/// </summary>
+static bool PawnDriverInstalled(){try{using(var service=Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\PawnIO"))return service!=null;}catch(Exception error)when(error is System.Security.SecurityException or UnauthorizedAccessException or IOException){return false;}}
+/// <summary>
+/// Stops a connected reader; otherwise starts it elevated and takes the first sample at once. A
+/// failure is shown as the sensor status and reported to the agent.
+/// </summary>
+async Task ToggleCpuSensors(){
+    if(cpuSensorPipe?.IsConnected==true){CloseCpuSensors();cpuSensorStatus="Считывание температуры CPU остановлено.";ReportCpuState("stopped");ShowCpuSensorState();return;}
+    if(cpuSensorStarting)return;cpuSensorStarting=true;cpuSensorStatus="Проверяем датчики температуры CPU…";ShowCpuSensorState();
+    try{await OpenCpuSensors();}
+    // A refused elevation prompt (1223) leaves the button asking for administrator rights.
+    catch(Exception error)when(error is IOException or Win32Exception or UnauthorizedAccessException or InvalidOperationException){CloseCpuSensors();if(error is Win32Exception refused&&refused.NativeErrorCode==1223){cpuSensorNeedsElevation=true;CpuSensorProblem(new CpuSensorFailure("elevation_declined","Windows не разрешила чтение датчиков от имени администратора.",1223));}
+        else CpuSensorProblem(error as CpuSensorFailure??new CpuSensorFailure("helper_failed","Модуль датчиков не запустился. "+error.Message,(error as Win32Exception)?.NativeErrorCode));}
+    finally{cpuSensorStarting=false;ShowCpuSensorState();}
+    if(cpuSensorPipe!=null)await RefreshLiveCpu();
+}
+void CpuSensorProblem(CpuSensorFailure failure){cpuSensorStatus=failure.Message;ReportCpuState(failure.State,failure.Code);}
+/// <summary>
+/// Creates the pipe VMMonitor.CpuThermal.{nonce} and starts cpu-sensors\VMMonitorCpuThermal.exe
+/// with runas, --session and --owner (this process and user, which the helper checks against the
+/// pipe server). cpuSensorPipe is set before the start, so the caller's cleanup disposes it.
+/// </summary>
+async Task OpenCpuSensors(){
+    string helper=Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"cpu-sensors","VMMonitorCpuThermal.exe");if(!File.Exists(helper))throw new CpuSensorFailure("helper_missing","Не найден модуль датчиков cpu-sensors\\VMMonitorCpuThermal.exe.");
+    var nonce=Guid.NewGuid().ToString("N");SecurityIdentifier user;using(var identity=WindowsIdentity.GetCurrent())user=identity.User;
+    // Like the folder-audit pipe: inheritance off, network logons denied, the user in full control.
+    // The elevated helper may run under another administrator's account, so administrators get the
+    // access the helper asks for (ReadWrite and Synchronize).
+    var security=new PipeSecurity();security.SetAccessRuleProtection(true,false);security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.NetworkSid,null),PipeAccessRights.FullControl,System.Security.AccessControl.AccessControlType.Deny));
+    security.AddAccessRule(new PipeAccessRule(user,PipeAccessRights.FullControl,System.Security.AccessControl.AccessControlType.Allow));security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid,null),PipeAccessRights.ReadWrite|PipeAccessRights.Synchronize,System.Security.AccessControl.AccessControlType.Allow));
+    var pipe=cpuSensorPipe=new NamedPipeServerStream("VMMonitor.CpuThermal."+nonce,PipeDirection.InOut,1,PipeTransmissionMode.Byte,PipeOptions.Asynchronous,4096,4096,security);
+    int owner;using(var self=Process.GetCurrentProcess())owner=self.Id;
+    var start=new ProcessStartInfo(helper,"--session "+nonce+" --owner "+owner+" "+user.Value){UseShellExecute=true,Verb="runas",WindowStyle=ProcessWindowStyle.Hidden,WorkingDirectory=Path.GetDirectoryName(helper)};
+    // The helper waits 15 s for the pipe, and so does the dashboard for the helper.
+    using(await Task.Run(()=>Process.Start(start))){var connection=pipe.WaitForConnectionAsync();if(await Task.WhenAny(connection,Task.Delay(15000))!=connection)throw new CpuSensorFailure("helper_failed","Модуль датчиков не подключился.");await connection;}
+    var encoding=new UTF8Encoding(false);cpuSensorReader=new StreamReader(pipe,encoding,false,4096,true);cpuSensorWriter=new StreamWriter(pipe,encoding,4096,true){AutoFlush=true};
+}
+/// <summary>
+/// Disposing the pipe ends the helper: it stops at the end of its input. Unless the dashboard is
+/// finishing, the charts are rebuilt, so no plot keeps showing the last live reading.
+/// </summary>
+void CloseCpuSensors(){cpuSensorPipe?.Dispose();cpuSensorPipe=null;cpuSensorReader=null;cpuSensorWriter=null;if(cpuLive!=null&&!finished){cpuLive=null;chartLayout=null;DrawHistory();}}
+/// <summary>
+/// Sends "sample" to a connected reader and applies the one JSON line it answers, waiting up to
+/// 10 s. A broken or silent pipe closes the reader.
+/// </summary>
+async Task RefreshLiveCpu(){
+    if(cpuSampling||cpuSensorStarting||finished||cpuSensorPipe?.IsConnected!=true)return;cpuSampling=true;var pipe=cpuSensorPipe;
+    try{await cpuSensorWriter.WriteLineAsync("sample");var pending=cpuSensorReader.ReadLineAsync();if(await Task.WhenAny(pending,Task.Delay(10000))!=pending)throw new IOException("Модуль датчиков не ответил.");
+        string line=await pending;if(line==null)throw new IOException("Модуль датчиков остановлен.");var reply=Data.Parse(line);if(pipe==cpuSensorPipe&&!finished)ApplyCpuSample(reply);}
+    catch(Exception error)when(error is IOException or ObjectDisposedException or ArgumentException or InvalidOperationException){if(pipe!=cpuSensorPipe||finished)return;
+        // A failure record that the helper sent just before it quit stays as the status.
+        bool failed=cpuLive!=null&&double.IsNaN(Data.N(cpuLive,"cpu_temp_c",double.NaN));CloseCpuSensors();if(!failed)CpuSensorProblem(new CpuSensorFailure("stopped","Считывание температуры CPU прервано. "+error.Message));ShowCpuSensorState();}
+    finally{cpuSampling=false;}
+}
+/// <summary>
+/// The live temperature is the hottest CPU sensor in the reply. sampled_ticks are Stopwatch ticks of
+/// the helper's read, so the sample time is now minus their age. The reply's status and error code
+/// become the sensor status and are reported to the agent.
+/// </summary>
+void ApplyCpuSample(Dictionary<string,object> reply){string state=Data.L(reply,"status","read_failed");int? code=Data.L(reply,"error_code","").Length>0?(int?)(int)Data.N(reply,"error_code"):null;
+    double hottest=Data.Rows(reply,"hardware").SelectMany(h=>Data.Rows(h,"sensors")).Select(s=>Data.N(s,"value_c",double.NaN)).Where(v=>!double.IsNaN(v)).DefaultIfEmpty(double.NaN).Max();
+    double ticks=Data.N(reply,"sampled_ticks",double.NaN);cpuLiveAt=double.IsNaN(ticks)?DateTime.UtcNow:DateTime.UtcNow.AddSeconds(-Math.Max(0,(Stopwatch.GetTimestamp()-ticks)/Stopwatch.Frequency));
+    cpuLive=new Dictionary<string,object>{{"cpu_temp_c",state=="ok"?hottest:double.NaN}};
+    if(state=="ok"){cpuSensorNeedsElevation=false;cpuSensorStatus="Датчики температуры CPU работают · "+hottest.ToString("0.#")+" °C.";ReportCpuState(state,code);}
+    else CpuSensorProblem(new CpuSensorFailure(state,state=="no_sensor"?"Библиотека датчиков не нашла температуру процессора.":"Не удалось прочитать датчики процессора.",code));
+    ShowCpuSensorState();PaintLiveCpu();}
+/// <summary>
+/// Hands the reader's value to every plot whose first series has a LiveCpuKey. A reading older than
+/// 10 s counts as missing; while it is fresh, cpuLiveDeadline fires when it goes stale, so the
+/// plots then say that no current value exists.
+/// </summary>
+void PaintLiveCpu(){cpuLiveDeadline.Stop();if(cpuLive==null)return;TimeSpan left=cpuLiveAt.AddSeconds(10)-DateTime.UtcNow;bool fresh=left>TimeSpan.Zero;
+    foreach(Plot plot in expandedPlot==null?metricPlots:metricPlots.Concat(new[]{expandedPlot}))if(plot.LiveCpuKey!=null)plot.SetLiveReading(fresh?Data.N(cpuLive,plot.LiveCpuKey,double.NaN):double.NaN,cpuLiveAt);
+    if(fresh&&!finished){cpuLiveDeadline.Interval=left;cpuLiveDeadline.Start();}}
+/// <summary>
+/// Reads the agent's cpu_temperature_diagnostics from a status or overlay message while no reader
+/// runs: when the agent has no temperature, the button asks for administrator rights and the
+/// status shows the agent's message.
+/// </summary>
+void CheckCpuReaderNeeded(Dictionary<string,object> frame){var diagnostics=Map(frame,"cpu_temperature_diagnostics");if(diagnostics==null||cpuSensorStarting||cpuSensorPipe?.IsConnected==true)return;bool needed=Data.L(diagnostics,"status","")!="ok";if(needed==cpuSensorNeedsElevation)return;
+    cpuSensorNeedsElevation=needed;if(needed)cpuSensorStatus=Data.L(diagnostics,"message","Агент не получает температуру процессора. Можно включить считывание от имени администратора.");ShowCpuSensorState();}
 }
 }

@@ -21,6 +21,32 @@ using System.Windows.Controls.Primitives;
 namespace VMMonitor {
 internal sealed partial class Dashboard : Window
 {
+    // ── Remote screen ─────────────────────────────────────
+    /// <summary>
+    /// The floating consent window for status.live_desktop, with the id and active flag it was
+    /// built for; SyncLive rebuilds it when either changes.
+    /// </summary>
+    Window liveWindow;
+    string liveId;
+    bool liveActive;
+    PeerAssistWindow peerAssist;
+
+    // ── Devices ───────────────────────────────────────────
+    TextBlock pairHeading, pairGuide, pairStage, code, remaining;
+    Grid pairingGrid;
+    PairingTile qr;
+    StackPanel pairingInfo, pairRequests, deviceList, auditList;
+    Button issuePair, releasePair, controlToggle;
+    /// <summary>
+    /// True while NewPair waits for the agent, so the countdown does not request a second code.
+    /// </summary>
+    bool rotating;
+    /// <summary>
+    /// UTC times: the approved phone's name is shown until linkedNoticeUntil, and no new code is
+    /// requested automatically before nextInvite.
+    /// </summary>
+    DateTime linkedNoticeUntil, nextInvite;
+
     /// <summary>
     /// Returns null when kind is null. Otherwise it returns an empty column and rebuilds it on
     /// every chart selection. The handler is assigned rather than added, so a second call for the
@@ -443,8 +469,9 @@ internal sealed partial class Dashboard : Window
         deviceList.Children.Clear(); pairRequests.Children.Clear();
         var requests = Data.Rows(status, "pending");
         var devices = Data.Rows(status, "devices");
-        // A request's id is taken from "id", falling back to "request_id".
-        HashSet<string> activeRequests = new HashSet<string>(requests.Select(p => Data.L(p, "id", Data.L(p, "request_id", ""))));
+        // A request's id is taken from "id", falling back to "request_id", and escaped like the
+        // rememberRequests keys below.
+        HashSet<string> activeRequests = new HashSet<string>(requests.Select(p => Uri.EscapeDataString(Data.L(p, "id", Data.L(p, "request_id", "")))));
         // Local remember choices are pruned once their request is no longer pending. ToArray is
         // needed because the dictionary is changed while its keys are listed.
         foreach (string expired in rememberRequests.Keys.Where(id => !activeRequests.Contains(id)).ToArray()) rememberRequests.Remove(expired);
@@ -540,6 +567,19 @@ internal sealed partial class Dashboard : Window
             linkedCard.Children.Add(row);
         }
         deviceList.Children.Add(Look.Box(linkedCard, 20)); ShowPair();
+    }
+
+    /// <summary>
+    /// Wide layouts (620 px and more) put the map and the card side by side; narrower ones stack
+    /// the card under the map across both columns. Both long texts wrap to the width they get.
+    /// </summary>
+    void PositionRequestContent(Grid layout, StackPanel cartography, StackPanel card, TextBlock explanation, TextBlock description)
+    {
+        bool wide = layout.ActualWidth >= 620;
+        Grid.SetColumnSpan(cartography, wide ? 1 : 2);
+        Grid.SetRow(card, wide ? 0 : 1); Grid.SetColumn(card, wide ? 1 : 0); Grid.SetColumnSpan(card, wide ? 1 : 2);
+        card.Margin = wide ? new Thickness(20, 0, 0, 0) : new Thickness(0, 14, 0, 0);
+        explanation.TextWrapping = description.TextWrapping = TextWrapping.Wrap;
     }
 
     /// <summary>

@@ -43,6 +43,18 @@ namespace VMMonitor
         /// </summary>
         Dictionary<string, object> hardware = new Dictionary<string, object>();
         readonly CancellationTokenSource stop = new CancellationTokenSource();
+        /// <summary>
+        /// finished is set once the dashboard is shutting down, running while the agent was
+        /// started successfully, and initialized once BuildShell has run.
+        /// </summary>
+        bool finished, running, initialized;
+        bool polling, checkedInitialPair;
+        /// <summary>
+        /// Sequence number of the newest status request; replies from older ones are dropped.
+        /// </summary>
+        int statusRequest;
+        DateTime nextStatus, nextSupport;
+        string lastPollError;
 
         // ── Shell ─────────────────────────────────────────────
         readonly Grid layout = new Grid();
@@ -61,6 +73,8 @@ namespace VMMonitor
         readonly string[] labels = { "Обзор", "Устройства", "Журнал", "Поддержка", "Настройки", "Ограничения", "Файлы", "Оверлей", "Защита папок", "Скрипты" };
         readonly string[] glyphs = { "\uE9D9", "\uE8CC", "\uE81C", "\uE8BD", "\uE713", "\uE9D5", "\uE8B7", "\uE7F4", "\uE72E", "\uE756" };
         readonly List<Button> navButtons = new List<Button>();
+        TextBlock relayState;
+        Button withoutPhone;
 
         // ── Data ──────────────────────────────────────────────
         Dictionary<string, object> status = new Dictionary<string, object>(), pair = new Dictionary<string, object>();
@@ -208,6 +222,51 @@ namespace VMMonitor
             if (history.Count == 0) nextHistory = DateTime.MinValue;
             Tick();
         }
+
+        bool DashboardVisible { get { return IsVisible && WindowState != WindowState.Minimized; } }
+
+        // ── Consent ───────────────────────────────────────────
+        static string Agreement { get { return Path.Combine(Data.DirectoryPath, "agreement-v2.accepted"); } }
+        static bool HasConsent { get { return File.Exists(Agreement); } }
+        static string PairIntroFile { get { return Path.Combine(Data.DirectoryPath, "pair-intro.done"); } }
+        const string Conditions = "VM Monitor показывает загрузку, температуру и другие показатели этого компьютера и позволяет привязанному телефону просматривать их и выполнять разрешённые владельцем действия. Программа предоставляется «как есть»: владелец компьютера сам решает, какие ограничения, передачи файлов и удалённые действия разрешать, и отвечает за их последствия. Разрешения можно отозвать в любой момент в настройках, а программу можно удалить вместе с её данными.";
+
+        /// <summary>
+        /// Ends the pairing intro for good: the flag file is written so later starts open on the
+        /// Overview, and a failed write only costs showing the intro again next time.
+        /// </summary>
+        void CompleteIntro()
+        {
+            pairIntro = false;
+            try { Directory.CreateDirectory(Data.DirectoryPath); File.WriteAllText(PairIntroFile, DateTimeOffset.UtcNow.ToString("O")); }
+            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException) { }
+            if (withoutPhone != null) withoutPhone.Visibility = Visibility.Collapsed;
+        }
+
+        /// <summary>
+        /// Empty until a status reply has said whether the agent reaches the server.
+        /// </summary>
+        string RelayCaption() { return !status.ContainsKey("online") ? "" : Data.B(status, "online") ? "Сервер на связи" : "Ожидание соединения с сервером…"; }
+
+        // ── JSON helpers ──────────────────────────────────────
+        /// <summary>
+        /// The nested object under key, or null when the map is null or the value is missing or
+        /// is not an object.
+        /// </summary>
+        static Dictionary<string, object> Map(Dictionary<string, object> map, string key) { return map != null && map.TryGetValue(key, out object value) ? value as Dictionary<string, object> : null; }
+        /// <summary>
+        /// The JSON array under key, or null when it is missing or is not an array.
+        /// </summary>
+        static System.Collections.IList ArrayOf(Dictionary<string, object> map, string key) { return map != null && map.TryGetValue(key, out object value) ? value as System.Collections.IList : null; }
+
+        // ── Native ────────────────────────────────────────────
+        [System.Runtime.InteropServices.DllImport("user32.dll")] static extern bool IsIconic(IntPtr window);
+        [System.Runtime.InteropServices.DllImport("user32.dll")] static extern bool ShowWindowAsync(IntPtr window, int command);
+        [System.Runtime.InteropServices.DllImport("user32.dll")] static extern bool SetForegroundWindow(IntPtr window);
+        [System.Runtime.InteropServices.DllImport("user32.dll")] static extern IntPtr GetForegroundWindow();
+        [System.Runtime.InteropServices.DllImport("user32.dll")] static extern bool IsWindowVisible(IntPtr window);
+        [System.Runtime.InteropServices.DllImport("user32.dll")] static extern uint GetWindowThreadProcessId(IntPtr window, out uint process);
+        [System.Runtime.InteropServices.DllImport("shlwapi.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode)] static extern int AssocQueryString(uint flags, uint kind, string association, string extra, System.Text.StringBuilder result, ref uint length);
 
         // ── Entry ─────────────────────────────────────────────
         public void Initialize()
@@ -440,7 +499,7 @@ namespace VMMonitor
                 Warn(ex.Message);
                 if (!IsVisible) Shell.Notify("VM monitoring · проверьте ограничения", ex.Message);
             }
-            try { await RefreshStatus(); await FetchLimits(); }
+            try { await RefreshStatus(); await FetchLimits(true); }
             catch (Exception ex) { Warn(ex.Message); }
         }
 
@@ -496,7 +555,7 @@ namespace VMMonitor
             if (DashboardVisible && now >= nextLimits && !loadingLimits)
             {
                 nextLimits = now.AddSeconds(tab == 5 ? 6 : 20);
-                await FetchLimits();
+                await FetchLimits(false);
             }
         }
 
