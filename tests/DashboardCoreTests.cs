@@ -106,7 +106,9 @@ namespace VMMonitor.Tests {
                 string scoped = Edition.EventName("LauncherBusy");
                 Assert.Matches(@"^Local\\DalvoVia\.VMMonitor\.LauncherBusy\.2\.[0-9A-F]{16}$", scoped);
                 Environment.SetEnvironmentVariable("VMMON_DESKTOP_DATA", "/TMP/FIXTURE");
-                Assert.Equal(scoped.Length, Edition.EventName("LauncherBusy").Length);
+                Assert.Equal(scoped, Edition.EventName("LauncherBusy"));
+                Environment.SetEnvironmentVariable("VMMON_DESKTOP_DATA", "/tmp/other");
+                Assert.NotEqual(scoped, Edition.EventName("LauncherBusy"));
             } finally { Environment.SetEnvironmentVariable("VMMON_DESKTOP_DATA", null); }
         }
 
