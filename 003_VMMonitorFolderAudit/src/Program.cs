@@ -135,8 +135,10 @@ namespace VMMonitor.FolderAudit {
                                         using (SystemPolicyLease policy = new SystemPolicyLease(app)) {
                                             // The security argument of CreateSubKey takes effect
                                             // only when the key is new, so the ACL is applied
-                                            // again to a key left from an earlier run.
-                                            state.SetAccessControl(SystemPolicyLease.PrivateRegistry(identity.User));
+                                            // again to a key left from an earlier run, through a
+                                            // handle that holds WRITE_DAC and WRITE_OWNER.
+                                            using (RegistryKey acl = app.OpenSubKey(identity.User.Value, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.ReadKey | RegistryRights.ChangePermissions | RegistryRights.TakeOwnership))
+                                                acl.SetAccessControl(SystemPolicyLease.PrivateRegistry(identity.User));
                                             Program service = new Program(identity.User, state, folders, policy);
                                             try {
                                                 string line;
