@@ -1,8 +1,9 @@
 /*
  * Tests of the network-helper worker (005) through its own Worker, Engine, FlowsealPackage and
  * Score as the worker joins them. WorkerTask.Storage reads Program Files from HKLM, which Mono keeps
- * in its own registry files: each test points it at a temporary folder and restores it after. No
- * test starts winws.exe or reaches the network; the worker's JSON lines go to a MemoryStream.
+ * in its own registry files: each test points it at a temporary folder and restores it after. One
+ * test starts the seed's stand-in winws.exe, none reaches the network; the worker's JSON lines go
+ * to a MemoryStream.
  */
 using System;
 using System.Collections;
@@ -199,6 +200,20 @@ namespace VMMonitor.Tests {
                 Engine.Arguments(pack, "general"));
             File.WriteAllText(Path.Combine(folder, "general.bat"), "@echo off\r\n:: no winws.exe here\r\n");
             Assert.Throws<InvalidDataException>(() => Engine.Arguments(pack, "general"));
+        }
+
+        [Fact]
+        public async Task StrategyStartsFromASeedThatLacksTheUserLists() {
+            var pack = FlowsealPackage.Seed(packages);
+            string lists = Path.Combine(pack.Folder, "lists");
+            File.WriteAllText(Path.Combine(lists, "list-exclude-user.txt"), "kept.example");
+            File.WriteAllText(Path.Combine(pack.Folder, "user.bat"), "start \"\" \"%BIN%winws.exe\" --hostlist=\"%LISTS%list-general-user.txt\" " +
+                "--hostlist-exclude=\"%LISTS%list-exclude-user.txt\" --ipset-exclude=\"%LISTS%ipset-exclude-user.txt\"\r\n");
+            var engine = new Engine();
+            try { Assert.True(await engine.Start(new FlowsealPackage(pack.Folder, pack.Version), "user", CancellationToken.None), engine.Failure); }
+            finally { engine.Stop(); }
+            Assert.Equal("kept.example", File.ReadAllText(Path.Combine(lists, "list-exclude-user.txt")));
+            Assert.NotEmpty(File.ReadAllText(Path.Combine(lists, "ipset-exclude-user.txt")).Trim());
         }
 
         [Theory]

@@ -68,7 +68,12 @@ namespace VMMonitor.Zapret
             Process started;
             try
             {
-                string bin = Path.Combine(pack.Folder, "bin");
+                string bin = Path.Combine(pack.Folder, "bin"), lists = Path.Combine(pack.Folder, "lists");
+                // The package's own service script creates the user lists that its strategies name,
+                // and winws.exe refuses a list it cannot read: a missing one gets a harmless entry.
+                Directory.CreateDirectory(lists);
+                foreach (var (file, entry) in new[] { ("list-general-user.txt", "domain.example"), ("list-exclude-user.txt", "domain.example"), ("ipset-exclude-user.txt", "203.0.113.113/32") })
+                    if (!File.Exists(Path.Combine(lists, file))) File.WriteAllText(Path.Combine(lists, file), entry + Environment.NewLine);
                 started = Process.Start(new ProcessStartInfo(Path.Combine(bin, "winws.exe"), Arguments(pack, name))
                 {
                     UseShellExecute = false,
