@@ -2,7 +2,8 @@
  * Tests of the dashboard's core that runs without WPF: Data's reading rules, OwnerAgent against the
  * stand-in agent (copied to agent\ beside the tests, as beside VMMonitor.exe), Edition's rules and
  * the signed update envelopes, checked with the placeholder key whose private half is
- * release-test-key.xml. They share one class because the agent and Edition tests set PCMON_PORT.
+ * release-test-key.xml, and the profile cleanup. They share one class because the agent, Edition
+ * and cleanup tests set environment variables.
  */
 using System;
 using System.Collections;
@@ -110,6 +111,28 @@ namespace VMMonitor.Tests {
                 Environment.SetEnvironmentVariable("VMMON_DESKTOP_DATA", "/tmp/other");
                 Assert.NotEqual(scoped, Edition.EventName("LauncherBusy"));
             } finally { Environment.SetEnvironmentVariable("VMMON_DESKTOP_DATA", null); }
+        }
+
+        /// <summary>
+        /// VMMonitor.exe --cleanup with the profile under a temporary XDG_DATA_HOME (Mono's local
+        /// application data); the fixture variable skips the network helper's withdrawal.
+        /// </summary>
+        [Fact]
+        public void CleanupRemovesTheDesktopFlagsAndTheirFolder() {
+            string home = Path.Combine(Path.GetTempPath(), "cleanup-" + Guid.NewGuid().ToString("N"));
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", home);
+            Environment.SetEnvironmentVariable("VMMON_DESKTOP_DATA", home);
+            try {
+                string desktop = Path.Combine(Edition.Profile, "desktop");
+                Directory.CreateDirectory(desktop);
+                foreach (string flag in new[] { "agreement-v2.accepted", "graphs-show-empty", "pair-intro.done" }) File.WriteAllText(Path.Combine(desktop, flag), "");
+                ProfileCleanup.Remove();
+                Assert.False(Directory.Exists(desktop));
+            } finally {
+                Environment.SetEnvironmentVariable("XDG_DATA_HOME", null);
+                Environment.SetEnvironmentVariable("VMMON_DESKTOP_DATA", null);
+                Directory.Delete(home, true);
+            }
         }
 
         /// <summary>

@@ -646,24 +646,34 @@ internal sealed partial class Dashboard : Window
     /// Checks for an update: through the update helper when it is installed, otherwise by
     /// fetching the signed manifest, downloading the installer and starting it. Outside normal
     /// runs (a loopback relay or a fixture folder) updates stay off. The text is kept in
-    /// updateStatus so a rebuilt settings page shows it again.
+    /// updateStatus so a rebuilt settings page shows it again, a failure included. The startup
+    /// check (once per run, from Launch) asks the helper in tray mode or each origin for 1.5 s,
+    /// and its failure goes only to that text; the button's failure also reaches the feedback bar.
     /// </summary>
-    async Task CheckUpdate()
+    async Task CheckUpdate(bool startup = false)
     {
         if (!LauncherClient.Enabled) { ShowUpdate("Обновления отключены в этом режиме запуска."); return; }
         ShowUpdate("Проверяем обновления…");
-        if (File.Exists(LauncherClient.PathToLauncher))
+        try
         {
-            string result = await LauncherClient.UpdateWhileRunning(false, stop.Token), message = LauncherClient.LastCheckMessage();
-            ShowUpdate(result == "deferred" ? "Помощник обновлений уже работает." : message != "" ? message : "Последняя проверка или установка не удалась.");
-            return;
+            if (File.Exists(LauncherClient.PathToLauncher))
+            {
+                string result = await LauncherClient.UpdateWhileRunning(startup, stop.Token), message = LauncherClient.LastCheckMessage();
+                ShowUpdate(result == "deferred" ? "Помощник обновлений уже работает." : result != "failed" && message != "" ? message : "Последняя проверка или установка не удалась.");
+                return;
+            }
+            var package = await (startup ? UpdatePackage.CheckAtStartup(stop.Token) : UpdatePackage.Check(stop.Token));
+            if (package == null) { ShowUpdate("Установлена последняя версия · " + DateTime.Now.ToString("g")); return; }
+            string file = await package.DownloadVerified(new Progress<UpdateTransfer>(p =>
+                ShowUpdate((p.Verifying ? "Проверяем версию " : "Загружаем версию ") + package.Version + " · " + p.Bytes * 100 / Math.Max(1, package.Size) + " %")), stop.Token);
+            UpdatePackage.StartInstaller(file);
+            ShowUpdate("Устанавливается версия " + package.Version + ".");
         }
-        var package = await UpdatePackage.Check(stop.Token);
-        if (package == null) { ShowUpdate("Установлена последняя версия · " + DateTime.Now.ToString("g")); return; }
-        string file = await package.DownloadVerified(new Progress<UpdateTransfer>(p =>
-            ShowUpdate((p.Verifying ? "Проверяем версию " : "Загружаем версию ") + package.Version + " · " + p.Bytes * 100 / Math.Max(1, package.Size) + " %")), stop.Token);
-        UpdatePackage.StartInstaller(file);
-        ShowUpdate("Устанавливается версия " + package.Version + ".");
+        catch (Exception ex)
+        {
+            ShowUpdate("Проверка или установка обновления не удалась · " + ex.Message);
+            if (!startup) throw;
+        }
     }
 
     void ShowUpdate(string text)

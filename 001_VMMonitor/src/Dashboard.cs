@@ -365,9 +365,10 @@ async Task OpenCpuSensors(){
 }
 /// <summary>
 /// Disposing the pipe ends the helper: it stops at the end of its input. Unless the dashboard is
-/// finishing, the charts are rebuilt, so no plot keeps showing the last live reading.
+/// finishing, the charts are rebuilt and an open full-screen copy gets the missing reading, so no
+/// plot keeps showing the last live reading.
 /// </summary>
-void CloseCpuSensors(){cpuSensorPipe?.Dispose();cpuSensorPipe=null;cpuSensorReader=null;cpuSensorWriter=null;if(cpuLive!=null&&!finished){cpuLive=null;chartLayout=null;DrawHistory();}}
+void CloseCpuSensors(){cpuSensorPipe?.Dispose();cpuSensorPipe=null;cpuSensorReader=null;cpuSensorWriter=null;if(cpuLive!=null&&!finished){if(expandedPlot?.LiveCpuKey!=null)expandedPlot.SetLiveReading(double.NaN,cpuLiveAt);cpuLive=null;chartLayout=null;DrawHistory();}}
 /// <summary>
 /// Sends "sample" to a connected reader and applies the one JSON line it answers, waiting up to
 /// 10 s. A broken or silent pipe closes the reader.

@@ -143,6 +143,7 @@ namespace VMMonitor {
                 RemoveFile(desktop, "telegram-offered");
                 RemoveFile(desktop, "agreement-v2.accepted");
                 RemoveFile(desktop, "graphs-show-empty");
+                RemoveFile(desktop, "pair-intro.done");
                 RemoveFile(desktop, "launcher-result.json");
                 RemoveFile(desktop, "launcher-attempt.json");
                 var updates = Path.Combine(desktop, "updates");

@@ -1,7 +1,7 @@
 /*
- * Starts the program and owns what lives beside the dashboard window: the tray icon, its
- * notifications and the orderly shutdown. Main creates the WPF application with explicit shutdown,
- * because closing the window only hides it, then the tray and the dashboard. Started with
+ * Starts the program and owns what lives beside the dashboard window: the tray icon with its menu,
+ * its notifications and the orderly shutdown. Main creates the WPF application with explicit
+ * shutdown, because closing the window only hides it, then the tray and the dashboard. Started with
  * --cleanup, as an uninstaller does, it removes the per-user data instead and exits.
  */
 using System;
@@ -31,6 +31,12 @@ namespace VMMonitor {
             var application = new Application { ShutdownMode = ShutdownMode.OnExplicitShutdown };
             var menu = new WinForms.ContextMenuStrip();
             menu.Items.Add("Открыть VM monitoring", null, (s, e) => Open());
+            // Shown only while a power timer is active; a failed cancel is told in a balloon.
+            var cancelTimer = menu.Items.Add("Отменить таймер выключения", null, async (s, e) => {
+                try { if (dashboard?.PowerTimerId is string id) await dashboard.CancelPowerTimer(id); }
+                catch (Exception ex) { Notify("VM monitoring · таймер не отменён", ex.Message); }
+            });
+            menu.Opening += (s, e) => cancelTimer.Visible = dashboard?.PowerTimerId != null;
             menu.Items.Add("Выйти", null, (s, e) => Shutdown());
             Tray = new WinForms.NotifyIcon { Icon = SystemIcons.Application, Text = "VM monitoring", ContextMenuStrip = menu, Visible = true };
             Tray.MouseClick += (s, e) => { if (e.Button == WinForms.MouseButtons.Left) Open(); };

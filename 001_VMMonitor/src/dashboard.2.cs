@@ -279,13 +279,14 @@ namespace VMMonitor
 
         void Launch()
         {
-            // The shell is built only once, so calling Launch again only restarts the agent side
-            // without duplicating the UI.
+            // The shell is built and the startup update check started only once, so calling Launch
+            // again only restarts the agent side without duplicating the UI.
             if (!initialized)
             {
                 initialized = true;
                 BuildShell();
                 Navigate(pairIntro ? 1 : 0);
+                _ = CheckUpdate(true);
             }
             try
             {
