@@ -258,7 +258,7 @@ namespace VMMonitor.Zapret
 			definition.Settings.StopIfGoingOnBatteries = false;
 			// A zero duration means the task has no run-time limit.
 			definition.Settings.ExecutionTimeLimit = "PT0S";
-			definition.Settings.MultipleInstances = 1; // IgnoreNew
+			definition.Settings.MultipleInstances = 2; // IgnoreNew
 			var action = definition.Actions.Create(0); // TASK_ACTION_EXEC
 			action.Path = destination;
 			action.WorkingDirectory = Path.GetDirectoryName(destination);
