@@ -76,6 +76,8 @@ namespace VMMonitor.Tests {
             Assert.Equal((0, 0, 100, "classic", OverlaySettings.DefaultProfile, false, true),
                 (read.Monitor, read.X, read.Opacity, read.Theme, read.Profile, read.HasProfile, read.Enabled));
             Assert.Null(OverlaySettings.Read(Map("overlay_position", "50,50")));
+            foreach (var profile in new[] { "on:cpu:left", "on::left:graph", "on:cpu,fan:left:graph" })
+                Assert.Equal(OverlaySettings.DefaultProfile, OverlaySettings.Read(Map("overlay_position", Map("x", 1, "y", 1, "profile", profile))).Profile);
         }
 
         [Theory]

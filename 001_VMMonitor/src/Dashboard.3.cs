@@ -161,7 +161,7 @@ namespace VMMonitor
             }
             catch (Exception ex)
             {
-                if (tab == 0) Warn(ex.Message);
+                if (!finished && tab == 0) Warn(ex.Message);
             }
             finally
             {

@@ -593,11 +593,11 @@ namespace VMMonitor {
                     long revision;
                     if (!long.TryParse(Data.L(response, "revision", ""), out revision))
                         throw new InvalidOperationException("Отсутствует версия настроек таймера.");
-                    // The agent is the revision source and restarts at zero.
+                    // The agent is the revision and frame source and restarts both at zero.
                     // Accept the regression instead of treating the shell's
                     // old high-water mark as authoritative.
                     if (revision < cursor) {
-                        overlayRevision = -1;
+                        overlayRevision = lastOverlayFrame = -1;
                         latestOverlayEvent = null;
                     }
                     cursor = revision;

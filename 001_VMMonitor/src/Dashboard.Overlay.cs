@@ -535,7 +535,8 @@ namespace VMMonitor
         /// <summary>
         /// Returns null unless overlay_position is a dictionary with x and y in 0..100, monitor in
         /// 0..65535 (default "0") and opacity in 15..100 (default "100"); x and y have no default,
-        /// so a missing one rejects the entry. Unknown themes become classic.
+        /// so a missing one rejects the entry. Unknown themes become classic, and a profile without
+        /// four colon fields or with an unknown metric key becomes the default.
         /// </summary>
         internal static OverlaySettings Read(Dictionary<string, object> response)
         {
@@ -546,9 +547,11 @@ namespace VMMonitor
                 !int.TryParse(Data.L(value, "opacity", "100"), out int opacity) || opacity < 15 || opacity > 100)
                 return null;
             string theme = Data.L(value, "theme", "classic");
+            string profile = Data.L(value, "profile", DefaultProfile);
+            string[] fields = profile.Split(':');
             return new OverlaySettings(x, y, monitor, opacity, Themes.ContainsKey(theme) ? theme : "classic")
             {
-                Profile = Data.L(value, "profile", DefaultProfile),
+                Profile = fields.Length >= 4 && fields[1].Split(',').All(Labels.ContainsKey) ? profile : DefaultProfile,
                 HasProfile = value.ContainsKey("profile")
             };
         }

@@ -198,7 +198,7 @@ internal sealed partial class Dashboard : Window
             WindowStartupLocation = WindowStartupLocation.Manual, Background = Look.Brush("#101110"),
             FontFamily = Aureolin.Sans,
             // Запрос не должен отбирать фокус.
-            ShowActivated = !active
+            ShowActivated = active
         };
         // Places the window at the top right of the work area, kept at or right of 0. For example,
         // Right 1920 gives Left = 1920 − 380 − 15 = 1525.
