@@ -1,6 +1,6 @@
 /*
- * Tests of the CPU-temperature helper (002 CpuThermal/Program.cs) through its own Main and
- * ErrorCode. 003's WindowsAudit shares a full name with 002's, so the helper's assembly comes in
+ * Tests of the CPU-temperature helper (VMMonitorCpuThermal's CpuThermal/Program.cs) through its own Main and
+ * ErrorCode. VMMonitorFolderAudit's WindowsAudit shares a full name with this helper's, so the helper's assembly comes in
  * under the extern alias CpuThermal; its private members are reached by reflection.
  */
 extern alias CpuThermal;

@@ -1,5 +1,5 @@
 /*
- * Tests of the history charts' reading rules (001 Series): a missing history value must read as
+ * Tests of the history charts' reading rules (Series): a missing history value must read as
  * NaN, so Plot draws a gap instead of a false zero. Rows come from JSON text, as the agent's
  * history reply does.
  */

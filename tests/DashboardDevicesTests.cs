@@ -1,5 +1,5 @@
 /*
- * Tests of the remote-help parts of the dashboard (001) that run without WPF and Windows: the
+ * Tests of the remote-help parts of the dashboard that run without WPF and Windows: the
  * transport's recognition of its own connection to the sharing listener, the keys released on the
  * owner's PC when a session ends, and the preamble the helper reads before the remote screen. The
  * window's choice between retrying and stopping after a failed media attempt sits in

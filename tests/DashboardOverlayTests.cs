@@ -1,5 +1,5 @@
 /*
- * Tests of the overlay's non-WPF rules in the dashboard (001): the thermal alarm's severity and
+ * Tests of the overlay's non-WPF rules in the dashboard: the thermal alarm's severity and
  * once-per-episode sound, the overlay settings read from agent replies, and the embedded alarm
  * clip. The row filtering and expiry (Dashboard.VisibleRows) and the countdown text and placement
  * (PowerTimerOverlay) live on WPF Window types, which Mono cannot load, so they are not run here.

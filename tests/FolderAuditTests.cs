@@ -1,6 +1,6 @@
 /*
- * Tests of the folder-audit helper (003) through its own code, for the rules that need no Windows
- * API. 002 compiles a second WindowsAudit under the same name, so 003's types are reached through
+ * Tests of the folder-audit helper through its own code, for the rules that need no Windows
+ * API. The CPU-temperature helper compiles a second WindowsAudit under the same name, so this helper's types are reached through
  * FolderEtw's assembly, and private members by reflection.
  */
 using System;

@@ -1,5 +1,5 @@
 /*
- * Tests of the network-helper worker (005) through its own Worker, Engine, FlowsealPackage and
+ * Tests of the network-helper worker through its own Worker, Engine, FlowsealPackage and
  * Score as the worker joins them. WorkerTask.Storage reads Program Files from HKLM, which Mono keeps
  * in its own registry files: each test points it at a temporary folder and restores it after. One
  * test starts the seed's stand-in winws.exe, none reaches the network; the worker's JSON lines go
