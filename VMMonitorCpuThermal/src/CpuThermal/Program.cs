@@ -85,7 +85,7 @@ namespace VMMonitor.CpuThermal {
                             while (reader.ReadLine() == "sample") {
                                 // Timestamp taken before reading, in Stopwatch ticks, and sent as
                                 // sampled_ticks.
-                                long operation = Stopwatch.GetTimestamp();
+                                long sampledTicks = Stopwatch.GetTimestamp();
                                 var devices = new List<object>();
                                 int? readError = null;
                                 foreach (IHardware item in computer.Hardware.Where(item =>
@@ -111,7 +111,7 @@ namespace VMMonitor.CpuThermal {
                                 // failed; otherwise read_failed if an error occurred, else
                                 // no_sensor. error_code keeps the last CPU error, or null.
                                 writer.WriteLine(json.Serialize(new { hardware = devices,
-                                    sampled_ticks = operation,
+                                    sampled_ticks = sampledTicks,
                                     status = devices.Count > 0 ? "ok"
                                         : readError != null ? "read_failed" : "no_sensor",
                                     error_code = readError }));
