@@ -196,10 +196,10 @@ namespace VMMonitor.FolderAudit {
             using (var process = OpenProcess(0x1000, false, pid)) {
                 // Process times are UTC file times, so the operation time is turned into the same
                 // units before they are compared.
-                long evaluated = operation.ToFileTimeUtc();
+                long operationTime = operation.ToFileTimeUtc();
                 if (process.IsInvalid || !GetProcessTimes(process, out long start,
-                    out long exit, out _, out _) || start == 0 || start > evaluated
-                    || exit != 0 && exit < evaluated
+                    out long exit, out _, out _) || start == 0 || start > operationTime
+                    || exit != 0 && exit < operationTime
                     || !OpenProcessToken(process.DangerousGetHandle(), 8, out SafeFileHandle handle))
                     return null;
                 using (handle)
