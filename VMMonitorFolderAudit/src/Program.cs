@@ -402,8 +402,9 @@ namespace VMMonitor.FolderAudit {
             string access = property("AccessMask");
             uint accessMask;
             // The record must belong to the owner, concern a File object, and have an AccessMask
-            // written as "0x" followed by hex digits that shares at least one bit with 65878.
-            if (property("SubjectUserSid") != owner.Value || !string.Equals(property("ObjectType"), "File", StringComparison.OrdinalIgnoreCase) || string.IsNullOrEmpty(access) || !access.StartsWith("0x", StringComparison.OrdinalIgnoreCase) || !uint.TryParse(access.Substring(2), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out accessMask) || (accessMask & 65878U) == 0)
+            // written as "0x" followed by hex digits that shares at least one bit with
+            // WindowsAudit.WriteMask.
+            if (property("SubjectUserSid") != owner.Value || !string.Equals(property("ObjectType"), "File", StringComparison.OrdinalIgnoreCase) || string.IsNullOrEmpty(access) || !access.StartsWith("0x", StringComparison.OrdinalIgnoreCase) || !uint.TryParse(access.Substring(2), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out accessMask) || (accessMask & WindowsAudit.WriteMask) == 0)
                 return null;
             string target = property("ObjectName");
             string process = property("ProcessName");
@@ -507,7 +508,7 @@ namespace VMMonitor.FolderAudit {
         /// Sets bit 2 and clears bit 4 of the policy; for example, 5 becomes 3.
         /// </summary>
         static uint Enabled(uint original) {
-            return (original & ~4u) | 2u;
+            return (original & ~WindowsAudit.SystemDisabled) | WindowsAudit.SystemFailure;
         }
         void Reconcile() {
             foreach (string key in holders.GetValueNames())
@@ -550,15 +551,15 @@ namespace VMMonitor.FolderAudit {
                 Reconcile();
                 uint original = WindowsAudit.ReadSystemPolicy();
                 // The original is saved only when this process is the one that sets the bit.
-                if ((original & 2u) != 0 || holders.ValueCount == 0) {
-                    if ((original & 2u) == 0)
+                if ((original & WindowsAudit.SystemFailure) != 0 || holders.ValueCount == 0) {
+                    if ((original & WindowsAudit.SystemFailure) == 0)
                         state.SetValue(Original, unchecked((int)original), RegistryValueKind.DWord);
                     // The holder record is flushed before the policy is written, so a crash after
                     // the write leaves a trail that Reconcile can undo.
                     holders.SetValue(key, birth, RegistryValueKind.QWord);
                     state.Flush();
                     try {
-                        if ((original & 2u) == 0)
+                        if ((original & WindowsAudit.SystemFailure) == 0)
                             WindowsAudit.WriteSystemPolicy(Enabled(original));
                         held = enabled = FailureEnabled();
                     } finally {
@@ -574,7 +575,7 @@ namespace VMMonitor.FolderAudit {
             return enabled;
         }
         internal static bool FailureEnabled() {
-            return (WindowsAudit.ReadSystemPolicy() & 2u) != 0;
+            return (WindowsAudit.ReadSystemPolicy() & WindowsAudit.SystemFailure) != 0;
         }
         /// <summary>
         /// Does nothing when the lease is not held, so it is safe to call more than once, as Add,
