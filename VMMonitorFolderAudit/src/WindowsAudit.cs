@@ -314,10 +314,10 @@ namespace VMMonitor.FolderAudit
         string current = originalPath;
         try
         {
-          for (int part = 0; part < parts.Length; part++)
+          for (int index = 0; index < parts.Length; index++)
           {
-            current = Path.Combine(current, parts[part]);
-            bool final = part == parts.Length - 1;
+            current = Path.Combine(current, parts[index]);
+            bool final = index == parts.Length - 1;
             SafeFileHandle handle = CreateFile(@"\\?\" + current, ReadAttributes, 3, IntPtr.Zero, 3, OpenDirectoryNoFollow, IntPtr.Zero);
             int error = Marshal.GetLastWin32Error();
             proof.Add(handle);
@@ -329,7 +329,7 @@ namespace VMMonitor.FolderAudit
           }
           return true;
         }
-        finally { for (int handle = proof.Count - 1; handle >= 0; handle--) proof[handle].Dispose(); }
+        finally { for (int index = proof.Count - 1; index >= 0; index--) proof[index].Dispose(); }
       }
       /// <summary>
       /// Reads owner and SACL through the held handle, throws unless the owner is this instance's
