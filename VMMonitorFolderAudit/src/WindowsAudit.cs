@@ -347,8 +347,7 @@ namespace VMMonitor.FolderAudit
           // finally.
           byte[] bytes = new byte[(int)GetSecurityDescriptorLength(descriptor)];
           Marshal.Copy(descriptor, bytes, 0, bytes.Length);
-          RawAcl acl = new RawSecurityDescriptor(bytes, 0).SystemAcl;
-          return acl ?? new RawAcl(GenericAcl.AclRevision, 1);
+          return new RawSecurityDescriptor(bytes, 0).SystemAcl ?? new RawAcl(GenericAcl.AclRevision, 1);
         }
         finally { LocalFree(descriptor); }
       }
