@@ -50,7 +50,7 @@ namespace VMMonitor.FolderAudit
                 get
                 {
                     int size = (data.Flags & 0x20) != 0 ? 4 : 8;
-                    if (data.Size < size || data.Data == IntPtr.Zero) return 0;
+                    if (data.UserDataLength < size || data.Data == IntPtr.Zero) return 0;
                     if (size == 4) return unchecked((uint)Marshal.ReadInt32(data.Data));
                     return unchecked((ulong)Marshal.ReadInt64(data.Data));
                 }
@@ -279,7 +279,7 @@ namespace VMMonitor.FolderAudit
             [FieldOffset(24)] public Guid Provider;
             [FieldOffset(40)] public ushort Id;
             [FieldOffset(84)] public ushort ExtensionCount;
-            [FieldOffset(86)] public ushort Size;
+            [FieldOffset(86)] public ushort UserDataLength;
             [FieldOffset(88)] public IntPtr Extensions;
             [FieldOffset(96)] public IntPtr Data;
         }
