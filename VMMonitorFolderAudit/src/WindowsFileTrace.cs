@@ -62,8 +62,8 @@ namespace VMMonitor.FolderAudit
             /// </summary>
             internal bool MatchesOwner(SecurityIdentifier owner)
             {
-                for (int offset = 0; data.Extensions != IntPtr.Zero && offset < data.ExtensionCount; offset++) {
-                    IntPtr item = IntPtr.Add(data.Extensions, offset * 16);
+                for (int index = 0; data.Extensions != IntPtr.Zero && index < data.ExtensionCount; index++) {
+                    IntPtr item = IntPtr.Add(data.Extensions, index * 16);
                     int type = Marshal.ReadInt16(item, 2), size = Marshal.ReadInt16(item, 6);
                     // Items outside 8..68 bytes are skipped before anything is allocated. Within
                     // that range, the check below accepts only revision 1 with a length of exactly
