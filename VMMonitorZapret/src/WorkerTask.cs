@@ -2,8 +2,8 @@
  * Installs a copy of the running assembly under Program Files, in a folder named after its SHA-256
  * hash. It registers that copy as a task that runs as SYSTEM and can later run or delete the task.
  * Install, TryRun and Remove all find the task through Channel, so the same edition and sid must
- * be passed to each. ProtectedCopy maps a file to the path its content should live at. Comparing a
- * path with ProtectedCopy of that same path proves the file holds the bytes its folder name
+ * be passed to each. ProtectedPath maps a file to the path its content should live at. Comparing a
+ * path with ProtectedPath of that same path proves the file holds the bytes its folder name
  * claims.
  */
 using Microsoft.Win32;
@@ -83,7 +83,7 @@ namespace VMMonitor.Zapret
 		/// dashes leaves 64 uppercase hex characters, so the result is Storage\&lt;64
 		/// hex&gt;\VMMonitorZapret.exe.
 		/// </summary>
-		private static string ProtectedCopy(string source)
+		private static string ProtectedPath(string source)
 		{
 			using (var stream = File.OpenRead(source))
 			using (var sha = SHA256.Create())
@@ -102,7 +102,7 @@ namespace VMMonitor.Zapret
 		{
 			try
 			{
-				var protectedPath = ProtectedCopy(source);
+				var protectedPath = ProtectedPath(source);
 				// In normal mode the current source must already be installed. Retiring mode skips
 				// this and checks the task's own target instead.
 				if (!retiring && !File.Exists(protectedPath)) return false;
@@ -118,7 +118,7 @@ namespace VMMonitor.Zapret
 					? File.Exists(definition)
 					  && string.Equals(
 						definition,
-						ProtectedCopy(definition),
+						ProtectedPath(definition),
 						StringComparison.OrdinalIgnoreCase)
 					: string.Equals(
 						definition,
@@ -156,7 +156,7 @@ namespace VMMonitor.Zapret
 		internal static void Install(string edition, string sid)
 		{
 			var source = Assembly.GetExecutingAssembly().Location;
-			var destination = ProtectedCopy(source);
+			var destination = ProtectedPath(source);
 
 			// Keep all modification rights with Administrators/SYSTEM. Users
 			// may execute the helper, but cannot replace it.
@@ -218,7 +218,7 @@ namespace VMMonitor.Zapret
 				// Publish the hash-named helper only after its bytes
 				// match that name.
 				if (!string.Equals(
-					ProtectedCopy(temporaryCopy),
+					ProtectedPath(temporaryCopy),
 					destination,
 					StringComparison.OrdinalIgnoreCase))
 				{
@@ -238,7 +238,7 @@ namespace VMMonitor.Zapret
 				}
 			}
 			// This also covers a destination that already existed before this call.
-			if (!string.Equals(ProtectedCopy(destination), destination,
+			if (!string.Equals(ProtectedPath(destination), destination,
 				StringComparison.OrdinalIgnoreCase))
 			{
 				throw new IOException("Контрольная сумма установленного помощника не совпала.");
