@@ -111,17 +111,17 @@ namespace VMMonitor.Zapret
 				dynamic task = scheduler.GetFolder("\\")
 					.GetTask(Channel(edition, sid));
 				// Only the first action is checked. Install creates exactly one.
-				string definition = task.Definition.Actions.Item(1).Path;
+				string target = task.Definition.Actions.Item(1).Path;
 				// Retiring accepts any existing file whose path equals the hash-derived path of
 				// its own content. Normal mode demands the exact copy of the given source.
 				var trusted = retiring
-					? File.Exists(definition)
+					? File.Exists(target)
 					  && string.Equals(
-						definition,
-						ProtectedPath(definition),
+						target,
+						ProtectedPath(target),
 						StringComparison.OrdinalIgnoreCase)
 					: string.Equals(
-						definition,
+						target,
 						protectedPath,
 						StringComparison.OrdinalIgnoreCase);
 				if (!trusted) return false;
