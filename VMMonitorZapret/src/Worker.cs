@@ -721,7 +721,7 @@ namespace VMMonitor.Zapret
                 Load();
                 while (!lifetime.IsCancellationRequested)
                 {
-                    bool force;
+                    bool update;
                     char current;
                     bool diagnose;
                     using (var pass = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token))
@@ -731,7 +731,7 @@ namespace VMMonitor.Zapret
                         {
                             operation = pass;
                             current = mode;
-                            force = check;
+                            update = check;
                             check = false;
                             diagnose = scan;
                             if (current == 'a') scan = false;
@@ -743,7 +743,7 @@ namespace VMMonitor.Zapret
                             {
                                 try
                                 {
-                                    delay = await Cycle(current, force, diagnose, pass.Token);
+                                    delay = await Cycle(current, update, diagnose, pass.Token);
                                     // Cleared so that a completed pass does not queue the sweep
                                     // again in the cancellation handler.
                                     diagnose = false;
