@@ -662,7 +662,7 @@ namespace VMMonitor.Zapret
                     if (command == 'm')
                     {
                         if (await pipe.ReadAsync(header, 0, 1) != 1 || header[0] == 0) break;
-                        var bytes = new byte[(int)header[0]];
+                        var bytes = new byte[header[0]];
                         int offset = 0;
                         while (offset < bytes.Length)
                         {
