@@ -86,7 +86,7 @@ namespace VMMonitor.Tests {
         [InlineData("x", 18764)]
         public void EditionPortFallsBackOutsideTheRange(string value, int port) {
             Environment.SetEnvironmentVariable("PCMON_PORT", value);
-            try { Assert.Equal(port, Edition.ActiveOwnerPort); } finally { Environment.SetEnvironmentVariable("PCMON_PORT", null); }
+            try { Assert.Equal(port, Edition.AgentPort); } finally { Environment.SetEnvironmentVariable("PCMON_PORT", null); }
         }
 
         [Theory]

@@ -48,7 +48,7 @@ namespace VMMonitor {
 		/// Non-numbers and values outside 1–65535 fall back to 18764, so "0" or "70000" both give
 		/// 18764.
 		/// </summary>
-		public static int ActiveOwnerPort { get { return int.TryParse(Environment.GetEnvironmentVariable("PCMON_PORT"), out int value) && value > 0 && value <= 65535 ? value : 18764; } }
+		public static int AgentPort { get { return int.TryParse(Environment.GetEnvironmentVariable("PCMON_PORT"), out int value) && value > 0 && value <= 65535 ? value : 18764; } }
 		/// <summary>
 		/// Redirects are not followed, so a redirect comes back as the response itself instead of
 		/// leading to another address.
