@@ -62,7 +62,7 @@ namespace VMMonitor
         readonly TextBlock location = Look.Label("Ожидание агента…", 12, "#A4A69C", false);
         readonly TextBlock control = Look.Label("", 12, "#A4A69C", false);
         readonly TextBlock feedback = Look.Label("", 13, "#FFC38D", false);
-        readonly Border feedbackBar = new Border { Padding = new Thickness(12, 8, 12, 8), Margin = new Thickness(0, 0, 0, 10), CornerRadius = new CornerRadius(5), BorderThickness = new Thickness(2, 0, 0, 0), BorderBrush = (Brush)Look.Brush("#FFC38D"), Background = (Brush)Look.Brush("#302820"), Visibility = Visibility.Collapsed };
+        readonly Border feedbackBar = new Border { Padding = new Thickness(12, 8, 12, 8), Margin = new Thickness(0, 0, 0, 10), CornerRadius = new CornerRadius(5), BorderThickness = new Thickness(2, 0, 0, 0), BorderBrush = Look.Brush("#FFC38D"), Background = Look.Brush("#302820"), Visibility = Visibility.Collapsed };
         readonly ScrollViewer scroll = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
         readonly StackPanel page = new StackPanel();
         /// <summary>
@@ -185,9 +185,9 @@ namespace VMMonitor
             MinHeight = Math.Min(585, area.Height);
             WindowStartupLocation = WindowStartupLocation.CenterScreen;
             FontFamily = Aureolin.Sans;
-            Foreground = (Brush)Look.Brush("#F2F1E9");
+            Foreground = Look.Brush("#F2F1E9");
             UseLayoutRounding = true;
-            Background = (Brush)Look.Brush("#101110");
+            Background = Look.Brush("#101110");
             Look.DarkFrame(this);
             // The close button hides the window instead of closing it. The close only goes through
             // once finished is set or the window is already hidden.
@@ -316,7 +316,7 @@ namespace VMMonitor
         void BuildShell()
         {
             Content = layout;
-            layout.Background = (Brush)Look.Brush("#101110");
+            layout.Background = Look.Brush("#101110");
             // The layout has two rows: an auto-height header that spans both columns, and a body
             // split into a 184-pixel sidebar and a content area that takes the remaining width.
             layout.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
@@ -332,7 +332,7 @@ namespace VMMonitor
             DockPanel.SetDock(location, Dock.Right);
             header.Children.Add(location);
             header.Children.Add(Aureolin.Wordmark("VM monitoring"));
-            var headerBar = new Border { Child = header, Padding = new Thickness(22, 14, 26, 14), Background = (Brush)Look.Brush("#171816"), BorderBrush = (Brush)Look.Brush("#333430"), BorderThickness = new Thickness(0, 0, 0, 1) };
+            var headerBar = new Border { Child = header, Padding = new Thickness(22, 14, 26, 14), Background = Look.Brush("#171816"), BorderBrush = Look.Brush("#333430"), BorderThickness = new Thickness(0, 0, 0, 1) };
             Grid.SetColumnSpan(headerBar, 2);
             layout.Children.Add(headerBar);
 
@@ -374,10 +374,10 @@ namespace VMMonitor
             withoutPhone.HorizontalAlignment = HorizontalAlignment.Left;
             withoutPhone.Visibility = pairIntro ? Visibility.Visible : Visibility.Collapsed;
             footer.Children.Add(withoutPhone);
-            var footerBar = new Border { Child = footer, Margin = new Thickness(18, 0, 18, 0), Padding = new Thickness(2, 14, 2, 20), BorderBrush = (Brush)Look.Brush("#333430"), BorderThickness = new Thickness(0, 1, 0, 0) };
+            var footerBar = new Border { Child = footer, Margin = new Thickness(18, 0, 18, 0), Padding = new Thickness(2, 14, 2, 20), BorderBrush = Look.Brush("#333430"), BorderThickness = new Thickness(0, 1, 0, 0) };
             Grid.SetRow(footerBar, 1);
             sideGrid.Children.Add(footerBar);
-            var sideBar = new Border { Child = sideGrid, Background = (Brush)Look.Brush("#151613"), BorderBrush = (Brush)Look.Brush("#333430"), BorderThickness = new Thickness(0, 0, 1, 0) };
+            var sideBar = new Border { Child = sideGrid, Background = Look.Brush("#151613"), BorderBrush = Look.Brush("#333430"), BorderThickness = new Thickness(0, 0, 1, 0) };
             Grid.SetRow(sideBar, 1);
             layout.Children.Add(sideBar);
 
@@ -410,9 +410,9 @@ namespace VMMonitor
                 int visible = id == 2 || id == 3 || id == 5 ? 4 : id;
                 bool on = i == visible;
                 var b = navButtons[i];
-                b.Background = on ? (Brush)Look.Brush("#292A20") : Brushes.Transparent;
-                b.BorderBrush = on ? (Brush)Look.Brush("#595936") : Brushes.Transparent;
-                b.Foreground = (Brush)Look.Brush(on ? "#FDEE00" : "#A4A69C");
+                b.Background = on ? Look.Brush("#292A20") : Brushes.Transparent;
+                b.BorderBrush = on ? Look.Brush("#595936") : Brushes.Transparent;
+                b.Foreground = Look.Brush(on ? "#FDEE00" : "#A4A69C");
                 AutomationProperties.SetItemStatus(b, on ? "Текущий раздел" : "");
             }
             // These sub-pages get a back button that returns to Settings.
@@ -485,7 +485,7 @@ namespace VMMonitor
         static void Heading(Panel p, string text, string detail = null)
         {
             p.Children.Add(Look.Label(text, 19, "#F2F1E9", true));
-            if (detail != null) p.Children.Add(new TextBlock { Text = detail, FontSize = 13, Foreground = (Brush)Look.Brush("#A4A69C"), Margin = new Thickness(0, 5, 0, 10) });
+            if (detail != null) p.Children.Add(new TextBlock { Text = detail, FontSize = 13, Foreground = Look.Brush("#A4A69C"), Margin = new Thickness(0, 5, 0, 10) });
         }
 
         internal async Task StopControl()
@@ -627,7 +627,7 @@ namespace VMMonitor
             bool enabled = Data.B(status, "control_enabled");
             string active = Data.L(status, "active_device", "");
             control.Text = enabled ? (active != "" ? "Управляет " + active : "Управление разрешено") : "Управление выключено";
-            control.Foreground = (Brush)Look.Brush(enabled ? "#FFC38D" : "#A4A69C");
+            control.Foreground = Look.Brush(enabled ? "#FFC38D" : "#A4A69C");
             RefreshTray(enabled, pendingRows.Count > 0);
             string revision = Data.L(status, "history_revision", "");
             // The first revision is only recorded. A later change clears the cached history and
