@@ -138,8 +138,7 @@ namespace VMMonitor
                 12 : 90);
             try
             {
-                var snap = await agent.Request("snapshot");
-                hardware = snap;
+                hardware = await agent.Request("snapshot");
                 // Details are requested only when the snapshot reports history_details, and
                 // online_only is added only on top of details. With skipEmpty set but no details,
                 // the query stays as history?range=hour&buckets=144 for the hour range.
@@ -357,8 +356,7 @@ namespace VMMonitor
             {
                 if (string.IsNullOrEmpty(inboxPath) || !Path.IsPathRooted(inboxPath)) return;
                 Directory.CreateDirectory(inboxPath);
-                var info = new ProcessStartInfo(inboxPath) { UseShellExecute = true };
-                Process.Start(info)?.Dispose();
+                Process.Start(new ProcessStartInfo(inboxPath) { UseShellExecute = true })?.Dispose();
             }
             catch (Exception ex) { Warn(ex.Message); }
         }
