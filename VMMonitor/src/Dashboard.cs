@@ -152,10 +152,10 @@ void CpuCharts(Dictionary<string,object> cpu,string model,int cores){var toolbar
         var next=Look.Button("→",()=>{corePage++;DrawHistory();});next.IsEnabled=(corePage+1)*8<cores;next.ToolTip="Следующие процессоры";toolbar.Children.Add(previous);
         // For corePage 2 with 20 cores the range reads "17–20 из 20".
         var range=Look.Label((corePage*8+1)+"–"+Math.Min((corePage+1)*8,cores)+" из "+cores,13,"#F2F1E9",false);range.VerticalAlignment=VerticalAlignment.Center;range.Margin=new Thickness(0,0,8,6);toolbar.Children.Add(range);toolbar.Children.Add(next);}
-    string modelTitle=model+"  ·  "+CpuSpecs(cpu);var title=AddChart(chartCards,modelTitle,"Загрузка процессора","%",Flat("cpu_percent","Все потоки","#FDEE00"));
+    string modelTitle=model+"  ·  "+CpuSpecs(cpu);var sourceRow=AddChart(chartCards,modelTitle,"Загрузка процессора","%",Flat("cpu_percent","Все потоки","#FDEE00"));
     // The toggle is inserted first and docked right in the load chart's source row. The toolbar is
     // added only when it holds paging controls.
-    cores_button.Margin=new Thickness(10,0,0,0);DockPanel.SetDock(cores_button,Controls.Dock.Right);title.Children.Insert(0,cores_button);if(toolbar.Children.Count>0){toolbar.Margin=new Thickness(0,0,0,6);chartCards.Children.Add(toolbar);}
+    cores_button.Margin=new Thickness(10,0,0,0);DockPanel.SetDock(cores_button,Controls.Dock.Right);sourceRow.Children.Insert(0,cores_button);if(toolbar.Children.Count>0){toolbar.Margin=new Thickness(0,0,0,6);chartCards.Children.Add(toolbar);}
     // captured gives each series lambda its own core index. Without it, every lambda would read
     // the loop variable's final value.
     if(showCores){var grid=new UniformGrid{Columns=2};for(int core=corePage*8;core<Math.Min(cores,(corePage+1)*8);core++){int captured=core;AddChart(grid,model,"Логический процессор "+(captured+1),"%",new Series("Загрузка","#FDEE00",r=>CoreValue(r,captured),true));}chartCards.Children.Add(grid);}
@@ -243,11 +243,11 @@ async Task DeliverCpuState(Task previous,string key,object packet)
 /// Asks the agent for a live frame only while running. The message falls back to the current sensor
 /// status or to an agent error, and nothing is shown if the window finished during the wait.
 /// </summary>
-async Task ExplainCpuTemperature(){Dictionary<string,object> frame=null;string runtimeError="Агент мониторинга сейчас недоступен.";if(running){try{frame=await agent.Request("cpu-live",null,false,stop.Token);runtimeError=cpuSensorStatus;}catch(Exception error)when(error is HttpRequestException or IOException or OperationCanceledException or InvalidOperationException){runtimeError="Локальный агент не ответил на запрос о температуре.";}}if(finished)return;
+async Task ExplainCpuTemperature(){Dictionary<string,object> frame=null;string fallbackMessage="Агент мониторинга сейчас недоступен.";if(running){try{frame=await agent.Request("cpu-live",null,false,stop.Token);fallbackMessage=cpuSensorStatus;}catch(Exception error)when(error is HttpRequestException or IOException or OperationCanceledException or InvalidOperationException){fallbackMessage="Локальный агент не ответил на запрос о температуре.";}}if(finished)return;
     Dictionary<string,object> diagnostics=Map(frame,"cpu_temperature_diagnostics");
     string processor=Data.L(diagnostics,"model",Data.L(Map(hardware,"cpu"),"model","неизвестна"));
     string driver=PawnDriverInstalled()?"зарегистрирован":"не зарегистрирован";
-    var report=new List<string>{Data.L(diagnostics,"message",runtimeError),"Процессор: "+processor,"Драйвер PawnIO: "+driver};
+    var report=new List<string>{Data.L(diagnostics,"message",fallbackMessage),"Процессор: "+processor,"Драйвер PawnIO: "+driver};
     // Optional diagnostic fields appear only when they are non-empty.
     foreach(var field in new[]{("source","Источник"),("sensor","Датчик"),("provider_version","Версия библиотеки"),("error_code","Код ошибки")})if(Data.L(diagnostics,field.Item1,"").Length>0)report.Add(field.Item2+": "+Data.L(diagnostics,field.Item1,""));
     // A missing age is NaN and fails the test, so it is omitted. An age of 2500 ms reads as 2 s.
