@@ -112,7 +112,7 @@ void DrawHistory(){
 /// Plots pages moved in and out per second, with wording chosen for the Linux or Windows source.
 /// </summary>
 void PagingChart(string source) {bool linux=source=="linux_swap";AddChart(chartCards,MemoryModel(Map(hardware,"ram")),linux?"Linux · обмен страницами со swap":"Windows · обмен страницами с диском, включая отображённые файлы","стр./с",
-    Series("in_pages_s",linux?"Из swap в ОЗУ":"С диска в ОЗУ","#FDEE00"),Series("out_pages_s",linux?"Из ОЗУ в swap":"Из ОЗУ на диск","#ABCEEB"));}
+    Paging("in_pages_s",linux?"Из swap в ОЗУ":"С диска в ОЗУ","#FDEE00"),Paging("out_pages_s",linux?"Из ОЗУ в swap":"Из ОЗУ на диск","#ABCEEB"));}
 /// <summary>
 /// Returns the bottom source row so callers can put their own controls in it, as CpuCharts does.
 /// The plot's callback rewrites the reading text, the caption with the unit now shown, and the
@@ -274,19 +274,19 @@ void Overview(){var chips=Column();page.Children.Add(chips);var caption=Row();Ac
 /// <summary>
 /// A top-level history value such as cpu_percent, times scale; missing values read as NaN.
 /// </summary>
-Series Flat(string key,string name,string color,double scale=1){return new Series(name,color,r=>VMMonitor.Series.Value(r,scale,key),false){ProcessKind=processKinds.TryGetValue(key,out string kind)?kind:null,LiveCpuKey=key=="cpu_temp_c"?key:null};}
+Series Flat(string key,string name,string color,double scale=1){return new Series(name,color,r=>Series.Value(r,scale,key),false){ProcessKind=processKinds.TryGetValue(key,out string kind)?kind:null,LiveCpuKey=key=="cpu_temp_c"?key:null};}
 /// <summary>
 /// A per-device value from details[category][id][key], times scale.
 /// </summary>
-Series Device(string category,string id,string key,string name,string color,double scale=1){return new Series(name,color,r=>VMMonitor.Series.Value(r,scale,"details",category,id,key),true){ProcessKind=processKinds.TryGetValue(key,out string kind)?kind:null};}
+Series Device(string category,string id,string key,string name,string color,double scale=1){return new Series(name,color,r=>Series.Value(r,scale,"details",category,id,key),true){ProcessKind=processKinds.TryGetValue(key,out string kind)?kind:null};}
 /// <summary>
 /// A paging rate from details.paging, the object that also names the paging source.
 /// </summary>
-Series Series(string key,string name,string color){return new Series(name,color,r=>VMMonitor.Series.Value(r,1,"details","paging",key),true);}
+Series Paging(string key,string name,string color){return new Series(name,color,r=>Series.Value(r,1,"details","paging",key),true);}
 /// <summary>
 /// The load of one logical processor from details.cpu, NaN when the row has no value for it.
 /// </summary>
-static double CoreValue(Dictionary<string,object> row,int core){return VMMonitor.Series.Item(ArrayOf(Map(row,"details"),"cpu"),core);}
+static double CoreValue(Dictionary<string,object> row,int core){return Series.Item(ArrayOf(Map(row,"details"),"cpu"),core);}
 /// <summary>
 /// Binary units as in the rest of the app: 17179869184 gives "16 ГиБ"; a missing size gives "—".
 /// </summary>
