@@ -59,7 +59,7 @@ namespace VMMonitor
         // ── Shell ─────────────────────────────────────────────
         readonly Grid layout = new Grid();
         readonly StackPanel nav = new StackPanel();
-        readonly TextBlock location = Look.Label("Ожидание агента…", 12, "#A4A69C", false);
+        readonly TextBlock agentState = Look.Label("Ожидание агента…", 12, "#A4A69C", false);
         readonly TextBlock control = Look.Label("", 12, "#A4A69C", false);
         readonly TextBlock feedback = Look.Label("", 13, "#FFC38D", false);
         readonly Border feedbackBar = new Border { Padding = new Thickness(12, 8, 12, 8), Margin = new Thickness(0, 0, 0, 10), CornerRadius = new CornerRadius(5), BorderThickness = new Thickness(2, 0, 0, 0), BorderBrush = Look.Brush("#FFC38D"), Background = Look.Brush("#302820"), Visibility = Visibility.Collapsed };
@@ -308,7 +308,7 @@ namespace VMMonitor
                 // polling.
                 running = false;
                 Warn(ex.Message);
-                location.Text = "Агент остановлен";
+                agentState.Text = "Агент остановлен";
             }
         }
 
@@ -325,12 +325,12 @@ namespace VMMonitor
             layout.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
 
             var header = new DockPanel();
-            location.VerticalAlignment = VerticalAlignment.Center;
-            location.FontFamily = Aureolin.Mono;
+            agentState.VerticalAlignment = VerticalAlignment.Center;
+            agentState.FontFamily = Aureolin.Mono;
             // The caption is docked right and added before the wordmark, because a DockPanel's
             // last child fills the remaining space.
-            DockPanel.SetDock(location, Dock.Right);
-            header.Children.Add(location);
+            DockPanel.SetDock(agentState, Dock.Right);
+            header.Children.Add(agentState);
             header.Children.Add(Aureolin.Wordmark("VM monitoring"));
             var headerBar = new Border { Child = header, Padding = new Thickness(22, 14, 26, 14), Background = Look.Brush("#171816"), BorderBrush = Look.Brush("#333430"), BorderThickness = new Thickness(0, 0, 0, 1) };
             Grid.SetColumnSpan(headerBar, 2);
@@ -537,7 +537,7 @@ namespace VMMonitor
                 try { await RefreshStatus(trayOnly: !DashboardVisible); }
                 catch (Exception ex)
                 {
-                    location.Text = "Агент недоступен";
+                    agentState.Text = "Агент недоступен";
                     // The error is remembered so that RefreshStatus can clear this exact message
                     // after the next successful poll.
                     lastPollError = ex.Message;
@@ -588,7 +588,7 @@ namespace VMMonitor
             if (tab == 6) UpdateFileRecipients();
             SyncPowerTimer(current);
             AnnounceLocate(current);
-            location.Text = "Агент на связи   ·   " + DateTime.Now.ToString("HH:mm:ss");
+            agentState.Text = "Агент на связи   ·   " + DateTime.Now.ToString("HH:mm:ss");
             if (feedback.Text == lastPollError) Warn("");
             lastPollError = null;
 
