@@ -213,11 +213,11 @@ namespace VMMonitor
             readingFiles = false; fileCards.Clear();
             var commands = Column();
             Heading(commands, "Отправить на телефон"); noRecipient = Look.Label("Для передачи файлов привяжите телефон к этому компьютеру.", 14,
-                "#A4A69C", false); noRecipient.Margin = new Thickness(0, 8, 0, 0);
+                Look.Muted, false); noRecipient.Margin = new Thickness(0, 8, 0, 0);
             commands.Children.Add(noRecipient);
             var actions = Row();
             recipientName = Look.Label("", 14,
-                "#F2F1E9", false); recipientName.VerticalAlignment = VerticalAlignment.Center;
+                Look.Paper, false); recipientName.VerticalAlignment = VerticalAlignment.Center;
             recipientName.Margin = new Thickness(0, 0, 14, 6);
             // All three action buttons are always created; UpdateFileRecipients then decides from
             // status which are visible.
@@ -228,7 +228,7 @@ namespace VMMonitor
             actions.Children.Add(linkRecipient); actions.Children.Add(enableTransfers);
             commands.Children.Add(actions);
             var goal = Look.Label("Если нет прямой связи с телефоном по локальной сети, ПК сразу загружает файл на сервер. Копия хранится до трёх суток. Лимит временного хранилища — 25 ГиБ на привязанный ПК. После отказа или подтверждённого получения серверная копия удаляется.", 13,
-                "#A4A69C", false);
+                Look.Muted, false);
             goal.TextWrapping = TextWrapping.Wrap;
             goal.Margin = new Thickness(0, 6, 0, 0);
             commands.Children.Add(goal);
@@ -243,15 +243,15 @@ namespace VMMonitor
             DockPanel.SetDock(openInbox, Dock.Right);
             header.Children.Add(openInbox);
             var title = Look.Label("Передачи", 20,
-                "#F2F1E9", true);
+                Look.Paper, true);
             title.VerticalAlignment = VerticalAlignment.Center;
             header.Children.Add(title); page.Children.Add(header);
             fileError = Look.Label("", 13,
-                "#FFC38D", false);
+                Look.Gold, false);
             fileError.Margin = new Thickness(0, 0, 0, 8);
             fileError.Visibility = Visibility.Collapsed;
             page.Children.Add(fileError);
-            noTransfers = Look.Label("Загрузка списка передач…", 14, "#A4A69C", false);
+            noTransfers = Look.Label("Загрузка списка передач…", 14, Look.Muted, false);
             page.Children.Add(noTransfers);
             transferRows = Column(); page.Children.Add(transferRows);
             UpdateFileRecipients();
@@ -652,11 +652,11 @@ namespace VMMonitor
             folderAdd = Look.Button("Выбрать папку на ПК",
                 ChooseProtectedFolder, true);
             folderAdd.HorizontalAlignment = HorizontalAlignment.Left; add.Children.Add(folderAdd);
-            folderNotice = Look.Label("Получаем список…", 13, "#A4A69C", false);
+            folderNotice = Look.Label("Получаем список…", 13, Look.Muted, false);
             add.Children.Add(folderNotice); folderList = Column(); add.Children.Add(folderList);
             page.Children.Add(Look.Box(add, 20));
             var audit = Column(); Heading(audit, "Попытки изменить защищённые файлы");
-            folderAudit = Look.Label(FolderAuditStatus, 13, "#A4A69C", false);
+            folderAudit = Look.Label(FolderAuditStatus, 13, Look.Muted, false);
             audit.Children.Add(folderAudit);
             // The label copies FolderAuditStatus right after the poll starts; later changes show
             // up when RefreshFolderPage runs.
@@ -726,7 +726,7 @@ namespace VMMonitor
                 var card = Column(); Heading(card, path);
                 var detail = Data.L(row, "detail");
                 card.Children.Add(Look.Label(FolderStateLabel(state) + (detail.Length > 0 ? " · " + detail : ""), 13,
-                    "#A4A69C", false));
+                    Look.Muted, false));
                 // Each remove button captures its own row's path.
                 var button = Look.Button("Снять защиту", () => ChangeProtectedFolder("remove", path), false);
                 button.HorizontalAlignment = HorizontalAlignment.Left;

@@ -59,10 +59,10 @@ namespace VMMonitor
         // ── Shell ─────────────────────────────────────────────
         readonly Grid layout = new Grid();
         readonly StackPanel nav = new StackPanel();
-        readonly TextBlock agentState = Look.Label("Ожидание агента…", 12, "#A4A69C", false);
-        readonly TextBlock control = Look.Label("", 12, "#A4A69C", false);
-        readonly TextBlock feedback = Look.Label("", 13, "#FFC38D", false);
-        readonly Border feedbackBar = new Border { Padding = new Thickness(12, 8, 12, 8), Margin = new Thickness(0, 0, 0, 10), CornerRadius = new CornerRadius(5), BorderThickness = new Thickness(2, 0, 0, 0), BorderBrush = Look.Brush("#FFC38D"), Background = Look.Brush("#302820"), Visibility = Visibility.Collapsed };
+        readonly TextBlock agentState = Look.Label("Ожидание агента…", 12, Look.Muted, false);
+        readonly TextBlock control = Look.Label("", 12, Look.Muted, false);
+        readonly TextBlock feedback = Look.Label("", 13, Look.Gold, false);
+        readonly Border feedbackBar = new Border { Padding = new Thickness(12, 8, 12, 8), Margin = new Thickness(0, 0, 0, 10), CornerRadius = new CornerRadius(5), BorderThickness = new Thickness(2, 0, 0, 0), BorderBrush = Look.Brush(Look.Gold), Background = Look.Brush("#302820"), Visibility = Visibility.Collapsed };
         readonly ScrollViewer scroll = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
         readonly StackPanel page = new StackPanel();
         /// <summary>
@@ -135,7 +135,7 @@ namespace VMMonitor
 
         // ── Resource limits ───────────────────────────────────
         string resourceState = "";
-        readonly TextBlock limitIndicator = Look.Label("", 12, "#A4A69C", false);
+        readonly TextBlock limitIndicator = Look.Label("", 12, Look.Muted, false);
 
         // ── In-game overlay ───────────────────────────────────
         OverlaySettings overlaySettings = new OverlaySettings(100, 100, 0, 100, "classic");
@@ -185,9 +185,9 @@ namespace VMMonitor
             MinHeight = Math.Min(585, area.Height);
             WindowStartupLocation = WindowStartupLocation.CenterScreen;
             FontFamily = Aureolin.Sans;
-            Foreground = Look.Brush("#F2F1E9");
+            Foreground = Look.Brush(Look.Paper);
             UseLayoutRounding = true;
-            Background = Look.Brush("#101110");
+            Background = Look.Brush(Look.Base);
             Look.DarkFrame(this);
             // The close button hides the window instead of closing it. The close only goes through
             // once finished is set or the window is already hidden.
@@ -316,7 +316,7 @@ namespace VMMonitor
         void BuildShell()
         {
             Content = layout;
-            layout.Background = Look.Brush("#101110");
+            layout.Background = Look.Brush(Look.Base);
             // The layout has two rows: an auto-height header that spans both columns, and a body
             // split into a 184-pixel sidebar and a content area that takes the remaining width.
             layout.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
@@ -332,7 +332,7 @@ namespace VMMonitor
             DockPanel.SetDock(agentState, Dock.Right);
             header.Children.Add(agentState);
             header.Children.Add(Aureolin.Wordmark("VM monitoring"));
-            var headerBar = new Border { Child = header, Padding = new Thickness(22, 14, 26, 14), Background = Look.Brush("#171816"), BorderBrush = Look.Brush("#333430"), BorderThickness = new Thickness(0, 0, 0, 1) };
+            var headerBar = new Border { Child = header, Padding = new Thickness(22, 14, 26, 14), Background = Look.Brush(Aureolin.Surface), BorderBrush = Look.Brush(Aureolin.Line), BorderThickness = new Thickness(0, 0, 0, 1) };
             Grid.SetColumnSpan(headerBar, 2);
             layout.Children.Add(headerBar);
 
@@ -361,8 +361,8 @@ namespace VMMonitor
             foreach (int i in new[] { 0, 1, 6, 8, 9, 7, 4 }) nav.Children.Add(navButtons[i]);
 
             var footer = new StackPanel();
-            footer.Children.Add(Look.Label("Этот компьютер", 12, "#A4A69C", false));
-            var name = Look.Label(Data.L(hardware, "host", Environment.MachineName), 14, "#F2F1E9", true);
+            footer.Children.Add(Look.Label("Этот компьютер", 12, Look.Muted, false));
+            var name = Look.Label(Data.L(hardware, "host", Environment.MachineName), 14, Look.Paper, true);
             name.Margin = new Thickness(0, 4, 0, 0);
             footer.Children.Add(name);
             control.Margin = new Thickness(0, 8, 0, 0);
@@ -374,10 +374,10 @@ namespace VMMonitor
             withoutPhone.HorizontalAlignment = HorizontalAlignment.Left;
             withoutPhone.Visibility = pairIntro ? Visibility.Visible : Visibility.Collapsed;
             footer.Children.Add(withoutPhone);
-            var footerBar = new Border { Child = footer, Margin = new Thickness(18, 0, 18, 0), Padding = new Thickness(2, 14, 2, 20), BorderBrush = Look.Brush("#333430"), BorderThickness = new Thickness(0, 1, 0, 0) };
+            var footerBar = new Border { Child = footer, Margin = new Thickness(18, 0, 18, 0), Padding = new Thickness(2, 14, 2, 20), BorderBrush = Look.Brush(Aureolin.Line), BorderThickness = new Thickness(0, 1, 0, 0) };
             Grid.SetRow(footerBar, 1);
             sideGrid.Children.Add(footerBar);
-            var sideBar = new Border { Child = sideGrid, Background = Look.Brush("#151613"), BorderBrush = Look.Brush("#333430"), BorderThickness = new Thickness(0, 0, 1, 0) };
+            var sideBar = new Border { Child = sideGrid, Background = Look.Brush("#151613"), BorderBrush = Look.Brush(Aureolin.Line), BorderThickness = new Thickness(0, 0, 1, 0) };
             Grid.SetRow(sideBar, 1);
             layout.Children.Add(sideBar);
 
@@ -410,9 +410,9 @@ namespace VMMonitor
                 int visible = id == 2 || id == 3 || id == 5 ? 4 : id;
                 bool on = i == visible;
                 var b = navButtons[i];
-                b.Background = on ? Look.Brush("#292A20") : Brushes.Transparent;
-                b.BorderBrush = on ? Look.Brush("#595936") : Brushes.Transparent;
-                b.Foreground = Look.Brush(on ? "#FDEE00" : "#A4A69C");
+                b.Background = on ? Look.Brush(Aureolin.Selected) : Brushes.Transparent;
+                b.BorderBrush = on ? Look.Brush(Aureolin.SelectedEdge) : Brushes.Transparent;
+                b.Foreground = Look.Brush(on ? Look.Accent : Look.Muted);
                 AutomationProperties.SetItemStatus(b, on ? "Текущий раздел" : "");
             }
             // These sub-pages get a back button that returns to Settings.
@@ -422,14 +422,14 @@ namespace VMMonitor
                 back.HorizontalAlignment = HorizontalAlignment.Left;
                 page.Children.Add(back);
             }
-            var title = Look.Label(labels[id], 34, "#F2F1E9", true);
+            var title = Look.Label(labels[id], 34, Look.Paper, true);
             title.Margin = new Thickness(0, 0, 0, 16);
             // The Overview title shares its row with the relay caption, which RefreshStatus
             // updates later while tab 0 is open.
             if (id == 0)
             {
                 var head = new DockPanel();
-                relayState = Look.Label(RelayCaption(), 12, "#A4A69C", false);
+                relayState = Look.Label(RelayCaption(), 12, Look.Muted, false);
                 relayState.VerticalAlignment = VerticalAlignment.Center;
                 relayState.Margin = new Thickness(12, 0, 0, 12);
                 DockPanel.SetDock(relayState, Dock.Right);
@@ -484,8 +484,8 @@ namespace VMMonitor
         static WrapPanel Row() { return new WrapPanel { Margin = new Thickness(0, 8, 0, 0) }; }
         static void Heading(Panel p, string text, string detail = null)
         {
-            p.Children.Add(Look.Label(text, 19, "#F2F1E9", true));
-            if (detail != null) p.Children.Add(new TextBlock { Text = detail, FontSize = 13, Foreground = Look.Brush("#A4A69C"), Margin = new Thickness(0, 5, 0, 10) });
+            p.Children.Add(Look.Label(text, 19, Look.Paper, true));
+            if (detail != null) p.Children.Add(new TextBlock { Text = detail, FontSize = 13, Foreground = Look.Brush(Look.Muted), Margin = new Thickness(0, 5, 0, 10) });
         }
 
         internal async Task StopControl()
@@ -627,7 +627,7 @@ namespace VMMonitor
             bool enabled = Data.B(status, "control_enabled");
             string active = Data.L(status, "active_device", "");
             control.Text = enabled ? (active != "" ? "Управляет " + active : "Управление разрешено") : "Управление выключено";
-            control.Foreground = Look.Brush(enabled ? "#FFC38D" : "#A4A69C");
+            control.Foreground = Look.Brush(enabled ? Look.Gold : Look.Muted);
             RefreshTray(enabled, pendingRows.Count > 0);
             string revision = Data.L(status, "history_revision", "");
             // The first revision is only recorded. A later change clears the cached history and

@@ -100,10 +100,10 @@ void DrawHistory(){
     // Group 5 always rebuilds. Clearing metricPlots together with the children keeps only the
     // current plots receiving data.
     if(group==5||layout!=chartLayout){chartLayout=layout;metricPlots.Clear();chartCards.Children.Clear();switch(group){case 0:CpuCharts(cpu,cpuModel,cores);break;
-    case 1:AddChart(chartCards,MemoryModel(memory),Capacity(Data.N(memory,"total",double.NaN))+" · занятая память","%",Flat("ram_percent","Используется","#ABCEEB"));
+    case 1:AddChart(chartCards,MemoryModel(memory),Capacity(Data.N(memory,"total",double.NaN))+" · занятая память","%",Flat("ram_percent","Используется",Look.Blue));
     // A paging chart appears only for the two sources it has labels for.
     if(pagingSource=="windows_pages"||pagingSource=="linux_swap")PagingChart(pagingSource);
-    break;case 2:GpuCharts(devices,archive);break;case 3:DiskCharts(devices);break;case 4:AddChart(chartCards,networkKey,"Скорость входящего трафика","МиБ/с",Flat("net_down_bps","Приём","#FDEE00",MiB));AddChart(chartCards,networkKey,"Скорость исходящего трафика","МиБ/с",Flat("net_up_bps","Отправка","#ABCEEB",MiB));break;case 5:Characteristics();break;}}
+    break;case 2:GpuCharts(devices,archive);break;case 3:DiskCharts(devices);break;case 4:AddChart(chartCards,networkKey,"Скорость входящего трафика","МиБ/с",Flat("net_down_bps","Приём",Look.Accent,MiB));AddChart(chartCards,networkKey,"Скорость исходящего трафика","МиБ/с",Flat("net_up_bps","Отправка",Look.Blue,MiB));break;case 5:Characteristics();break;}}
     UpdateCpuChartSensorHint();
     // Runs whether or not a rebuild happened, so new history rows reach every registered plot.
     foreach(Plot plot in metricPlots)plot.Set(visible);PaintLiveCpu();
@@ -112,24 +112,24 @@ void DrawHistory(){
 /// Plots pages moved in and out per second, with wording chosen for the Linux or Windows source.
 /// </summary>
 void PagingChart(string source) {bool linux=source=="linux_swap";AddChart(chartCards,MemoryModel(Map(hardware,"ram")),linux?"Linux · обмен страницами со swap":"Windows · обмен страницами с диском, включая отображённые файлы","стр./с",
-    Paging("in_pages_s",linux?"Из swap в ОЗУ":"С диска в ОЗУ","#FDEE00"),Paging("out_pages_s",linux?"Из ОЗУ в swap":"Из ОЗУ на диск","#ABCEEB"));}
+    Paging("in_pages_s",linux?"Из swap в ОЗУ":"С диска в ОЗУ",Look.Accent),Paging("out_pages_s",linux?"Из ОЗУ в swap":"Из ОЗУ на диск",Look.Blue));}
 /// <summary>
 /// Returns the bottom source row so callers can put their own controls in it, as CpuCharts does.
 /// The plot's callback rewrites the reading text, the caption with the unit now shown, and the
 /// large value.
 /// </summary>
 DockPanel AddChart(Panel parent,string model,string metric,string unit,params Series[] series){var card=Column();var head=new DockPanel();
-    var value=Look.Label("—",30,"#F2F1E9",true);value.FontFamily=Aureolin.Mono;value.Margin=new Thickness(12,0,0,0);DockPanel.SetDock(value,Controls.Dock.Right);head.Children.Add(value);
-    var names=Column();names.Children.Add(Look.Label(metric,18,"#F2F1E9",true));var caption=Look.Label(model,13,"#A4A69C",false);caption.Margin=new Thickness(0,4,0,0);names.Children.Add(caption);
-    head.Children.Add(names);card.Children.Add(head);var reading=Look.Label("",12,"#A4A69C",false);reading.FontFamily=Aureolin.Mono;reading.VerticalAlignment=VerticalAlignment.Center;
+    var value=Look.Label("—",30,Look.Paper,true);value.FontFamily=Aureolin.Mono;value.Margin=new Thickness(12,0,0,0);DockPanel.SetDock(value,Controls.Dock.Right);head.Children.Add(value);
+    var names=Column();names.Children.Add(Look.Label(metric,18,Look.Paper,true));var caption=Look.Label(model,13,Look.Muted,false);caption.Margin=new Thickness(0,4,0,0);names.Children.Add(caption);
+    head.Children.Add(names);card.Children.Add(head);var reading=Look.Label("",12,Look.Muted,false);reading.FontFamily=Aureolin.Mono;reading.VerticalAlignment=VerticalAlignment.Center;
     var plot=new Plot(model+" · "+metric,unit,series,(text,shownUnit,primary)=>{reading.Text=text;caption.Text=model+"  ·  "+shownUnit;value.Text=primary;});
     // A legend is added only when more than one series shares the chart.
     if(series.Length>1){var legend=Row();foreach(var line in series){var label=Look.Label("━  "+line.Name,12,line.Color,false);label.Margin=new Thickness(0,0,18,0);legend.Children.Add(label);}card.Children.Add(legend);}
     // Only one full-screen view can be open at a time; a second double-click while expandedPlot is
     // set does nothing.
-    plot.PreviewMouseLeftButtonDown+=(s,e)=>{if(e.ClickCount!=2||expandedPlot!=null)return;e.Handled=true;var screen=new Window{Owner=this,Title=metric,WindowStyle=WindowStyle.None,WindowState=WindowState.Maximized,Background=Look.Brush("#101110"),ShowInTaskbar=false};
+    plot.PreviewMouseLeftButtonDown+=(s,e)=>{if(e.ClickCount!=2||expandedPlot!=null)return;e.Handled=true;var screen=new Window{Owner=this,Title=metric,WindowStyle=WindowStyle.None,WindowState=WindowState.Maximized,Background=Look.Brush(Look.Base),ShowInTaskbar=false};
         var panel=new DockPanel{Margin=new Thickness(24)};var close=Look.Filter("Свернуть",()=>screen.Close(),false);DockPanel.SetDock(close,Controls.Dock.Top);panel.Children.Add(close);
-        var fullScreenTitle=Look.Label(metric,20,"#F2F1E9",true);DockPanel.SetDock(fullScreenTitle,Controls.Dock.Top);panel.Children.Add(fullScreenTitle);
+        var fullScreenTitle=Look.Label(metric,20,Look.Paper,true);DockPanel.SetDock(fullScreenTitle,Controls.Dock.Top);panel.Children.Add(fullScreenTitle);
         // The expanded plot repeats DrawHistory's row filter so it opens with the same data. The
         // process list follows the first series' ProcessKind and is left out when HistoryProcesses
         // returns null.
@@ -138,7 +138,7 @@ DockPanel AddChart(Panel parent,string model,string metric,string unit,params Se
         // feeding the closed plot.
         screen.Content=panel;screen.PreviewKeyDown+=(_,k)=>{if(k.Key==Key.Escape)screen.Close();};screen.Closed+=(_,__)=>expandedPlot=null;screen.Show();};
     plot.Margin=new Thickness(0,8,0,6);card.Children.Add(plot);var components=HistoryProcesses(plot,series[0].ProcessKind);if(components!=null)card.Children.Add(components);
-    var sourceRow=new DockPanel();sourceRow.Children.Add(reading);card.Children.Add(new Border{Child=sourceRow,BorderThickness=new Thickness(0,1,0,0),BorderBrush=Look.Brush("#333430"),Padding=new Thickness(0,9,0,0)});parent.Children.Add(Look.Box(card,18));
+    var sourceRow=new DockPanel();sourceRow.Children.Add(reading);card.Children.Add(new Border{Child=sourceRow,BorderThickness=new Thickness(0,1,0,0),BorderBrush=Look.Brush(Aureolin.Line),Padding=new Thickness(0,9,0,0)});parent.Children.Add(Look.Box(card,18));
     // Registration is what makes DrawHistory push rows into this plot.
     metricPlots.Add(plot);return sourceRow;
 }
@@ -151,15 +151,15 @@ void CpuCharts(Dictionary<string,object> cpu,string model,int cores){var toolbar
     cores_button.IsEnabled=cores>0;if(showCores&&cores>8){var previous=Look.Button("←",()=>{corePage--;DrawHistory();});previous.IsEnabled=corePage>0;previous.ToolTip="Предыдущие процессоры";
         var next=Look.Button("→",()=>{corePage++;DrawHistory();});next.IsEnabled=(corePage+1)*8<cores;next.ToolTip="Следующие процессоры";toolbar.Children.Add(previous);
         // For corePage 2 with 20 cores the range reads "17–20 из 20".
-        var range=Look.Label((corePage*8+1)+"–"+Math.Min((corePage+1)*8,cores)+" из "+cores,13,"#F2F1E9",false);range.VerticalAlignment=VerticalAlignment.Center;range.Margin=new Thickness(0,0,8,6);toolbar.Children.Add(range);toolbar.Children.Add(next);}
-    string modelTitle=model+"  ·  "+CpuSpecs(cpu);var sourceRow=AddChart(chartCards,modelTitle,"Загрузка процессора","%",Flat("cpu_percent","Все потоки","#FDEE00"));
+        var range=Look.Label((corePage*8+1)+"–"+Math.Min((corePage+1)*8,cores)+" из "+cores,13,Look.Paper,false);range.VerticalAlignment=VerticalAlignment.Center;range.Margin=new Thickness(0,0,8,6);toolbar.Children.Add(range);toolbar.Children.Add(next);}
+    string modelTitle=model+"  ·  "+CpuSpecs(cpu);var sourceRow=AddChart(chartCards,modelTitle,"Загрузка процессора","%",Flat("cpu_percent","Все потоки",Look.Accent));
     // The toggle is inserted first and docked right in the load chart's source row. The toolbar is
     // added only when it holds paging controls.
     cores_button.Margin=new Thickness(10,0,0,0);DockPanel.SetDock(cores_button,Controls.Dock.Right);sourceRow.Children.Insert(0,cores_button);if(toolbar.Children.Count>0){toolbar.Margin=new Thickness(0,0,0,6);chartCards.Children.Add(toolbar);}
     // captured gives each series lambda its own core index. Without it, every lambda would read
     // the loop variable's final value.
-    if(showCores){var grid=new UniformGrid{Columns=2};for(int core=corePage*8;core<Math.Min(cores,(corePage+1)*8);core++){int captured=core;AddChart(grid,model,"Логический процессор "+(captured+1),"%",new Series("Загрузка","#FDEE00",r=>CoreValue(r,captured),true));}chartCards.Children.Add(grid);}
-    AddChart(chartCards,modelTitle+" · "+TemperatureLimit("cpu"),"Температура процессора","°C",Flat("cpu_temp_c","Процессор","#FFC38D"));
+    if(showCores){var grid=new UniformGrid{Columns=2};for(int core=corePage*8;core<Math.Min(cores,(corePage+1)*8);core++){int captured=core;AddChart(grid,model,"Логический процессор "+(captured+1),"%",new Series("Загрузка",Look.Accent,r=>CoreValue(r,captured),true));}chartCards.Children.Add(grid);}
+    AddChart(chartCards,modelTitle+" · "+TemperatureLimit("cpu"),"Температура процессора","°C",Flat("cpu_temp_c","Процессор",Look.Gold));
     AddCpuChartSensorHint();
 }
 /// <summary>
@@ -172,16 +172,16 @@ void ChooseDevices(Dictionary<string,string> devices,string selected,Action<stri
 /// only aggregate values.
 /// </summary>
 void GpuCharts(Dictionary<string,string> gpus,bool archive){if(archive)gpus[""]="Основная видеокарта · архив";
-    if(gpus.Count==0){chartCards.Children.Add(Look.Box(Look.Label("Данные видеокарт пока недоступны.",14,"#A4A69C",false),20));return;}
+    if(gpus.Count==0){chartCards.Children.Add(Look.Box(Look.Label("Данные видеокарт пока недоступны.",14,Look.Muted,false),20));return;}
     // Falls back to the first device when the stored selection is no longer present.
     string id=selectedGpu!=null&&gpus.ContainsKey(selectedGpu)?selectedGpu:gpus.Keys.First();ChooseDevices(gpus,id,key=>selectedGpu=key);string name=gpus[id];
     // The empty id draws the flat aggregate series, and its temperature limit is reported as
     // unknown.
-    if(id==""){AddChart(chartCards,name,"Загрузка","%",Flat("gpu_percent","GPU","#FDEE00"));AddChart(chartCards,name+" · Температурный предел неизвестен","Температура","°C",Flat("gpu_temp_c","GPU","#FFC38D"));return;}
+    if(id==""){AddChart(chartCards,name,"Загрузка","%",Flat("gpu_percent","GPU",Look.Accent));AddChart(chartCards,name+" · Температурный предел неизвестен","Температура","°C",Flat("gpu_temp_c","GPU",Look.Gold));return;}
     // The video memory size is added to the title only when mem_total is above zero.
     var gpu=Data.Rows(Map(hardware,"gpu"),"gpus").FirstOrDefault(g=>Data.L(g,"id","")==id);string memory=Data.N(gpu,"mem_total",double.NaN)>0?" · "+Capacity(Data.N(gpu,"mem_total",double.NaN)):"";
-    AddChart(chartCards,name,"Загрузка GPU и видеопамяти"+memory,"%",Device("gpus",id,"util_gpu","GPU","#FDEE00"),Device("gpus",id,"mem_percent","Видеопамять","#ABCEEB"));
-    AddChart(chartCards,name+" · "+TemperatureLimit("gpu",id),"Температура GPU","°C",Device("gpus",id,"temp_c","GPU","#FFC38D"));}
+    AddChart(chartCards,name,"Загрузка GPU и видеопамяти"+memory,"%",Device("gpus",id,"util_gpu","GPU",Look.Accent),Device("gpus",id,"mem_percent","Видеопамять",Look.Blue));
+    AddChart(chartCards,name+" · "+TemperatureLimit("gpu",id),"Температура GPU","°C",Device("gpus",id,"temp_c","GPU",Look.Gold));}
 /// <summary>
 /// A label joins model and id unless the model is just the id. The empty id stands for all disks,
 /// and with no disks it is the only key, so the aggregate view is shown.
@@ -190,10 +190,10 @@ void DiskCharts(Dictionary<string,string> disks){var labels=disks.ToDictionary(k
     string id=selectedDisk!=null&&labels.ContainsKey(selectedDisk)?selectedDisk:labels.Keys.First();ChooseDevices(labels,id,key=>selectedDisk=key);string name=labels[id];
     // The all-disks view uses the summed flat series plus overall storage use. Only single disks
     // get activity, temperature and latency charts.
-    if(id==""){AddChart(chartCards,name,"Скорость","МиБ/с",Flat("disk_read_bps","Чтение","#FDEE00",MiB),Flat("disk_write_bps","Запись","#ABCEEB",MiB));AddChart(chartCards,name,"Операции в секунду","IOPS",Flat("disk_read_iops","Чтение","#FDEE00"),Flat("disk_write_iops","Запись","#ABCEEB"));AddChart(chartCards,name,"Занятое пространство","%",Flat("storage_percent","Занято","#FFC38D"));return;}
-    AddChart(chartCards,name,"Активное время","%",Device("disks",id,"busy_percent","Активность","#FDEE00"));AddChart(chartCards,name,"Скорость","МиБ/с",Device("disks",id,"read_bps","Чтение","#FDEE00",MiB),Device("disks",id,"write_bps","Запись","#ABCEEB",MiB));
-    AddChart(chartCards,name,"Операции в секунду","IOPS",Device("disks",id,"read_iops","Чтение","#FDEE00"),Device("disks",id,"write_iops","Запись","#ABCEEB"));AddChart(chartCards,name,"Температура диска","°C",Device("disks",id,"temp_c","Датчик","#FFC38D"));
-    AddChart(chartCards,name,"Средняя задержка завершённых операций","мс",Device("disks",id,"read_latency_ms","Чтение","#FDEE00"),Device("disks",id,"write_latency_ms","Запись","#ABCEEB"));
+    if(id==""){AddChart(chartCards,name,"Скорость","МиБ/с",Flat("disk_read_bps","Чтение",Look.Accent,MiB),Flat("disk_write_bps","Запись",Look.Blue,MiB));AddChart(chartCards,name,"Операции в секунду","IOPS",Flat("disk_read_iops","Чтение",Look.Accent),Flat("disk_write_iops","Запись",Look.Blue));AddChart(chartCards,name,"Занятое пространство","%",Flat("storage_percent","Занято",Look.Gold));return;}
+    AddChart(chartCards,name,"Активное время","%",Device("disks",id,"busy_percent","Активность",Look.Accent));AddChart(chartCards,name,"Скорость","МиБ/с",Device("disks",id,"read_bps","Чтение",Look.Accent,MiB),Device("disks",id,"write_bps","Запись",Look.Blue,MiB));
+    AddChart(chartCards,name,"Операции в секунду","IOPS",Device("disks",id,"read_iops","Чтение",Look.Accent),Device("disks",id,"write_iops","Запись",Look.Blue));AddChart(chartCards,name,"Температура диска","°C",Device("disks",id,"temp_c","Датчик",Look.Gold));
+    AddChart(chartCards,name,"Средняя задержка завершённых операций","мс",Device("disks",id,"read_latency_ms","Чтение",Look.Accent),Device("disks",id,"write_latency_ms","Запись",Look.Blue));
 }
 /// <summary>
 /// Lists one heading per component: processor, memory and its modules, graphics cards, disks,
@@ -208,7 +208,7 @@ void Characteristics(){var card=Column();var cpu=Map(hardware,"cpu");Heading(car
 }
 void AddCpuSensorSettings(){var card=Column();
     Heading(card,"Температура процессора",null);
-    cpuSensorLabel=Look.Label(cpuSensorStatus,13,"#A4A69C",false);cpuSensorLabel.TextWrapping=TextWrapping.Wrap;card.Children.Add(cpuSensorLabel);
+    cpuSensorLabel=Look.Label(cpuSensorStatus,13,Look.Muted,false);cpuSensorLabel.TextWrapping=TextWrapping.Wrap;card.Children.Add(cpuSensorLabel);
     // The button stays disabled while the sensors are starting, so a second start can't be
     // requested.
     cpuSensorButton=AsyncButton(CpuSensorButtonText(),ToggleCpuSensors,false);cpuSensorButton.IsEnabled=!cpuSensorStarting;cpuSensorButton.HorizontalAlignment=HorizontalAlignment.Left;card.Children.Add(cpuSensorButton);
@@ -256,8 +256,8 @@ async Task ExplainCpuTemperature(){Dictionary<string,object> frame=null;string f
     // has it.
     if(Data.L(diagnostics,"status","")!="ok"&&!report.Contains(cpuSensorStatus))report.Add(cpuSensorStatus);
     string summary=string.Join(Environment.NewLine,report);
-    var content=Column();content.Margin=new Thickness(20);var description=Look.Label(summary,14,"#F2F1E9",false);description.TextWrapping=TextWrapping.Wrap;content.Children.Add(description);
-    var dialog=new Window{Owner=this,Title="Почему нет показаний?",Width=465,SizeToContent=SizeToContent.Height,WindowStartupLocation=WindowStartupLocation.CenterOwner,ResizeMode=ResizeMode.NoResize,Background=Look.Brush("#101110"),Content=content};
+    var content=Column();content.Margin=new Thickness(20);var description=Look.Label(summary,14,Look.Paper,false);description.TextWrapping=TextWrapping.Wrap;content.Children.Add(description);
+    var dialog=new Window{Owner=this,Title="Почему нет показаний?",Width=465,SizeToContent=SizeToContent.Height,WindowStartupLocation=WindowStartupLocation.CenterOwner,ResizeMode=ResizeMode.NoResize,Background=Look.Brush(Look.Base),Content=content};
     // If the clipboard is busy, the failure is shown inside the dialog instead of being thrown.
     // The dialog is modal.
     var buttons=Row();var copy=Look.Button("Скопировать диагностику",()=>{try{Clipboard.SetText(summary);}catch(ExternalException){description.Text=summary+"\nБуфер обмена занят. Повторите копирование.";}});buttons.Children.Add(copy);buttons.Children.Add(Look.Button("Закрыть",()=>dialog.Close()));content.Children.Add(buttons);dialog.ShowDialog();
@@ -270,7 +270,7 @@ async Task ExplainCpuTemperature(){Dictionary<string,object> frame=null;string f
 void Overview(){var chips=Column();page.Children.Add(chips);var caption=Row();Action draw=null;
     draw=()=>{chips.Children.Clear();var periods=Row();foreach(var item in ranges){string key=item.Key;periods.Children.Add(Look.Filter(item.Value,()=>{if(range==key)return;range=key;history.Clear();nextHistory=DateTime.MinValue;draw();DrawHistory();},range==key));}chips.Children.Add(periods);
         var groups=Row();for(int i=0;i<groupNames.Length;i++){int id=i;groups.Children.Add(Look.Filter(groupNames[i],()=>{group=id;draw();DrawHistory();},group==id));}chips.Children.Add(groups);};draw();
-    graphPeriod=Look.Label("",12,"#A4A69C",false);graphPeriod.FontFamily=Aureolin.Mono;caption.Children.Add(graphPeriod);caption.Margin=new Thickness(0,4,0,10);page.Children.Add(caption);chartCards=Column();chartLayout=null;page.Children.Add(chartCards);DrawHistory();}
+    graphPeriod=Look.Label("",12,Look.Muted,false);graphPeriod.FontFamily=Aureolin.Mono;caption.Children.Add(graphPeriod);caption.Margin=new Thickness(0,4,0,10);page.Children.Add(caption);chartCards=Column();chartLayout=null;page.Children.Add(chartCards);DrawHistory();}
 /// <summary>
 /// A top-level history value such as cpu_percent, times scale; missing values read as NaN.
 /// </summary>
@@ -312,7 +312,7 @@ string TemperatureLimit(string component,string id=null){double limit=Data.Rows(
 /// Adds under the temperature chart the reader state and, outside the fixture edition, the button
 /// that starts or stops the reader.
 /// </summary>
-void AddCpuChartSensorHint(){var row=Row();cpuChartHint=Look.Label("",13,"#A4A69C",false);cpuChartHint.TextWrapping=TextWrapping.Wrap;cpuChartHint.VerticalAlignment=VerticalAlignment.Center;cpuChartHint.Margin=new Thickness(0,0,12,6);row.Children.Add(cpuChartHint);
+void AddCpuChartSensorHint(){var row=Row();cpuChartHint=Look.Label("",13,Look.Muted,false);cpuChartHint.TextWrapping=TextWrapping.Wrap;cpuChartHint.VerticalAlignment=VerticalAlignment.Center;cpuChartHint.Margin=new Thickness(0,0,12,6);row.Children.Add(cpuChartHint);
     cpuChartButton=Edition.IsFixture?null:AsyncButton(CpuSensorButtonText(),ToggleCpuSensors,false);if(cpuChartButton!=null)row.Children.Add(cpuChartButton);chartCards.Children.Add(row);UpdateCpuChartSensorHint();}
 /// <summary>
 /// The hint shows only while no history row holds a CPU temperature, so the local reader is the
