@@ -76,7 +76,7 @@ namespace VMMonitor {
             // The channel is opened before the helper is launched, so it is already waiting when
             // the helper connects.
             using (var channel = Dashboard.ZapretChannel(user)) {
-                if (!Zapret.WorkerTask.TryRun(companion, "VMMonitor", user, true)) return;
+                if (!Zapret.WorkerTask.TryRun(companion, Edition.Key, user, true)) return;
                 // The helper must connect within 15 s; after the command byte it must answer
                 // within 10 s with a line containing the confirmation text, and a timeout, a
                 // closed stream or any other reply throws.
