@@ -25,7 +25,7 @@ namespace VMMonitor;
 internal sealed partial class Dashboard : Window
 {
     // ── Support and settings ──────────────────────────────
-    Process helpdeskWindow;
+    Process helpdeskProcess;
     StackPanel messages;
     bool loadingMessages;
     Button startToggle;
@@ -269,10 +269,10 @@ internal sealed partial class Dashboard : Window
         string path = Data.L(current, "history_path", "Ожидание агента…");
         var state = Map(current, "history_recording");
         if (state == null) return path;
-        string short_ = Data.L(state, "state");
-        string summary = short_ == "ok" ? "История записывается."
-            : short_ == "error" ? "Не удалось записать историю. Агент повторит попытку."
-            : short_ == "disabled" ? "Запись истории отключена." : "Ожидание первой записи.";
+        string stateCode = Data.L(state, "state");
+        string summary = stateCode == "ok" ? "История записывается."
+            : stateCode == "error" ? "Не удалось записать историю. Агент повторит попытку."
+            : stateCode == "disabled" ? "Запись истории отключена." : "Ожидание первой записи.";
         double last = Data.N(state, "last_saved_at", double.NaN);
         // The NaN default fails both tests, so a missing time is skipped. 253402300799 is the
         // largest second that DateTimeOffset.FromUnixTimeSeconds accepts, so larger values are
@@ -352,18 +352,18 @@ internal sealed partial class Dashboard : Window
     {
         try
         {
-            if (helpdeskWindow != null && !helpdeskWindow.HasExited)
+            if (helpdeskProcess != null && !helpdeskProcess.HasExited)
             {
-                helpdeskWindow.Refresh();
-                var hwnd = helpdeskWindow.MainWindowHandle;
+                helpdeskProcess.Refresh();
+                var hwnd = helpdeskProcess.MainWindowHandle;
                 // ShowWindowAsync is called only when IsIconic reports the window minimized.
                 if (IsIconic(hwnd)) ShowWindowAsync(hwnd, 9);
                 SetForegroundWindow(hwnd);
             }
             else
             {
-                helpdeskWindow?.Dispose();
-                helpdeskWindow = Process.Start(new ProcessStartInfo(path)
+                helpdeskProcess?.Dispose();
+                helpdeskProcess = Process.Start(new ProcessStartInfo(path)
                 {
                     UseShellExecute = false,
                     WorkingDirectory = Path.GetDirectoryName(path),
