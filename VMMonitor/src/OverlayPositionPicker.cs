@@ -626,10 +626,10 @@ namespace VMMonitor
                     var line = new StreamGeometry();
                     var area = new StreamGeometry();
                     using (var edge = line.Open())
-                    using (var base_ = area.Open())
+                    using (var areaContext = area.Open())
                     {
                         edge.BeginFigure(first, false, false);
-                        base_.BeginFigure(first, true, true);
+                        areaContext.BeginFigure(first, true, true);
                         while (index < samples.Length && samples[index] != null)
                         {
                             Point point = location(index++);
@@ -639,13 +639,13 @@ namespace VMMonitor
                             var control = new Point(middle, last.Y);
                             var nextControl = new Point(middle, point.Y);
                             edge.BezierTo(control, nextControl, point, true, true);
-                            base_.BezierTo(control, nextControl, point, true, true);
+                            areaContext.BezierTo(control, nextControl, point, true, true);
                             last = point;
                         }
                         // Closes the area down to y 18 under the segment, where the gradient fades
                         // out.
-                        base_.LineTo(new Point(last.X, 18), false, false);
-                        base_.LineTo(new Point(first.X, 18), false, false);
+                        areaContext.LineTo(new Point(last.X, 18), false, false);
+                        areaContext.LineTo(new Point(first.X, 18), false, false);
                     }
                     context.DrawGeometry(fill, null, area);
                     context.DrawGeometry(null, pen, line);
