@@ -791,7 +791,7 @@ namespace VMMonitor {
             StackPanel panel = Column();
             Heading(panel, "Программы и видеокарты",
                 "Лимиты CPU и памяти действуют на экземпляры программ, которые вы запустили через VM Monitor. Мощность GPU задаётся для всей видеокарты.");
-            resourcesStamp = Look.Label("", 12, "#A4A69C", false);
+            resourcesStamp = Look.Label("", 12, Look.Muted, false);
             panel.Children.Add(resourcesStamp);
             WrapPanel actions = Row();
             actions.Children.Add(AsyncButton("Обновить", () => FetchLimits(true), false));
@@ -848,7 +848,7 @@ namespace VMMonitor {
         private static TextBox NumberInput(Panel parent, string caption, string value) {
             StackPanel field = Column();
             field.Margin = new System.Windows.Thickness(0, 0, 12, 8);
-            field.Children.Add(Look.Label(caption, 13, "#A4A69C", false));
+            field.Children.Add(Look.Label(caption, 13, Look.Muted, false));
             TextBox box = new TextBox {
                 Text = value, Width = 110, MaxLength = 6, Margin = new System.Windows.Thickness(0, 4, 0, 0)
             };

@@ -77,7 +77,7 @@ internal sealed partial class Dashboard : Window
                 (Data.N(t, "cpu", 0) > 0 ? 1 : 0) + (Data.N(t, "ram", 0) > 0 ? 1 : 0)) +
                 Data.Rows(resources, "gpus").Count(g => Data.B(g, "restoration_pending"));
             limitIndicator.Text = activeLimitCount == 0 ? "Ограничения сняты" : "Активных ограничений: " + activeLimitCount;
-            limitIndicator.Foreground = Look.Brush(activeLimitCount == 0 ? "#A4A69C" : "#FFC38D");
+            limitIndicator.Foreground = Look.Brush(activeLimitCount == 0 ? Look.Muted : Look.Gold);
             RefreshTray();
             if (tab == 5)
             {
@@ -128,7 +128,7 @@ internal sealed partial class Dashboard : Window
         Heading(card, "Запущенные под контролем программы");
         var workloads = Data.Rows(resources, "targets");
         if (workloads.Count == 0)
-            card.Children.Add(Look.Label("Список пуст", 14, "#A4A69C", false));
+            card.Children.Add(Look.Label("Список пуст", 14, Look.Muted, false));
         foreach (var row in workloads)
         {
             // id and name are per-iteration locals, so the button lambdas below act on their own
@@ -174,7 +174,7 @@ internal sealed partial class Dashboard : Window
             "Лимит действует на все программы, использующие адаптер. NVIDIA задаёт мощность в ваттах, AMD ADLX — смещение в процентах от штатного уровня.");
         var devices = Data.Rows(resources, "gpus");
         if (devices.Count == 0)
-            gpus.Children.Add(Look.Label("Совместимые видеокарты не обнаружены", 14, "#A4A69C", false));
+            gpus.Children.Add(Look.Label("Совместимые видеокарты не обнаружены", 14, Look.Muted, false));
         foreach (var gpu in devices) GpuControls(gpus, gpu);
         gpuRows.Children.Add(Look.Box(gpus));
     }
@@ -221,12 +221,12 @@ internal sealed partial class Dashboard : Window
         {
             string reason = Data.L(gpu, "reason", "");
             panel.Children.Add(Look.Label(string.IsNullOrEmpty(reason) ? "Сохранено исходное значение для восстановления." :
-                "Требуется восстановление. " + reason, 13, "#FFC38D", false));
+                "Требуется восстановление. " + reason, 13, Look.Gold, false));
         }
         var fields = Row();
         var cap = NumberInput(fields, percent ? "Смещение, %" : "Мощность, Вт", current.ToString());
         panel.Children.Add(fields);
-        var allow = new CheckBox { Foreground = Look.Brush("#A4A69C"),
+        var allow = new CheckBox { Foreground = Look.Brush(Look.Muted),
             Content = "Разрешить разовый запрос Windows UAC для подписанного nvidia-smi",
             Margin = new Thickness(0, 4, 0, 8) };
         // The UAC checkbox is created in both modes but only added in watt mode. In percent mode
@@ -293,7 +293,7 @@ internal sealed partial class Dashboard : Window
         panel.MaxWidth = 750;
         panel.Margin = new Thickness(36, 38, 36, 30);
         panel.Children.Add(Aureolin.Wordmark("VM monitoring"));
-        var title = Look.Label("Добро пожаловать", 38, "#F2F1E9", true);
+        var title = Look.Label("Добро пожаловать", 38, Look.Paper, true);
         title.Margin = new Thickness(0, 24, 0, 20);
         panel.Children.Add(title);
         var doc = Column();
@@ -304,9 +304,9 @@ internal sealed partial class Dashboard : Window
             "На ПК сохраняются измерения загрузки, температуры, дисковых и сетевых скоростей, имя ПК, привязки и журнал действий. Для связи с телефонами сервер relay.example получает идентификатор ПК, имя, локальный адрес и порт, данные сетевого адаптера для пробуждения по локальной сети, отпечаток сертификата и диагностические показатели. Администраторы могут просматривать диагностические графики. Минутные диагностические измерения хранятся на сервере 30 дней. Привязанный телефон может получить сведения о выбранных владельцем программах, установленных лимитах и видеокартах. При подключении из внешней сети запросы телефона и ответы ПК проходят через сервер. Переписка со службой поддержки хранится на сервере 90 дней. Ключи доступа используются для проверки устройств. При привязке реле по публичному сетевому адресу определяет примерный регион выхода телефона в интернет и показывает его на телефоне и ПК. При VPN может отображаться регион его сервера. К ПК можно привязать один телефон одновременно, а без отметки «Запомнить устройство» доступ действует до одного часа. Индекс дисков хранится на ПК. При подключении через сервер запрошенные телефоном имена, размеры файлов и папок и команды управления ими проходят через этот сервер. При обмене через реле через него проходят имена и содержимое передаваемых файлов. Если нет подтверждённой локальной связи с телефоном, сервер временно хранит имя и содержимое выбранного на ПК файла для привязанного телефона. На привязанный ПК доступно до 25 ГиБ временного хранилища. После отказа, подтверждения получения с проверкой SHA-256 или по истечении трёх суток с постановки файла в очередь серверная копия удаляется. На телефоне кэш графиков очищается каждые три дня. Удаление истории доступно на ПК и привязанном телефоне. Запросы по данным и конфиденциальности принимает встроенная поддержка.");
         panel.Children.Add(Look.Box(doc));
         var accept = new CheckBox { Content = "Принимаю пользовательское соглашение и политику конфиденциальности",
-            FontSize = 15, Foreground = Look.Brush("#F2F1E9"), Margin = new Thickness(0, 0, 0, 16) };
+            FontSize = 15, Foreground = Look.Brush(Look.Paper), Margin = new Thickness(0, 0, 0, 16) };
         var autoStart = new CheckBox { Content = "Запускать VM Monitor при входе в Windows",
-            IsChecked = true, FontSize = 15, Foreground = Look.Brush("#F2F1E9"), Margin = new Thickness(0, 0, 0, 12) };
+            IsChecked = true, FontSize = 15, Foreground = Look.Brush(Look.Paper), Margin = new Thickness(0, 0, 0, 12) };
         // The autostart box is placed above the acceptance box and starts checked.
         panel.Children.Add(autoStart);
         panel.Children.Add(accept);
@@ -437,7 +437,7 @@ internal sealed partial class Dashboard : Window
             var rows = Data.Rows(resource, "messages");
             if (rows.Count == 0)
             {
-                messages.Children.Add(Look.Label("Сообщений пока нет", 14, "#A4A69C", false));
+                messages.Children.Add(Look.Label("Сообщений пока нет", 14, Look.Muted, false));
                 return;
             }
             foreach (var message in rows.OrderByDescending(m => Data.N(m, "created_at")))
@@ -446,8 +446,8 @@ internal sealed partial class Dashboard : Window
                 string sender = Data.L(message, "sender") == "support" ? "Поддержка" : "Вы";
                 // Each created_at value is used both for sorting and, through Data.LocalTime, for
                 // the day-month and time label.
-                box.Children.Add(Look.Label(sender + "   ·   " + Data.LocalTime(Data.N(message, "created_at")).ToString("dd.MM HH:mm"), 12, "#FDEE00", false));
-                box.Children.Add(Look.Label(Data.L(message, "text"), 15, "#F2F1E9", false));
+                box.Children.Add(Look.Label(sender + "   ·   " + Data.LocalTime(Data.N(message, "created_at")).ToString("dd.MM HH:mm"), 12, Look.Accent, false));
+                box.Children.Add(Look.Label(Data.L(message, "text"), 15, Look.Paper, false));
                 messages.Children.Add(Look.Box(box, 15));
             }
         }
@@ -463,7 +463,7 @@ internal sealed partial class Dashboard : Window
         overlayPicker = new OverlayPositionPicker(EditOverlay);
         overlayPicker.Sync(overlaySettings, overlayMonitors);
         card.Children.Add(overlayPicker);
-        scanText = Look.Label("", 13, "#F2F1E9", false);
+        scanText = Look.Label("", 13, Look.Paper, false);
         scanText.TextWrapping = TextWrapping.Wrap;
         scanProgress = ScanBar();
         card.Children.Add(scanText);
@@ -473,7 +473,7 @@ internal sealed partial class Dashboard : Window
         {
             Content = "Предупреждать о нагреве CPU и GPU в полноэкранном режиме",
             IsChecked = gameHeatEnabled,
-            Foreground = Look.Brush("#F2F1E9"),
+            Foreground = Look.Brush(Look.Paper),
             Margin = new Thickness(0, 12, 0, 4)
         };
         gameHeat.Click += (s, e) =>
@@ -496,14 +496,14 @@ internal sealed partial class Dashboard : Window
             }
         };
         card.Children.Add(gameHeat);
-        var heatNote = Look.Label("Предупреждение о нагреве появляется за 15 °C до предела датчика в оконном режиме и за 5 °C в полноэкранном.", 13, "#A4A69C", false);
+        var heatNote = Look.Label("Предупреждение о нагреве появляется за 15 °C до предела датчика в оконном режиме и за 5 °C в полноэкранном.", 13, Look.Muted, false);
         heatNote.TextWrapping = TextWrapping.Wrap;
         card.Children.Add(heatNote);
         var button = Look.Button("Проверить критическую температуру", PreviewCriticalTemperature);
         button.HorizontalAlignment = HorizontalAlignment.Left;
         button.Margin = new Thickness(0, 12, 0, 4);
         card.Children.Add(button);
-        var note = Look.Label("На 6 секунд появится пример с мигающей температурой и тихим звуком.", 13, "#A4A69C", false);
+        var note = Look.Label("На 6 секунд появится пример с мигающей температурой и тихим звуком.", 13, Look.Muted, false);
         note.TextWrapping = TextWrapping.Wrap;
         card.Children.Add(note);
         page.Children.Add(Look.Box(card));
@@ -519,7 +519,7 @@ internal sealed partial class Dashboard : Window
         var display = Column();
         Heading(display, "Отображение графиков");
         var skipEmpty = new CheckBox { Content = "Игнорировать пустые интервалы",
-            IsChecked = Data.SkipEmptyGraphs, Foreground = Look.Brush("#F2F1E9"),
+            IsChecked = Data.SkipEmptyGraphs, Foreground = Look.Brush(Look.Paper),
             FontSize = 15, Margin = new Thickness(0, 8, 0, 6) };
         // Setting IsChecked from code raises Checked or Unchecked again. This flag stops that
         // revert from writing the setting a second time.
@@ -545,7 +545,7 @@ internal sealed partial class Dashboard : Window
         skipEmpty.Checked += toggleEmpty;
         skipEmpty.Unchecked += toggleEmpty;
         display.Children.Add(skipEmpty);
-        display.Children.Add(Look.Label("Соединять точки за время работы ПК по измерениям с загрузкой памяти выше 0 %.", 13, "#A4A69C", false));
+        display.Children.Add(Look.Label("Соединять точки за время работы ПК по измерениям с загрузкой памяти выше 0 %.", 13, Look.Muted, false));
         page.Children.Add(Look.Box(display));
 
         var control = Column();
@@ -594,7 +594,7 @@ internal sealed partial class Dashboard : Window
         var data = Column();
         Heading(data, "Хранилище графиков", "Обновления программы сохраняют историю. Очистка удаляет измерения и историю графиков из рабочей базы.");
         // The text reflects the status map as it was when the page was built.
-        archivePath = Look.Label(ArchiveDescription(status), 13, "#ABCEEB", false);
+        archivePath = Look.Label(ArchiveDescription(status), 13, Look.Blue, false);
         archivePath.TextWrapping = TextWrapping.Wrap;
         data.Children.Add(archivePath);
         var clear = AsyncButton("Очистить историю…", async () =>
@@ -617,7 +617,7 @@ internal sealed partial class Dashboard : Window
 
         var updates = Column();
         Heading(updates, "Обновления", "Установлена версия " + Data.Version + ". Новые версии устанавливаются автоматически при запуске. Без интернета можно продолжать пользоваться программой.");
-        updateLabel = Look.Label(updateStatus, 13, "#FDEE00", false);
+        updateLabel = Look.Label(updateStatus, 13, Look.Accent, false);
         updates.Children.Add(updateLabel);
         var actionsPanel = Row();
         actionsPanel.Children.Add(AsyncButton("Проверить обновления", () => CheckUpdate()));

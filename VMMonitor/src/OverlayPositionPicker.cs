@@ -39,7 +39,7 @@ namespace VMMonitor
         private readonly Canvas preview = new Canvas
         {
             ClipToBounds = true,
-            Background = Look.Brush("#101110"),
+            Background = Look.Brush(Look.Base),
             Cursor = Cursors.Cross
         };
         private readonly Border marker = new Border
@@ -53,8 +53,8 @@ namespace VMMonitor
         private readonly Slider horizontal = Axis("Положение по горизонтали", 0);
         private readonly Slider vertical = Axis("Положение по вертикали", 0);
         private readonly Slider opacity = Axis("Непрозрачность таймера", 15);
-        private readonly TextBlock coordinates = Look.Label("", 13, "#F2F1E9");
-        private readonly TextBlock opacityLabel = Look.Label("", 12, "#A4A69C");
+        private readonly TextBlock coordinates = Look.Label("", 13, Look.Paper);
+        private readonly TextBlock opacityLabel = Look.Label("", 12, Look.Muted);
         /// <summary>
         /// Commits a change 320 ms after the last edit made without the pointer held, so keyboard
         /// steps coalesce into one final report; Edited restarts it and Complete stops it.
@@ -122,9 +122,9 @@ namespace VMMonitor
             Children.Add(frame);
             Children.Add(Look.Button("Переместить оверлей и таймер на экране", PositionOnDisplay, true));
             var controls = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
-            controls.Children.Add(Look.Label("По горизонтали", 12, "#A4A69C"));
+            controls.Children.Add(Look.Label("По горизонтали", 12, Look.Muted));
             controls.Children.Add(horizontal);
-            controls.Children.Add(Look.Label("По вертикали", 12, "#A4A69C"));
+            controls.Children.Add(Look.Label("По вертикали", 12, Look.Muted));
             controls.Children.Add(vertical);
             controls.Children.Add(coordinates);
             Children.Add(controls);
@@ -138,10 +138,10 @@ namespace VMMonitor
                 anchors.Children.Add(button);
             }
             Children.Add(anchors);
-            Children.Add(Look.Label("Строки оверлея · перетащите за ⠿", 13, "#F2F1E9"));
+            Children.Add(Look.Label("Строки оверлея · перетащите за ⠿", 13, Look.Paper));
             Children.Add(rows);
             DrawRows();
-            Children.Add(Look.Label("Тема таймера", 12, "#A4A69C"));
+            Children.Add(Look.Label("Тема таймера", 12, Look.Muted));
             Children.Add(theme);
             Children.Add(opacityLabel);
             Children.Add(opacity);
@@ -231,7 +231,7 @@ namespace VMMonitor
             return new CheckBox
             {
                 Content = title,
-                Foreground = Look.Brush("#F2F1E9"),
+                Foreground = Look.Brush(Look.Paper),
                 Margin = new Thickness(0, 4, 0, 4)
             };
         }
@@ -285,7 +285,7 @@ namespace VMMonitor
                     Edited();
                     Complete();
                 };
-                var grip = Look.Label("⠿", 19, "#A4A69C");
+                var grip = Look.Label("⠿", 19, Look.Muted);
                 grip.Width = 30;
                 grip.Cursor = Cursors.SizeAll;
                 // Starts a drag while the button is held; DoDragDrop does not return until the
