@@ -1230,7 +1230,7 @@ namespace VMMonitor
                     // The window grows 160 DIPs on each side so the pieces can fly outside the
                     // card; the HWND moves by the same amount in pixels so the card stays in
                     // place.
-                    int margin = 160;
+                    int margin = OverlayBreakup.MarginSpace;
                     Content = breakup;
                     Width += margin * 2;
                     Height += margin * 2;
