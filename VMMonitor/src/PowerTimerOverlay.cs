@@ -70,7 +70,7 @@ namespace VMMonitor
         private static readonly Color ImminentRed = Color.FromRgb(255, 66, 73);
         private static readonly Color ImminentDarkRed = Color.FromRgb(202, 48, 59);
         /// <summary>
-        /// Frozen, so a single instance can be shared by every panel label.
+        /// Frozen, so a single instance can be shared by every panel label, the countdown and the icon.
         /// </summary>
         private static readonly DropShadowEffect TextShadow = MakeShadow();
 
@@ -305,10 +305,8 @@ namespace VMMonitor
             foregroundEvent = delegate { RaiseAboveForeground(); };
 
             icon.VerticalAlignment = VerticalAlignment.Center; icon.Margin = new Thickness(0, 0, 10, 0);
-            // Frozen shadow shared by the countdown and the icon.
-            var shadow = new DropShadowEffect { Color = Colors.Black, Opacity = 1, ShadowDepth = 1, BlurRadius = 3 };
-            shadow.Freeze();
-            countdown.Effect = icon.Effect = (Effect)shadow;
+            // The countdown and the icon share the frozen TextShadow.
+            countdown.Effect = icon.Effect = TextShadow;
             DockPanel.SetDock(icon, Dock.Left); timerLine.Children.Add(icon);
             StackPanel text = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
             caption.Margin = new Thickness(0, 0, 0, 3); text.Children.Add(caption);
