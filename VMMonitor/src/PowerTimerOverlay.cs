@@ -893,7 +893,7 @@ namespace VMMonitor
                         foreach (var item in state["zapret_rows"] as Dictionary<string, object>)
                         {
                             string text = Convert.ToString(item.Value);
-                            string results = item.Key.Replace("general (", "").TrimEnd(')');
+                            string strategy = item.Key.Replace("general (", "").TrimEnd(')');
                             bool waiting = text == "ожидает";
                             bool checking = text == "проверяем";
                             // Status colours for waiting, checking, a 'yes' prefix, a 'partially'
@@ -902,7 +902,7 @@ namespace VMMonitor
                                 checking ? "#ABCEEB" :
                                 text.StartsWith("да") ? "#FDEE00" :
                                 text.StartsWith("частично") ? "#FFC38D" : "#FFA89A";
-                            var resultLine = Look.Label(results + "   " + text, 10, tone, checking);
+                            var resultLine = Look.Label(strategy + "   " + text, 10, tone, checking);
                             resultLine.TextWrapping = TextWrapping.Wrap;
                             resultLine.Margin = new Thickness(0, 2, 5, 0);
                             resultsGrid.Children.Add(resultLine);
