@@ -419,13 +419,13 @@ namespace VMMonitor
                 double centre = MarginSpace + surface.ActualHeight / 2, ratio = index / (pieces.Length - 1.0) * 2 - 1;
                 // Outer strips fly further sideways and rise less. Example: with x = 50 and y = 0,
                 // the first strip moves left at 125 units/s and upward at 100.
-                double left_ = 125 * ratio + (50 - x) * 1.1, up = -145 - y * 0.65 + Math.Abs(ratio) * 45;
+                double sideways = 125 * ratio + (50 - x) * 1.1, up = -145 - y * 0.65 + Math.Abs(ratio) * 45;
                 // Neighbouring strips spin in opposite directions. Giving the two ends different
                 // vertical speeds is what starts the rotation.
                 double spin = (index % 2 == 0 ? 1 : -1) * (2.5 + Math.Abs(ratio) * 2);
                 var crop = new CroppedBitmap(surfaceBitmap, new Int32Rect(sourceLeft, 0, sourceRight - sourceLeft, sourceHeight));
                 crop.Freeze();
-                pieces[index] = new Limb { A = new Joint(left, centre, left_, up - spin * width / 2), B = new Joint(left + width, centre, left_, up + spin * width / 2), Width = width, Height = sourceHeight / scale.DpiScaleY, Image = crop };
+                pieces[index] = new Limb { A = new Joint(left, centre, sideways, up - spin * width / 2), B = new Joint(left + width, centre, sideways, up + spin * width / 2), Width = width, Height = sourceHeight / scale.DpiScaleY, Image = crop };
             }
             frames.Tick += Tick;
         }
