@@ -670,8 +670,8 @@ namespace VMMonitor
             // Detail needs both the caller's flag and the state's expanded flag.
             detail = detail && state != null && Data.B(state, "expanded");
             // Any thermal alarm keeps the panel on screen, so no collapse fade is played.
-            bool expanded = Data.Rows(state, "rows").Any(row => ThermalAlarm.Severity(row) > 0);
-            if (wasDetailed && !detail && state != null && !expanded &&
+            bool alarm = Data.Rows(state, "rows").Any(row => ThermalAlarm.Severity(row) > 0);
+            if (wasDetailed && !detail && state != null && !alarm &&
                 !Data.B(state, "game_warning") && IsVisible && SystemParameters.ClientAreaAnimation)
             {
                 bool wasFading = afterFade != null;
@@ -714,12 +714,12 @@ namespace VMMonitor
             var rows = Data.Rows(state, "rows");
             // Worst severity over all rows, or 0 when there are none.
             int severity = rows.Select(ThermalAlarm.Severity).DefaultIfEmpty(0).Max();
-            bool expanded = severity > 0;
+            bool alarm = severity > 0;
             // A new alarm or a newly opened detail panel stops any window fade so the card is
             // fully opaque at once.
-            if (expanded && !hasThermal || detail && !wasDetailed)
+            if (alarm && !hasThermal || detail && !wasDetailed)
                 if (IsVisible) BeginAnimation(OpacityProperty, null);
-            hasThermal = expanded;
+            hasThermal = alarm;
             hasImminent = severity == 2;
             SetThermalBlink(hasImminent && SystemParameters.ClientAreaAnimation);
             bool gameWarning = Data.B(state, "game_warning");
@@ -738,7 +738,7 @@ namespace VMMonitor
             bool heaviest = detail && rows.Any(row => RowProcessName(row, detail).Length > 0);
             // The process goes into the title only in detail mode during an alarm, and only when
             // the process is named per row or tied to a resource.
-            bool runningProcess = detail && expanded && processName.Length > 0 &&
+            bool runningProcess = detail && alarm && processName.Length > 0 &&
                 (heaviest || Data.L(state, "process_resource", "").Length > 0);
             string title = Data.L(state, "notice", "");
             bool notice = title.Length > 0;
@@ -823,7 +823,7 @@ namespace VMMonitor
                     notice ? "#DB17392D" : detail ? "#DB172E31" : "#C31A2026");
                 // Urgent and detail panels show at once; otherwise a change of mode or severity
                 // fades the panel in over 260 ms.
-                if (gameWarning || expanded || detail) hud.BeginAnimation(OpacityProperty, null);
+                if (gameWarning || alarm || detail) hud.BeginAnimation(OpacityProperty, null);
                 else if (SystemParameters.ClientAreaAnimation && (wasDetailed != detail ||
                     severity != lastSeverity)) hud.BeginAnimation(OpacityProperty, Motion(0, 1, 260));
                 wasDetailed = detail;
