@@ -267,15 +267,15 @@ namespace VMMonitor {
    string title = Data.L(status, "title", "");
    bool overlay = Data.B(status, "overlay");
    bool updater = Data.B(status, "update");
-   bool started = Data.B(status, "busy");
+   bool busy = Data.B(status, "busy");
    if (updater) zapretUpdate = title;
    // Settled only for a final, non-update, non-skippable frame whose title begins with one of
    // these prefixes.
-   networkSettled = !started && !updater && !Data.B(status, "skippable") && (title.StartsWith("Zapret работает") || title.StartsWith("Ручной режим") || title.StartsWith("Подбор пропущен") || title.StartsWith("Рабочий вариант не подтверждён"));
-   if (confirmingPause && !updater && !started && !overlay && Data.L(status, "active", "").Length == 0 && title.Contains("VPN")) { ShowZapretNotice("VPN подключён. Zapret приостановлен."); confirmingPause = false; }
+   networkSettled = !busy && !updater && !Data.B(status, "skippable") && (title.StartsWith("Zapret работает") || title.StartsWith("Ручной режим") || title.StartsWith("Подбор пропущен") || title.StartsWith("Рабочий вариант не подтверждён"));
+   if (confirmingPause && !updater && !busy && !overlay && Data.L(status, "active", "").Length == 0 && title.Contains("VPN")) { ShowZapretNotice("VPN подключён. Zapret приостановлен."); confirmingPause = false; }
    // After a resume, the start reason is merged with the first outcome (a working config, or one
    // of the failure titles) into one notice and then cleared.
-   if (sentMode == 'a' && startReason != null && !updater && !started) {
+   if (sentMode == 'a' && startReason != null && !updater && !busy) {
     string active = Data.L(status, "active", "");
     if (active.Length > 0 && (title.StartsWith("Zapret работает · ") || title.StartsWith("Ручной режим · "))) { ShowZapretNotice(startReason + " Zapret работает · " + active); startReason = null; }
     else if (!overlay && active.Length == 0 && (title.StartsWith("Не удалось") || title.StartsWith("Нет связи") || title.StartsWith("Zapret остановлен") || title.StartsWith("Выбранная конфигурация") || title.StartsWith("Zapret используется"))) {
@@ -292,7 +292,7 @@ namespace VMMonitor {
    status.TryGetValue("results", out object raw);
    // Results show only for overlay frames in active mode, and missing results become an empty
    // dictionary so the overlay still appears.
-   SetZapretStatus(title, (!overlay || sentMode != 'a') ? null : raw as Dictionary<string, object> ?? new Dictionary<string, object>(), started || Data.B(status, "skippable"));
+   SetZapretStatus(title, (!overlay || sentMode != 'a') ? null : raw as Dictionary<string, object> ?? new Dictionary<string, object>(), busy || Data.B(status, "skippable"));
    // A frame that reports an active config resets the backoff to one minute.
    if (Data.L(status, "active", "").Length > 0) reconnectMinutes = 1;
   }
