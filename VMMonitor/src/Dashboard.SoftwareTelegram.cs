@@ -451,8 +451,7 @@ sealed partial class Dashboard : Window
             // Reserving the stamp stops a later automatic offer; a failed write is ignored, and
             // offeredTelegram still blocks it for this run.
             try { offeredTelegram = true; ReserveTelegramOffer(TelegramStamp); } catch (IOException) { } catch (UnauthorizedAccessException) { }
-            var offer = new ProcessStartInfo(link) { UseShellExecute = true };
-            Process.Start(offer)?.Dispose(); return true;
+            Process.Start(new ProcessStartInfo(link) { UseShellExecute = true })?.Dispose(); return true;
         } catch (System.ComponentModel.Win32Exception) { return false; } catch (InvalidOperationException) { return false;
         } catch (UnauthorizedAccessException) { return false; } catch (System.Security.SecurityException) { return false;
         } finally { openingTelegram = false; }
@@ -485,7 +484,7 @@ sealed partial class Dashboard : Window
         try {
             var window = GetForegroundWindow(); var handler = ColdTelegram();
             offeredTelegram = OfferOnce(TelegramStamp, delegate { return !finished && CheckedTelegramLink(telegramView) == link && ActiveTelegram(window, handler); },
-                delegate { var offer = new ProcessStartInfo(link) { UseShellExecute = true }; Process.Start(offer)?.Dispose(); });
+                delegate { Process.Start(new ProcessStartInfo(link) { UseShellExecute = true })?.Dispose(); });
         } catch (IOException) { } catch (UnauthorizedAccessException) { } catch (System.ComponentModel.Win32Exception) { }
         catch (InvalidOperationException) { } catch (System.Security.SecurityException) { }
         finally { openingTelegram = false; }

@@ -112,7 +112,7 @@ namespace VMMonitor {
    telegramCopy = Look.Button("Скопировать ссылку", delegate { string link = CheckedTelegramLink(telegramView); if (link != null) Clipboard.SetText(link); });
    // The endpoint flips on the current "enabled" flag: enabled sends telegram/disable, otherwise
    // telegram/enable. The view returned by the request replaces the displayed one.
-   telegramToggle = AsyncButton("", async delegate { var checkedView = await agent.Request("telegram/" + (Data.B(telegramView, "enabled") ? "disable" : "enable"), new Operation(), false, CancellationToken.None); UpdateTelegram(checkedView); });
+   telegramToggle = AsyncButton("", async delegate { UpdateTelegram(await agent.Request("telegram/" + (Data.B(telegramView, "enabled") ? "disable" : "enable"), new Operation(), false, CancellationToken.None)); });
    row.Children.Add(telegramOpen); row.Children.Add(telegramCopy); row.Children.Add(telegramToggle);
    panel.Children.Add(row);
    page.Children.Add(Look.Box(panel, 20));
