@@ -107,16 +107,16 @@ internal sealed partial class Dashboard : Window
                     {
                         // The start marker and name go with the pid. The request is cancelled
                         // through stop.Token.
-                        var context = await agent.Request("history/terminate", new
+                        var reply = await agent.Request("history/terminate", new
                         {
                             pid = itemId, start = itemStart, name = itemName
                         }, false, stop.Token);
                         // A reply that does not echo the same start and pid is ignored, as is one
                         // arriving after the panel was rebuilt and the button unloaded.
-                        if (Data.L(context, "start", "") != itemStart || Data.N(context, "pid", double.NaN) != itemId || !button.IsLoaded) return;
+                        if (Data.L(reply, "start", "") != itemStart || Data.N(reply, "pid", double.NaN) != itemId || !button.IsLoaded) return;
                         // Only the state "terminated" counts as done. Any other state is reported
                         // as a sent request.
-                        if (Data.L(context, "state", "") == "terminated")
+                        if (Data.L(reply, "state", "") == "terminated")
                         {
                             // The scatter effect is skipped when Windows client-area animation is
                             // turned off.
@@ -158,12 +158,12 @@ internal sealed partial class Dashboard : Window
         popup.VerticalOffset = -160;
         popup.AllowsTransparency = true;
         popup.IsHitTestVisible = false;
-        OverlayBreakup actorBreakup = new OverlayBreakup(button, 50, 50, () => popup.IsOpen = false);
-        actorBreakup.Width = button.ActualWidth + 320;
-        actorBreakup.Height = button.ActualHeight + 320;
-        popup.Child = actorBreakup;
+        OverlayBreakup breakup = new OverlayBreakup(button, 50, 50, () => popup.IsOpen = false);
+        breakup.Width = button.ActualWidth + 320;
+        breakup.Height = button.ActualHeight + 320;
+        popup.Child = breakup;
         popup.IsOpen = true;
-        actorBreakup.Start();
+        breakup.Start();
     }
 
     /// <summary>
