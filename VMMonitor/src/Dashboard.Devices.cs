@@ -154,13 +154,13 @@ internal sealed partial class Dashboard : Window
         popup.Placement = PlacementMode.Relative;
         // The overlay is 320 px larger than the button in each direction, and the -160 offsets
         // centre it, leaving 160 px of room on every side.
-        popup.HorizontalOffset = -160;
-        popup.VerticalOffset = -160;
+        popup.HorizontalOffset = -OverlayBreakup.MarginSpace;
+        popup.VerticalOffset = -OverlayBreakup.MarginSpace;
         popup.AllowsTransparency = true;
         popup.IsHitTestVisible = false;
         OverlayBreakup breakup = new OverlayBreakup(button, 50, 50, () => popup.IsOpen = false);
-        breakup.Width = button.ActualWidth + 320;
-        breakup.Height = button.ActualHeight + 320;
+        breakup.Width = button.ActualWidth + 2 * OverlayBreakup.MarginSpace;
+        breakup.Height = button.ActualHeight + 2 * OverlayBreakup.MarginSpace;
         popup.Child = breakup;
         popup.IsOpen = true;
         breakup.Start();
