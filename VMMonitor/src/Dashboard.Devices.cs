@@ -70,7 +70,7 @@ internal sealed partial class Dashboard : Window
             panel.Children.Clear();
             // An empty or missing list leaves the panel blank, with no heading.
             if (list == null || list.Count == 0) return;
-            panel.Children.Add(Look.Label("Процессы в выбранной точке", 13, "#A4A69C", false));
+            panel.Children.Add(Look.Label("Процессы в выбранной точке", 13, Look.Muted, false));
             foreach (object item in list)
             {
                 // Row layout used here: [0] name, [1] percent, [3] pid, [4] start marker. Rows
@@ -84,7 +84,7 @@ internal sealed partial class Dashboard : Window
                 // string start. For example, ["svc", 4.2] becomes the plain label "svc · 4.2 %".
                 if (row.Count < 5 || !int.TryParse(row[3] == null ? "" : row[3].ToString(), out itemId) || itemId <= 0 || (itemStart = row[4] as string) == null)
                 {
-                    panel.Children.Add(Look.Label(itemText, 13, "#F2F1E9", false));
+                    panel.Children.Add(Look.Label(itemText, 13, Look.Paper, false));
                     continue;
                 }
                 // Назначение кнопки фиксируется этой строкой.
@@ -195,7 +195,7 @@ internal sealed partial class Dashboard : Window
         {
             Title = "VM Monitor · Удалённый экран", Content = panel, SizeToContent = SizeToContent.Height,
             Width = 380, ResizeMode = ResizeMode.NoResize, Topmost = true,
-            WindowStartupLocation = WindowStartupLocation.Manual, Background = Look.Brush("#101110"),
+            WindowStartupLocation = WindowStartupLocation.Manual, Background = Look.Brush(Look.Base),
             FontFamily = Aureolin.Sans,
             // Запрос не должен отбирать фокус.
             ShowActivated = active
@@ -208,10 +208,10 @@ internal sealed partial class Dashboard : Window
         // liveWindow points elsewhere.
         Window window = liveWindow;
         Look.DarkFrame(window);
-        panel.Children.Add(Look.Label(active ? "Удалённое управление активно" : "Разрешить доступ к экрану?", 18, "#F2F1E9", true));
+        panel.Children.Add(Look.Label(active ? "Удалённое управление активно" : "Разрешить доступ к экрану?", 18, Look.Paper, true));
         TextBlock message = Look.Label(Data.L(live, "name", "") + (active
             ? " · сеанс открыт"
-            : " получит доступ к экрану, мыши и клавиатуре без повторных запросов до отвязки телефона."), 13, "#A4A69C", false);
+            : " получит доступ к экрану, мыши и клавиатуре без повторных запросов до отвязки телефона."), 13, Look.Muted, false);
         message.TextWrapping = TextWrapping.Wrap; panel.Children.Add(message);
         WrapPanel row = Row();
         // Shown only for a pending request. It enables access with remember and then refreshes the
@@ -251,9 +251,9 @@ internal sealed partial class Dashboard : Window
     private void Devices()
     {
         StackPanel panel = Column();
-        pairHeading = Look.Label("Привязать телефон", 19, "#F2F1E9", true);
+        pairHeading = Look.Label("Привязать телефон", 19, Look.Paper, true);
         pairHeading.Margin = new Thickness(0, 0, 0, 8);
-        pairGuide = Look.Label("Откройте сканер в приложении или введите код вручную.", 13, "#A4A69C", false);
+        pairGuide = Look.Label("Откройте сканер в приложении или введите код вручную.", 13, Look.Muted, false);
         pairGuide.Margin = new Thickness(0, 0, 0, 10);
         panel.Children.Add(pairHeading); panel.Children.Add(pairGuide);
         // Two auto rows and an auto column for the QR tile, plus a star column for the info.
@@ -268,10 +268,10 @@ internal sealed partial class Dashboard : Window
         pairingInfo = info;
         info.Margin = new Thickness(20, 0, 0, 0);
         info.VerticalAlignment = VerticalAlignment.Center;
-        pairStage = Look.Label("", 15, "#F2F1E9", true);
+        pairStage = Look.Label("", 15, Look.Paper, true);
         // Dots stand in until a valid six-character code exists.
-        code = Look.Label("••• •••", 35, "#FDEE00", true); code.FontFamily = Aureolin.Mono;
-        remaining = Look.Label("", 13, "#A4A69C", false);
+        code = Look.Label("••• •••", 35, Look.Accent, true); code.FontFamily = Aureolin.Mono;
+        remaining = Look.Label("", 13, Look.Muted, false);
         info.Children.Add(pairStage); info.Children.Add(code); info.Children.Add(remaining);
         issuePair = AsyncButton("Показать новый код", NewPair, true);
         issuePair.HorizontalAlignment = HorizontalAlignment.Left;
@@ -478,12 +478,12 @@ internal sealed partial class Dashboard : Window
         foreach (var request in requests)
         {
             var card = Column();
-            var nameText = Look.Label(Data.L(request, "name", "Телефон"), 17, "#F2F1E9", true);
+            var nameText = Look.Label(Data.L(request, "name", "Телефон"), 17, Look.Paper, true);
             nameText.Margin = new Thickness(0, 0, 0, 8);
             card.Children.Add(nameText);
-            card.Children.Add(Look.Label("Отпечаток ключа", 12, "#A4A69C", false));
+            card.Children.Add(Look.Label("Отпечаток ключа", 12, Look.Muted, false));
             string visibleFingerprint = Data.L(request, "fingerprint", "");
-            var fingerprintText = Look.Label(FormatFingerprint(visibleFingerprint), 21, "#FFC38D", true);
+            var fingerprintText = Look.Label(FormatFingerprint(visibleFingerprint), 21, Look.Gold, true);
             fingerprintText.FontFamily = Aureolin.Mono;
             card.Children.Add(fingerprintText);
             // The escaped id serves as the key in rememberRequests and as the URL segment for
@@ -496,11 +496,11 @@ internal sealed partial class Dashboard : Window
             bool localRemembers;
             var remember = new CheckBox
             {
-                Content = "Запомнить устройство", IsEnabled = phoneRemembers, Foreground = Look.Brush("#F2F1E9"),
+                Content = "Запомнить устройство", IsEnabled = phoneRemembers, Foreground = Look.Brush(Look.Paper),
                 IsChecked = phoneRemembers && (!rememberRequests.TryGetValue(requestIdText, out localRemembers) || localRemembers),
                 FontSize = 14, Margin = new Thickness(0, 12, 0, 4)
             };
-            var validity = Look.Label("", 12, "#A4A69C", false);
+            var validity = Look.Label("", 12, Look.Muted, false);
             Action refreshValidity = () => validity.Text = remember.IsChecked == true
                 ? "Действует 30 дней на удалённый экран, управление файлами и процессами. Сброс коннектора удалит привязку."
                 : "Доступ этого сеанса закончится в 00:00.";
@@ -509,8 +509,8 @@ internal sealed partial class Dashboard : Window
             remember.Unchecked += (s, e) => refreshValidity();
             card.Children.Add(remember);
             card.Children.Add(validity);
-            card.Children.Add(Look.Label("Привязанный телефон сможет открывать удалённый экран и управлять мышью без повторного запроса.", 12, "#A4A69C", false));
-            var explanation = Look.Label("Телефон получит доступ к графикам и управлению этим ПК. Он сможет просматривать процессы и завершать процессы пользователя, видеть файлы и папки на локальных дисках, копировать, переименовывать, удалять их и открывать расположение в Проводнике. Эти действия доступны при включённом управлении. Отозвать доступ можно здесь.", 13, "#A4A69C", false);
+            card.Children.Add(Look.Label("Привязанный телефон сможет открывать удалённый экран и управлять мышью без повторного запроса.", 12, Look.Muted, false));
+            var explanation = Look.Label("Телефон получит доступ к графикам и управлению этим ПК. Он сможет просматривать процессы и завершать процессы пользователя, видеть файлы и папки на локальных дисках, копировать, переименовывать, удалять их и открывать расположение в Проводнике. Эти действия доступны при включённом управлении. Отозвать доступ можно здесь.", 13, Look.Muted, false);
             explanation.Margin = new Thickness(0, 6, 0, 0);
             card.Children.Add(explanation);
             var actions = Row();
@@ -533,7 +533,7 @@ internal sealed partial class Dashboard : Window
             var map = new PhoneOrbitMap(request, true);
             var cartography = Column();
             cartography.Children.Add(new Border { CornerRadius = new CornerRadius(12), Background = Look.Brush("#091723"), Child = map });
-            var description = Look.Label(map.Report, 12, "#A4A69C", false);
+            var description = Look.Label(map.Report, 12, Look.Muted, false);
             description.Margin = new Thickness(1, 5, 0, 0);
             cartography.Children.Add(description);
             // Map and card sit in a 1.4:1 two-column, two-row grid. PositionRequestContent is
@@ -552,7 +552,7 @@ internal sealed partial class Dashboard : Window
         }
         var linkedCard = Column();
         Heading(linkedCard, "Привязанные устройства", null);
-        if (devices.Count == 0) linkedCard.Children.Add(Look.Label("Телефоны пока не привязаны", 14, "#A4A69C", false));
+        if (devices.Count == 0) linkedCard.Children.Add(Look.Label("Телефоны пока не привязаны", 14, Look.Muted, false));
         foreach (var phone in devices)
         {
             var row = new DockPanel { Margin = new Thickness(0, 9, 0, 0) };
@@ -561,8 +561,8 @@ internal sealed partial class Dashboard : Window
             var remove = AsyncButton("Отвязать", () => RevokePhone(phone), false);
             DockPanel.SetDock(remove, Dock.Right);
             row.Children.Add(remove);
-            var details = Column(); details.Children.Add(Look.Label(phoneName, 15, "#F2F1E9", false));
-            details.Children.Add(Look.Label(AccessTerm(phone), 12, "#A4A69C", false));
+            var details = Column(); details.Children.Add(Look.Label(phoneName, 15, Look.Paper, false));
+            details.Children.Add(Look.Label(AccessTerm(phone), 12, Look.Muted, false));
             row.Children.Add(details);
             linkedCard.Children.Add(row);
         }
@@ -662,7 +662,7 @@ internal sealed partial class Dashboard : Window
         var rows = Data.Rows(status, "audit").OrderByDescending(a => Data.N(a, "ts", 0)).ToList();
         if (rows.Count == 0)
         {
-            auditList.Children.Add(Look.Box(Look.Label("В журнале пока нет действий", 15, "#A4A69C", false), 20));
+            auditList.Children.Add(Look.Box(Look.Label("В журнале пока нет действий", 15, Look.Muted, false), 20));
             return;
         }
         foreach (var row in rows)

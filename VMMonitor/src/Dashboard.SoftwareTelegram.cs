@@ -98,11 +98,11 @@ sealed partial class Dashboard : Window
         lastSoftwarePhase = null;
         var panel = Column(); Heading(panel, "Очередь установки", null);
         softwareCurrent = Column();
-        softwareActiveName = Look.Label("", 18, "#F2F1E9", true);
-        softwareStep = Look.Label("", 14, "#FDEE00", false);
+        softwareActiveName = Look.Label("", 18, Look.Paper, true);
+        softwareStep = Look.Label("", 14, Look.Accent, false);
         softwareProgress = new ProgressBar { Height = 6, Maximum = 100, Margin = new Thickness(0, 7, 0, 7),
-            Foreground = Look.Brush("#FDEE00"), Background = Look.Brush("#333430") };
-        softwareDetail = Look.Label("", 13, "#A4A69C", false); softwareDetail.TextWrapping = TextWrapping.Wrap;
+            Foreground = Look.Brush(Look.Accent), Background = Look.Brush(Aureolin.Line) };
+        softwareDetail = Look.Label("", 13, Look.Muted, false); softwareDetail.TextWrapping = TextWrapping.Wrap;
         softwareCurrent.Children.Add(softwareActiveName);
         softwareCurrent.Children.Add(softwareStep);
         softwareCurrent.Children.Add(softwareProgress);
@@ -110,26 +110,26 @@ sealed partial class Dashboard : Window
         // The current-job block stays hidden until ShowSoftware finds a job that is neither queued
         // nor finished.
         softwareCurrent.Visibility = Visibility.Collapsed;
-        panel.Children.Add(softwareCurrent); softwareNext = Look.Label("Получаем состояние ПК…", 13, "#A4A69C", false); panel.Children.Add(softwareNext);
+        panel.Children.Add(softwareCurrent); softwareNext = Look.Label("Получаем состояние ПК…", 13, Look.Muted, false); panel.Children.Add(softwareNext);
         softwareQueue = Column(); panel.Children.Add(softwareQueue);
         softwarePrevious = Column();
         softwareHistory = new Expander { Header = "Завершённые операции", Content = softwarePrevious,
-            Visibility = Visibility.Collapsed, Foreground = Look.Brush("#F2F1E9"), Margin = new Thickness(0, 10, 0, 0) };
+            Visibility = Visibility.Collapsed, Foreground = Look.Brush(Look.Paper), Margin = new Thickness(0, 10, 0, 0) };
         panel.Children.Add(softwareHistory);
         page.Children.Add(Look.Box(panel, 20));
         var catalogPanel = Column(); Heading(catalogPanel, "Установка программ", null);
-        catalogPanel.Children.Add(Look.Label("Категория", 13, "#A4A69C", false));
+        catalogPanel.Children.Add(Look.Label("Категория", 13, Look.Muted, false));
         softwareCategory = new ComboBox { MinWidth = 200, HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 4, 0, 8) };
         softwareCategory.SelectionChanged += delegate { DrawSoftwareItems(); };
         catalogPanel.Children.Add(softwareCategory);
         softwareItems = Column(); catalogPanel.Children.Add(softwareItems);
-        softwareCount = Look.Label("", 13, "#A4A69C", false); catalogPanel.Children.Add(softwareCount);
+        softwareCount = Look.Label("", 13, Look.Muted, false); catalogPanel.Children.Add(softwareCount);
         var actions = Row();
         installSelected = Look.Button("Установить", delegate { SubmitSelected("install"); }, true);
         reinstallSelected = Look.Button("Переустановить", delegate { SubmitSelected("reinstall"); }, false);
         actions.Children.Add(installSelected); actions.Children.Add(reinstallSelected);
         catalogPanel.Children.Add(actions);
-        softwareStatus = Look.Label("", 13, "#FFC38D", false); catalogPanel.Children.Add(softwareStatus);
+        softwareStatus = Look.Label("", 13, Look.Gold, false); catalogPanel.Children.Add(softwareStatus);
         page.Children.Add(Look.Box(catalogPanel, 20));
         // Runs before any catalog has loaded, so the selection is empty and both action buttons
         // start disabled.
@@ -248,7 +248,7 @@ sealed partial class Dashboard : Window
             foreach (var j in queued)
             {
                 var job = Data.L(j, "id", ""); var name = Data.L(j, "name", Data.L(j, "software", ""));
-                var r = Row(); r.Children.Add(Look.Label(name, 14, "#F2F1E9", false));
+                var r = Row(); r.Children.Add(Look.Label(name, 14, Look.Paper, false));
                 // job and name are per-iteration locals, so each cancel button captures its own
                 // job id and display name.
                 r.Children.Add(Look.Button("Отменить", delegate { SubmitSoftware("cancel", new[] { job }, new[] { name }); }, false));
@@ -268,11 +268,11 @@ sealed partial class Dashboard : Window
             foreach (var j in previousJobs)
             {
                 softwarePrevious.Children.Add(Look.Label(Data.L(j, "name", Data.L(j, "software", "")) + " · " +
-                    SoftwarePhase(Data.L(j, "state", "")), 14, "#F2F1E9", false));
+                    SoftwarePhase(Data.L(j, "state", "")), 14, Look.Paper, false));
                 // The error text takes priority, with detail as the fallback, and the extra line
                 // is added only when one of them is non-empty.
                 var detail = Data.L(j, "error", Data.L(j, "detail", ""));
-                if (detail.Length > 0) softwarePrevious.Children.Add(Look.Label(detail, 13, "#A4A69C", false));
+                if (detail.Length > 0) softwarePrevious.Children.Add(Look.Label(detail, 13, Look.Muted, false));
             }
         }
         UpdateSoftwareButtons();
@@ -288,10 +288,10 @@ sealed partial class Dashboard : Window
         foreach (var r in softwareCatalog.Where(r => Data.L(r, "category", "Программы") == softwareCategory.SelectedItem as string))
         {
             var id = Data.L(r, "id", ""); var content = Column();
-            content.Children.Add(Look.Label(Data.L(r, "name", ""), 14, "#F2F1E9", true));
-            var description = Look.Label(Data.L(r, "description", ""), 13, "#A4A69C", false); description.TextWrapping = TextWrapping.Wrap;
+            content.Children.Add(Look.Label(Data.L(r, "name", ""), 14, Look.Paper, true));
+            var description = Look.Label(Data.L(r, "description", ""), 13, Look.Muted, false); description.TextWrapping = TextWrapping.Wrap;
             content.Children.Add(description);
-            if (Data.L(r, "availability_note", "").Length > 0) content.Children.Add(Look.Label(Data.L(r, "availability_note", ""), 13, "#A4A69C", false));
+            if (Data.L(r, "availability_note", "").Length > 0) content.Children.Add(Look.Label(Data.L(r, "availability_note", ""), 13, Look.Muted, false));
             var box = new CheckBox
             {
                 Content = content, IsChecked = softwareSelection.Contains(id), Margin = new Thickness(0, 6, 0, 6),
@@ -301,7 +301,7 @@ sealed partial class Dashboard : Window
             box.Click += delegate { softwareSelection.Remove(id); if (box.IsChecked == true) softwareSelection.Add(id); UpdateSoftwareButtons(); };
             softwareItems.Children.Add(box);
         }
-        if (softwareCatalog.Count == 0) softwareItems.Children.Add(Look.Label("Каталог программ пока пуст.", 13, "#A4A69C", false));
+        if (softwareCatalog.Count == 0) softwareItems.Children.Add(Look.Label("Каталог программ пока пуст.", 13, Look.Muted, false));
     }
 
     void UpdateSoftwareButtons()

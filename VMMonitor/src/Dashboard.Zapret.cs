@@ -101,7 +101,7 @@ namespace VMMonitor {
   void AddTelegramSettings() {
    StackPanel panel = Column();
    Heading(panel, "Прокси для Telegram", "Работает на этом ПК, в том числе при включённом VPN.");
-   telegramStatus = Look.Label("", 13, "#FDEE00", false);
+   telegramStatus = Look.Label("", 13, Look.Accent, false);
    telegramStatus.TextWrapping = TextWrapping.Wrap;
    panel.Children.Add(telegramStatus);
    WrapPanel row = Row();
@@ -186,10 +186,10 @@ namespace VMMonitor {
   void AddZapretSettings() {
    StackPanel panel = Column();
    Heading(panel, "Zapret", "Автоматический подбор конфигурации для Discord и YouTube. Во время VPN работа приостанавливается.");
-   zapretLabel = Look.Label("", 13, "#FDEE00", false);
+   zapretLabel = Look.Label("", 13, Look.Accent, false);
    zapretLabel.TextWrapping = TextWrapping.Wrap;
    panel.Children.Add(zapretLabel);
-   internetDetails = Look.Label("", 13, "#A4A69C", false);
+   internetDetails = Look.Label("", 13, Look.Muted, false);
    internetDetails.TextWrapping = TextWrapping.Wrap;
    panel.Children.Add(internetDetails);
    WrapPanel actions = Row();

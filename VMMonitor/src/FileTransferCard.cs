@@ -18,8 +18,8 @@ using System.Windows.Media.Animation;
 namespace VMMonitor {
 	internal sealed class FileTransferCard {
 		public readonly Border View;
-		readonly TextBlock name = Look.Label("", 17, "#F2F1E9", true), phase = Look.Label("", 12, "#F2F1E9"), route = Look.Label("", 13, "#A4A69C"), amount = Look.Label("", 12, "#A4A69C"), note = Look.Label("", 13, "#FFC38D");
-		readonly ProgressBar progress = new ProgressBar { Minimum = 0, Maximum = 100, Height = 4, BorderThickness = new Thickness(0), Background = Look.Brush("#333430"), Foreground = Look.Brush("#FDEE00"), Margin = new Thickness(0, 13, 0, 7) };
+		readonly TextBlock name = Look.Label("", 17, Look.Paper, true), phase = Look.Label("", 12, Look.Paper), route = Look.Label("", 13, Look.Muted), amount = Look.Label("", 12, Look.Muted), note = Look.Label("", 13, Look.Gold);
+		readonly ProgressBar progress = new ProgressBar { Minimum = 0, Maximum = 100, Height = 4, BorderThickness = new Thickness(0), Background = Look.Brush(Aureolin.Line), Foreground = Look.Brush(Look.Accent), Margin = new Thickness(0, 13, 0, 7) };
 		readonly WrapPanel actions = new WrapPanel { Margin = new Thickness(0, 9, 0, 0) };
 		readonly Button pause, cancel, allowSpool;
 		readonly Func<string, System.Threading.Tasks.Task> manage;
@@ -139,7 +139,7 @@ namespace VMMonitor {
 				// note.
 				if (size > 26843545600d) cloudNote = "Файл доступен для прямой передачи при подключении телефона.";
 			}
-			phase.Foreground = Look.Brush(state == "failed" ? "#FFA89A" : state == "active" ? "#FDEE00" : "#A4A69C");
+			phase.Foreground = Look.Brush(state == "failed" ? Look.Red : state == "active" ? Look.Accent : Look.Muted);
 			name.Text = Data.L(row, "name", "Файл");
 			route.Text = (Data.L(row, "direction", "") == "to_pc") ? device + "  →  Этот компьютер" : "Этот компьютер  →  " + device;
 			// A completed transfer always shows 100 regardless of offset.

@@ -14,8 +14,8 @@ using System.Windows.Media;
 
 namespace VMMonitor {
     internal sealed class PhoneOrbitMap : FrameworkElement {
-        static readonly Brush Sea = Look.Brush("#0E2536"), Accent = Look.Brush("#FDEE00");
-        static readonly Pen Graticule = Frozen("#1F4A66", 0.8), Rim = Frozen("#2E6A8C", 1.2), Orbit = Frozen("#66FDEE00", 1.3), Ring = Frozen("#FDEE00", 1.6), Link = Frozen("#99FDEE00", 1, true);
+        static readonly Brush Sea = Look.Brush("#0E2536"), Accent = Look.Brush(Look.Accent);
+        static readonly Pen Graticule = Frozen("#1F4A66", 0.8), Rim = Frozen("#2E6A8C", 1.2), Orbit = Frozen("#66FDEE00", 1.3), Ring = Frozen(Look.Accent, 1.6), Link = Frozen("#99FDEE00", 1, true);
         /// <summary>
         /// Degrees of the phone's position; both are NaN when the row has no valid pair.
         /// </summary>
