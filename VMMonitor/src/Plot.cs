@@ -173,7 +173,7 @@ sealed class Plot : FrameworkElement {
   /// Formatting depends on the base unit, not the scaled display unit; sub-unit millisecond values
   /// keep up to four decimals.
   /// </summary>
-  string Number(double v) => v.ToString((unit == "мс" && Math.Abs(v) < 1) ? "0.####" : (Math.Abs(v) >= Right ? "0.#" : "0.##"));
+  string Number(double v) => v.ToString((unit == "мс" && Math.Abs(v) < 1) ? "0.####" : (Math.Abs(v) >= 10 ? "0.#" : "0.##"));
   /// <summary>
   /// Returns the last row where any series has a usable value, or -1 when there is none.
   /// </summary>
