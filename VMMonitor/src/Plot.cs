@@ -196,8 +196,8 @@ sealed class Plot : FrameworkElement {
     string label = n < 0 ? "Нет измерений за период" :
       ((selected >= 0 ? "Выбрано · " : "") + Data.LocalTime(stamp).ToString("dd.MM · HH:mm") + "     " +
         string.Join("     ", lines.Select((line, j) => line.Name + "  " + (IsValue(values[j][n]) ? Number(values[j][n]) + " " + displayUnit : "—"))));
-    string value2 = n >= 0 && IsValue(values[0][n]) ? Number(values[0][n]) + " " + displayUnit : "—";
-    display(label, displayUnit, value2);
+    string primary = n >= 0 && IsValue(values[0][n]) ? Number(values[0][n]) + " " + displayUnit : "—";
+    display(label, displayUnit, primary);
     AutomationProperties.SetItemStatus(this, label);
     InvalidateVisual();
   }
@@ -212,7 +212,7 @@ sealed class Plot : FrameworkElement {
   protected override void OnRender(DrawingContext dc) {
     // Leaves 12 px above the plot and 26 px below it for the time labels.
     double width = Math.Max(1, ActualWidth - Left - Right), height = Math.Max(1, ActualHeight - 38);
-    double X(int em) => rows.Count == 1 ? Left + width / 2 : Left + width * em / (rows.Count - 1);
+    double X(int index) => rows.Count == 1 ? Left + width / 2 : Left + width * index / (rows.Count - 1);
     double Y(double v) => 12 + height * (1 - Math.Max(0, Math.Min(max, v)) / max);
     // The transparent fill makes the whole element hit-testable, so mouse events arrive even
     // between the lines.
@@ -267,8 +267,8 @@ sealed class Plot : FrameworkElement {
     }
     if (focus < 0 || focus >= rows.Count) return;
     double focusX = X(focus);
-    var fallback = new Pen(Look.Brush("#A4A69C"), 1);
-    dc.DrawLine(fallback, new Point(focusX, 12), new Point(focusX, 12 + height));
+    var focusLine = new Pen(Look.Brush("#A4A69C"), 1);
+    dc.DrawLine(focusLine, new Point(focusX, 12), new Point(focusX, 12 + height));
     for (int i = 0; i < lines.Length; i++) if (IsValue(values[i][focus])) dc.DrawEllipse(Look.Brush(lines[i].Color), null, new Point(focusX, Y(values[i][focus])), 4, 4);
   }
 }
