@@ -133,8 +133,7 @@ sealed class Plot : FrameworkElement {
     // Rows whose count reads as zero or less become NaN, which later breaks the drawn line into
     // separate segments.
     values = lines.Select(line => rows.Select(r => Data.N(r, "count", 1) > 0 ? line.Read(r) : double.NaN).ToArray()).ToArray();
-    var scaled = values.SelectMany(v => v).Where(IsValue);
-    double raw = scaled.DefaultIfEmpty(0).Max();
+    double raw = values.SelectMany(v => v).Where(IsValue).DefaultIfEmpty(0).Max();
     displayUnit = unit;
     // Small throughput is rescaled for readability. For example, a maximum of 0.2 MiB/s becomes
     // 204.8 KiB/s, and a maximum below 1/1024 switches to bytes.
@@ -159,7 +158,7 @@ sealed class Plot : FrameworkElement {
     // timestamp is chosen, and otherwise the pin is dropped.
     if (!double.IsNaN(pinnedTime) && rows.Count > 0 && pinnedTime >= Data.N(rows[0], "ts", double.NaN) && pinnedTime <= Data.N(rows[rows.Count - 1], "ts", double.NaN)) {
       int nearest = 0;
-      for (int i = 1; i < rows.Count; i++) if (System.Math.Abs(Data.N(rows[i], "ts", double.NaN) - pinnedTime) < System.Math.Abs(Data.N(rows[nearest], "ts", double.NaN) - pinnedTime)) nearest = i;
+      for (int i = 1; i < rows.Count; i++) if (Math.Abs(Data.N(rows[i], "ts", double.NaN) - pinnedTime) < Math.Abs(Data.N(rows[nearest], "ts", double.NaN) - pinnedTime)) nearest = i;
       selected = nearest;
     }
     if (selected < 0) pinnedTime = double.NaN;
@@ -206,7 +205,7 @@ sealed class Plot : FrameworkElement {
   /// </summary>
   void Text(DrawingContext dc, string text, double x, double y, int align = 0) {
     var ft = new FormattedText(text, CultureInfo.CurrentCulture, FlowDirection.LeftToRight,
-      new Typeface(Aureolin.Mono, FontStyles.Normal, FontWeights.Normal, FontStretches.Normal), 11, Look.Brush("#A4A69C"), VisualTreeHelper.GetDpi(this).PixelsPerDip);
+      new Typeface(Aureolin.Mono, FontStyles.Normal, FontWeights.Normal, FontStretches.Normal), 11, Look.Brush(Look.Muted), VisualTreeHelper.GetDpi(this).PixelsPerDip);
     dc.DrawText(ft, new Point(x - ft.Width * align / 2, y));
   }
   protected override void OnRender(DrawingContext dc) {
@@ -216,7 +215,7 @@ sealed class Plot : FrameworkElement {
     double Y(double v) => 12 + height * (1 - Math.Max(0, Math.Min(max, v)) / max);
     // The transparent fill makes the whole element hit-testable, so mouse events arrive even
     // between the lines.
-    dc.DrawRectangle(Brushes.Transparent, IsKeyboardFocused ? new Pen(Look.Brush("#FDEE00"), 1) : null, new Rect(RenderSize));
+    dc.DrawRectangle(Brushes.Transparent, IsKeyboardFocused ? new Pen(Look.Brush(Look.Accent), 1) : null, new Rect(RenderSize));
     var guide = new Pen(Look.Brush("#33352E"), 1);
     var vertical = new Pen(Look.Brush("#2A2B26"), 1);
     for (int i = 0; i <= 4; i++) {
@@ -267,7 +266,7 @@ sealed class Plot : FrameworkElement {
     }
     if (focus < 0 || focus >= rows.Count) return;
     double focusX = X(focus);
-    var focusLine = new Pen(Look.Brush("#A4A69C"), 1);
+    var focusLine = new Pen(Look.Brush(Look.Muted), 1);
     dc.DrawLine(focusLine, new Point(focusX, 12), new Point(focusX, 12 + height));
     for (int i = 0; i < lines.Length; i++) if (IsValue(values[i][focus])) dc.DrawEllipse(Look.Brush(lines[i].Color), null, new Point(focusX, Y(values[i][focus])), 4, 4);
   }
