@@ -78,10 +78,10 @@ namespace VMMonitor {
         /// </summary>
         public static void Enter(FrameworkElement el){
             if(!SystemParameters.ClientAreaAnimation)return;
-            var t=new System.Windows.Media.TranslateTransform();
+            var t=new TranslateTransform();
             // This replaces any RenderTransform the element already had.
             el.RenderTransform=t;
-            t.BeginAnimation(System.Windows.Media.TranslateTransform.YProperty,
+            t.BeginAnimation(TranslateTransform.YProperty,
                 new DoubleAnimation(4,0,TimeSpan.FromMilliseconds(160)){FillBehavior=FillBehavior.Stop,
                     EasingFunction=new QuadraticEase{EasingMode=EasingMode.EaseOut}});
             el.BeginAnimation(UIElement.OpacityProperty,

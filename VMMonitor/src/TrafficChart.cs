@@ -9,7 +9,7 @@ using System.Windows;
 using System.Windows.Media;
 
 namespace VMMonitor {
-    internal sealed class TrafficChart : System.Windows.FrameworkElement {
+    internal sealed class TrafficChart : FrameworkElement {
         private readonly List<Dictionary<string, object>> points;
         internal TrafficChart(List<Dictionary<string, object>> values) {
             points = values;
@@ -18,7 +18,7 @@ namespace VMMonitor {
         }
         protected override void OnRender(DrawingContext dc) {
             double mid = Height / 2;
-            dc.DrawLine(new System.Windows.Media.Pen(System.Windows.Media.Brushes.SlateGray, 1), new Point(0, mid), new Point(Width, mid));
+            dc.DrawLine(new Pen(Brushes.SlateGray, 1), new Point(0, mid), new Point(Width, mid));
             if (points.Count < 2) return;
             // Both series share one scale, the largest u or d value but at least 1. Example: with
             // 5 samples and a peak of 100, a d of 50 at index 2 plots at x 150, y 34 − 0.5 × 32 =
@@ -26,7 +26,7 @@ namespace VMMonitor {
             double scale = Math.Max(1, points.Max(v => Math.Max(Data.N(v, "u", 0), Data.N(v, "d", 0))));
             foreach (var key in new[] { "d", "u" }) {
                 Point At(int i) => new Point(i * Width / (points.Count - 1), mid + ((key == "d" ? -1 : 1) * Data.N(points[i], key, 0) / scale * (mid - 2)));
-                var p = new System.Windows.Media.Pen(Look.Brush(key == "d" ? "#55AAFF" : "#FFD045"), 1.8);
+                var p = new Pen(Look.Brush(key == "d" ? "#55AAFF" : "#FFD045"), 1.8);
                 for (int i = 1; i < points.Count; i++) dc.DrawLine(p, At(i - 1), At(i));
             }
         }
