@@ -43,7 +43,7 @@ namespace VMMonitor {
         public static Button Button(string text,Action action,bool selected=false){
             var b=new Button{Content=text,HorizontalContentAlignment=HorizontalAlignment.Center};
             if(selected){
-                b.Background=Brush(Accent); b.Foreground=Brush("#1B1D19"); b.BorderBrush=Brush(Accent);
+                b.Background=Brush(Accent); b.Foreground=Brush(Aureolin.Ink); b.BorderBrush=Brush(Accent);
             }
             b.Click+=(s,e)=>action();
             AutomationProperties.SetName(b,text);
@@ -58,9 +58,9 @@ namespace VMMonitor {
             b.Padding=new Thickness(11,6,11,6);
             b.Margin=new Thickness(0,0,4,4);
             b.FontSize=13;
-            b.Background=Brush(active?"#292A20":Card);
+            b.Background=Brush(active?Aureolin.Selected:Card);
             b.Foreground=Brush(active?Accent:Paper);
-            b.BorderBrush=Brush(active?"#595936":"#333430");
+            b.BorderBrush=Brush(active?Aureolin.SelectedEdge:Aureolin.Line);
             // Only the active chip gets an item status, which gives assistive tools a cue beyond
             // the fill.
             if(active) AutomationProperties.SetItemStatus(b,"Выбрано");
@@ -68,7 +68,7 @@ namespace VMMonitor {
         }
         public static Border Box(UIElement child,int pad=20){
             return new Border{Child=child,Padding=new Thickness(pad),Background=Brush(Card),
-                BorderBrush=Brush("#333430"),BorderThickness=new Thickness(1),CornerRadius=new CornerRadius(9),
+                BorderBrush=Brush(Aureolin.Line),BorderThickness=new Thickness(1),CornerRadius=new CornerRadius(9),
                 Margin=new Thickness(0,0,0,12)};
         }
         /// <summary>
