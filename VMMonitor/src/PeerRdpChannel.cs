@@ -53,10 +53,10 @@ namespace VMMonitor
                 // reloaded into the user key set; the exported bytes are zeroed in finally even if
                 // loading fails.
                 var password=Guid.NewGuid().ToString("N");
-                var sealed_=signed.Export(X509ContentType.Pfx,password);
+                var pfx=signed.Export(X509ContentType.Pfx,password);
                 try{
-                    certificate=new X509Certificate2(sealed_,password,X509KeyStorageFlags.UserKeySet);
-                }finally{Array.Clear(sealed_,0,sealed_.Length);}
+                    certificate=new X509Certificate2(pfx,password,X509KeyStorageFlags.UserKeySet);
+                }finally{Array.Clear(pfx,0,pfx.Length);}
             }
             // Open compares the peer's certificate with a value in this form, lowercase hex of the
             // SHA-256 of the DER bytes.
