@@ -162,15 +162,15 @@ namespace VMMonitor
             {
                 // Each direction copies in blocks of 32768 bytes; the continuations observe their
                 // exceptions so a faulted side raises no unobserved-task exception.
-                var mstsc=Task.Run(()=>native.CopyTo(session,32768));
-                var support=Task.Run(()=>session.CopyTo(native,32768));
-                foreach(var direction in new[]{mstsc,support})
+                var toSession=Task.Run(()=>native.CopyTo(session,32768));
+                var toNative=Task.Run(()=>session.CopyTo(native,32768));
+                foreach(var direction in new[]{toSession,toNative})
                     direction.ContinueWith(t=>{var unused=t.Exception;},
                                            TaskContinuationOptions.OnlyOnFaulted);
                 // The outer await waits for whichever direction stops first and the inner one
                 // rethrows its fault; a clean end reports ConnectionInvalid, a fault its own
                 // HRESULT.
-                await await Task.WhenAny(mstsc,support).ConfigureAwait(false);
+                await await Task.WhenAny(toSession,toNative).ConfigureAwait(false);
                 Finish(ConnectionInvalid);
             }catch(Exception failure){Finish(Marshal.GetHRForException(failure));}
         }
