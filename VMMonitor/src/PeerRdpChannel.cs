@@ -88,11 +88,11 @@ namespace VMMonitor
             if(!(source.Scheme=="https"||(source.Scheme=="http"&&source.IsLoopback)))
                 throw new InvalidOperationException(
                     "Сеанс Windows требует защищённое соединение с реле.");
-            var path=new UriBuilder(source){
+            var endpoint=new UriBuilder(source){
                 Scheme=source.Scheme=="https"?"wss":"ws",
                 Path="/v1/pcs/peer-assist/rdp",Query="",Fragment=""};
             // Port -1 makes UriBuilder leave the default port out of the URI.
-            if(source.IsDefaultPort)path.Port=-1;
+            if(source.IsDefaultPort)endpoint.Port=-1;
             socket.Options.AddSubProtocol("vmmonitor.rdp.v1");
             socket.Options.SetRequestHeader("Authorization","Bearer "+ticket);
             socket.Options.SetRequestHeader("X-VMMonitor-Session",session);
@@ -105,7 +105,7 @@ namespace VMMonitor
                 deadline.CancelAfter(TimeSpan.FromSeconds(15));
                 using(deadline.Token.Register(()=>{socket.Abort();}))
                 {
-                    await socket.ConnectAsync(path.Uri,deadline.Token).ConfigureAwait(false);
+                    await socket.ConnectAsync(endpoint.Uri,deadline.Token).ConfigureAwait(false);
                     // The validation callback ignores chain errors and accepts only a certificate
                     // whose pin equals expected; the selection callback always offers this
                     // channel's certificate.
