@@ -155,7 +155,7 @@ namespace VMMonitor
             // Copying runs on the thread pool so the caller is not blocked.
             Task.Run(()=>Run(client.GetStream()));
         }
-        const int ConnectionInvalid=unchecked((int)0x800704CD);
+        internal const int ConnectionInvalid=unchecked((int)0x800704CD);
         async Task Run(NetworkStream native)
         {
             try

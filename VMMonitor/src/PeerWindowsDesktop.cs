@@ -170,7 +170,7 @@ namespace VMMonitor
         }
         static string Reason(int hr)
         {
-            return hr==unchecked((int)0x800704CD)?"Связь с другим компьютером закрылась.":"Связь удалённого экрана прервалась (0x"+hr.ToString("X8")+").";
+            return hr==PeerRdpTransport.ConnectionInvalid?"Связь с другим компьютером закрылась.":"Связь удалённого экрана прервалась (0x"+hr.ToString("X8")+").";
         }
         void Live(){if(Volatile.Read(ref ended)==0&&Interlocked.Exchange(ref live,1)==0)Connected?.Invoke();}
         void End(string message){if(Interlocked.Exchange(ref ended,1)==0)Ended?.Invoke(message);}
