@@ -164,7 +164,7 @@ namespace VMMonitor
         }
         void Key(int scan,bool up,bool extended)
         {
-            var sink=(object)viewer as IInputSink;
+            var sink=viewer as IInputSink;
             if(sink==null)throw new COMException("Удалённый экран пока не принимает клавиши.",unchecked((int)0x80004002));
             sink.SendKeyboardEvent(0,(ushort)scan,up,false,extended);
         }
