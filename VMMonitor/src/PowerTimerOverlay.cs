@@ -842,7 +842,7 @@ namespace VMMonitor
                     // the unchanged-key path above can update them.
                     if (scanLabel == null)
                     {
-                        scanLabel = Look.Label("", 12, "#F2F1E9");
+                        scanLabel = Look.Label("", 12, Look.Paper);
                         scanLabel.TextWrapping = TextWrapping.Wrap;
                         scanLabel.MaxWidth = 306;
                         scanBar = Dashboard.ScanBar();
@@ -854,14 +854,14 @@ namespace VMMonitor
                 }
                 if (folderNotice.Length > 0)
                 {
-                    var folderLine = Look.Label("Защита папок · " + folderNotice, 12, "#F2F1E9", true);
+                    var folderLine = Look.Label("Защита папок · " + folderNotice, 12, Look.Paper, true);
                     folderLine.TextWrapping = TextWrapping.Wrap;
                     folderLine.MaxWidth = 306;
                     lines.Children.Add(folderLine);
                 }
                 if (zapret.Length > 0)
                 {
-                    var zapretLine = Look.Label("VM Monitor · " + zapret, 12, "#FDEE00", true);
+                    var zapretLine = Look.Label("VM Monitor · " + zapret, 12, Look.Accent, true);
                     zapretLine.TextWrapping = TextWrapping.Wrap;
                     zapretLine.MaxWidth = 306;
                     lines.Children.Add(zapretLine);
@@ -898,10 +898,10 @@ namespace VMMonitor
                             bool checking = text == "проверяем";
                             // Status colours for waiting, checking, a 'yes' prefix, a 'partially'
                             // prefix, and anything else.
-                            string tone = waiting ? "#A4A69C" :
-                                checking ? "#ABCEEB" :
-                                text.StartsWith("да") ? "#FDEE00" :
-                                text.StartsWith("частично") ? "#FFC38D" : "#FFA89A";
+                            string tone = waiting ? Look.Muted :
+                                checking ? Look.Blue :
+                                text.StartsWith("да") ? Look.Accent :
+                                text.StartsWith("частично") ? Look.Gold : Look.Red;
                             var resultLine = Look.Label(strategy + "   " + text, 10, tone, checking);
                             resultLine.TextWrapping = TextWrapping.Wrap;
                             resultLine.Margin = new Thickness(0, 2, 5, 0);
@@ -951,7 +951,7 @@ namespace VMMonitor
                     // exists; otherwise it is empty.
                     var temperature = Look.Label(temp.Length > 0 ? temp + " °C" :
                         (level > 0 ? "Нет данных" : ""), 13,
-                        temp.Length == 0 ? "#A4A69C" : level == 2 ? "#FF7A76" :
+                        temp.Length == 0 ? Look.Muted : level == 2 ? "#FF7A76" :
                         level == 1 ? "#FFD277" : "#C5D8DB", true);
                     DockPanel.SetDock(temperature, parts[2] == "left" ? Dock.Left : Dock.Right);
                     temperature.Margin = new Thickness(3, 0, 3, 0);

@@ -533,7 +533,7 @@ namespace VMMonitor
             };
             area.Children.Add(sample);
             var buttons = new StackPanel { Orientation = Orientation.Horizontal };
-            buttons.Children.Add(Look.Label("Перетащите оверлей или таймер", 14, "#F2F1E9", false));
+            buttons.Children.Add(Look.Label("Перетащите оверлей или таймер", 14, Look.Paper, false));
             buttons.Children.Add(Look.Button("Сохранить", () => DialogResult = true, true));
             buttons.Children.Add(Look.Button("Отмена", () => DialogResult = false, false));
             shell.Children.Add(new Border { Child = buttons, Padding = new Thickness(12, 6, 8, 6), CornerRadius = new CornerRadius(8),
