@@ -336,7 +336,7 @@ namespace VMMonitor {
    security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.NetworkSid, null), PipeAccessRights.FullControl, AccessControlType.Deny));
    foreach (string identity in new[] { sid, "S-1-5-18" })
     security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(identity), PipeAccessRights.FullControl, AccessControlType.Allow));
-   return new NamedPipeServerStream(WorkerTask.Channel("VMMonitor", sid), PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 4096, 4096, security);
+   return new NamedPipeServerStream(WorkerTask.Channel(Edition.Key, sid), PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 4096, 4096, security);
   }
 
   void RetryZapretLater() {
@@ -356,11 +356,11 @@ namespace VMMonitor {
    try {
     if (!quietIfMissing) SetZapretStatus("Запускаем сетевой помощник zapret");
     string sid = WindowsIdentity.GetCurrent().User.Value;
-    string exe = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "VMMonitorZapret.exe");
+    string exe = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, WorkerTask.FileName);
     // The pipe exists before the helper starts, so the helper can find it. Resetting sentMode
     // forces the first mode write and marks it as the first after connecting.
     pipe = zapretPipe = ZapretChannel(sid); sentMode = '\0'; dispatched = null; zapretFrame = new Dictionary<string, object>();
-    bool running = await Task.Run(() => WorkerTask.TryRun(exe, "VMMonitor", sid, false));
+    bool running = await Task.Run(() => WorkerTask.TryRun(exe, Edition.Key, sid, false));
     if (finished) return;
     if (!running) {
      // A quiet start while disabled with no pending update just returns; the finally block still

@@ -71,7 +71,7 @@ namespace VMMonitor {
         /// </summary>
         static void RetireZapret() {
             var user = WindowsIdentity.GetCurrent().User.Value;
-            var companion = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "VMMonitorZapret.exe");
+            var companion = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Zapret.WorkerTask.FileName);
             if (!File.Exists(companion)) return;
             // The channel is opened before the helper is launched, so it is already waiting when
             // the helper connects.
